@@ -1,0 +1,33 @@
+using WelviTix.Models;
+using WelviTix.ViewModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace WelviTix.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class SplashPageView : ContentPage
+    {
+        public MainModel appModel;
+        public SplashPageView(MainModel appModelIn)
+        {
+            InitializeComponent();
+            appModel = appModelIn;
+            // Not awaited, so the constructor returns at once and the page can show while the
+            // delay runs.
+            DelayActionAsync(1000);
+        }
+        public async System.Threading.Tasks.Task DelayActionAsync(int delay)
+        {
+            await System.Threading.Tasks.Task.Delay(delay);
+
+            // The main page is replaced before its binding context is set.
+            Application.Current.MainPage = new MainWindowView();
+            var context = new MainWindowViewModel(appModel);
+            Application.Current.MainPage.BindingContext = context;
+
+            // Runs only after the new page and its binding context are in place.
+            Utilities.Navigator.Renotify();
+        }
+    }
+}
