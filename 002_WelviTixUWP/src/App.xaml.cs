@@ -66,7 +66,7 @@ namespace WelviTix.UWP
             args.Handled = true;                    // Avoiding 2 dialogs showing
 
             // Log message.
-            Logger.AddError("Application Fatal Error: Unhandled Exception.", LogCode.All, args.Message);
+            Logger.AddError("Application Fatal Error: Unhandled Exception.", LogCode.ErrUnknownOther, args.Message);
 
             // Final Dialog.
             MessageDialog msg = new MessageDialog("Error: Unhandled Exception.\n" + args.Message + "\n\nPlease see Program Log for more details.");
@@ -84,7 +84,7 @@ namespace WelviTix.UWP
             args.SetObserved();
 
             // Log message.
-            Logger.AddError("Application Fatal Error: Unobserved Exception.", LogCode.All, args.Exception.Message);
+            Logger.AddError("Application Fatal Error: Unobserved Exception.", LogCode.ErrUnknownOther, args.Exception.Message);
 
             // Final Dialog.
             MessageDialog msg = new MessageDialog("Error: Unobserved Exception.\n" + args.Exception.Message + "\n\nPlease see Program Log for more details.");
@@ -162,7 +162,7 @@ namespace WelviTix.UWP
         /// <param name="e">Details about the navigation failure</param>
         void OnNavigationFailed(Object sender, NavigationFailedEventArgs e)
         {
-            LoggingException_t ex = new LoggingException_t("Failed to load Page " + e.SourcePageType.FullName);
+            LoggingException_t ex = new LoggingException_t("Failed to load Page " + e.SourcePageType.FullName, LogCode.GenericError);
             ex.AddExceptionToLog();
             // Rethrowing after logging lets the failure reach OnUnhandledException, which shows it
             // and exits.

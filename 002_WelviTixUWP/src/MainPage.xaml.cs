@@ -27,6 +27,7 @@ namespace WelviTix.UWP
         public MainPage()
         {
             this.InitializeComponent();
+            Logger.CreateNewLog();
             this.platform = new UWPInterface_t { Arguments = App.Arguments };
             // An empty or null argument string is logged as a launch without arguments.
             Logger.AddLog(string.IsNullOrEmpty(this.platform.Arguments) ? "Ran without arguments" : $"Ran with arguments: {this.platform.Arguments}");

@@ -70,25 +70,25 @@ namespace WelviTix.UWP
                 SuggestedStartLocation = PickerLocationId.DocumentsLibrary
             };
 
-            if (fileType == FileType_t.RESULT)
+            if (fileType == FileType_t.ResultsFile)
             {
                 picker.FileTypeChoices.Add("Result File", new List<string>() { ".brResult" });
                 picker.FileTypeChoices.Add("ZIP", new List<string>() { ".zip" });
             }
-            else if (fileType == FileType_t.TEMPLATE)
+            else if (fileType == FileType_t.TemplateFile)
             {
                 picker.FileTypeChoices.Add("Template File", new List<string>() { ".brTemplate" });
                 picker.FileTypeChoices.Add("JSON", new List<string>() { ".json" });
             }
-            else if (fileType == FileType_t.IMAGE)
+            else if (fileType == FileType_t.ImageFile)
             {
                 picker.FileTypeChoices.Add("Image Files", new List<string>() { ".bmp", ".png", ".tif", ".tiff", ".jpg", ".jpeg" });
             }
-            else if (fileType == FileType_t.MDS_REPORT)
+            else if (fileType == FileType_t.PdfFile)
             {
                 picker.FileTypeChoices.Add("Report File", new List<string>() { ".pdf"});
             }
-            else if (fileType == FileType_t.CSV)
+            else if (fileType == FileType_t.CsvFile)
             {
                 picker.FileTypeChoices.Add("CSV Files", new List<string>() { ".csv", ".txt" });
             }
@@ -110,17 +110,17 @@ namespace WelviTix.UWP
             {
                 SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
             };
-            if (fileType == FileType_t.RESULT)
+            if (fileType == FileType_t.ResultsFile)
             {
                 picker.FileTypeFilter.Add(".brResult");
                 picker.FileTypeFilter.Add(".zip");
             }
-            else if (fileType == FileType_t.TEMPLATE)
+            else if (fileType == FileType_t.TemplateFile)
             {
                 picker.FileTypeFilter.Add(".brTemplate");
                 picker.FileTypeFilter.Add(".json");
             }
-            else if (fileType == FileType_t.IMAGE)
+            else if (fileType == FileType_t.ImageFile)
             {
                 picker.FileTypeFilter.Add(".bmp");
                 picker.FileTypeFilter.Add(".png");
@@ -129,11 +129,11 @@ namespace WelviTix.UWP
                 picker.FileTypeFilter.Add(".jpg");
                 picker.FileTypeFilter.Add(".jpeg");
             }
-            else if (fileType == FileType_t.MDS_REPORT)
+            else if (fileType == FileType_t.PdfFile)
             {
                 picker.FileTypeFilter.Add(".pdf");
             }
-            else if (fileType == FileType_t.CSV)
+            else if (fileType == FileType_t.CsvFile)
             {
                 picker.FileTypeFilter.Add(".csv");
                 picker.FileTypeFilter.Add(".txt");
