@@ -11,12 +11,561 @@ namespace WelviTix.Resources.GlobalizationResources {
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     public partial class GlobalizationResources {
         
+        private static global::System.Resources.ResourceManager resourceMan;
+        
+        private static global::System.Globalization.CultureInfo resourceCulture;
+        
+        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
+        internal GlobalizationResources() {
+        }
+        
+        /// <summary>
+        ///   Returns the cached ResourceManager instance used by this class.
+        /// </summary>
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        public static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("WelviTix.Resources.GlobalizationResources.GlobalizationResources", typeof(GlobalizationResources).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+        
+        /// <summary>
+        ///   Overrides the current thread's CurrentUICulture property for all
+        ///   resource lookups using this strongly typed resource class.
+        /// </summary>
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        public static global::System.Globalization.CultureInfo Culture {
+            get {
+                return resourceCulture;
+            }
+            set {
+                resourceCulture = value;
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to APPLY.
+        /// </summary>
+        public static string APPLY {
+            get {
+                return ResourceManager.GetString("APPLY", resourceCulture);
+            }
+        }
+        
         /// <summary>
         ///   Looks up a localized string similar to Accept.
         /// </summary>
         public static string Accept {
             get {
                 return ResourceManager.GetString("Accept", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add New Graph.
+        /// </summary>
+        public static string AddNewGraph {
+            get {
+                return ResourceManager.GetString("AddNewGraph", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to All.
+        /// </summary>
+        public static string All {
+            get {
+                return ResourceManager.GetString("All", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to ANALYSIS CHANNELS USED.
+        /// </summary>
+        public static string AnalysisChannelChannelsUsed {
+            get {
+                return ResourceManager.GetString("AnalysisChannelChannelsUsed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to ANALYSIS CHANNEL USED.
+        /// </summary>
+        public static string AnalysisChannelUsed {
+            get {
+                return ResourceManager.GetString("AnalysisChannelUsed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Analysis state:.
+        /// </summary>
+        public static string AnalysisState {
+            get {
+                return ResourceManager.GetString("AnalysisState", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Analyzing....
+        /// </summary>
+        public static string Analyzing {
+            get {
+                return ResourceManager.GetString("Analyzing", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Apply.
+        /// </summary>
+        public static string ApplyLower {
+            get {
+                return ResourceManager.GetString("ApplyLower", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Area.
+        /// </summary>
+        public static string Area {
+            get {
+                return ResourceManager.GetString("Area", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Changing the template clears the current results. Continue?.
+        /// </summary>
+        public static string AskTemplateChange {
+            get {
+                return ResourceManager.GetString("AskTemplateChange", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Aspect Ratio.
+        /// </summary>
+        public static string AspectRatio {
+            get {
+                return ResourceManager.GetString("AspectRatio", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to ASPECT RATIO RANGE.
+        /// </summary>
+        public static string AspectRatioRange {
+            get {
+                return ResourceManager.GetString("AspectRatioRange", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to BACK.
+        /// </summary>
+        public static string BACK {
+            get {
+                return ResourceManager.GetString("BACK", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bottom Left.
+        /// </summary>
+        public static string BLeft {
+            get {
+                return ResourceManager.GetString("BLeft", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bottom Right.
+        /// </summary>
+        public static string BRight {
+            get {
+                return ResourceManager.GetString("BRight", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to CANCEL.
+        /// </summary>
+        public static string CANCEL {
+            get {
+                return ResourceManager.GetString("CANCEL", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Cancel Analysis.
+        /// </summary>
+        public static string CancelAnalysis {
+            get {
+                return ResourceManager.GetString("CancelAnalysis", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Cancel Selection.
+        /// </summary>
+        public static string CancelSelection {
+            get {
+                return ResourceManager.GetString("CancelSelection", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Canceling....
+        /// </summary>
+        public static string CancelingAnalysis {
+            get {
+                return ResourceManager.GetString("CancelingAnalysis", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Cell identification based on.
+        /// </summary>
+        public static string CellIDBasedOn {
+            get {
+                return ResourceManager.GetString("CellIDBasedOn", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Cell identification complete.
+        /// </summary>
+        public static string CellIDComplete {
+            get {
+                return ResourceManager.GetString("CellIDComplete", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The cell identification file could not be written..
+        /// </summary>
+        public static string CellIDFileCouldNotBeWritten {
+            get {
+                return ResourceManager.GetString("CellIDFileCouldNotBeWritten", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Cell Identification Parameters.
+        /// </summary>
+        public static string CellIdentificationParameters {
+            get {
+                return ResourceManager.GetString("CellIdentificationParameters", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to CELL IDENTIFICATION PARAMETERS USED.
+        /// </summary>
+        public static string CellIdentificationParametersUsed {
+            get {
+                return ResourceManager.GetString("CellIdentificationParametersUsed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Cell Identification Results.
+        /// </summary>
+        public static string CellIdentificationResultsFile {
+            get {
+                return ResourceManager.GetString("CellIdentificationResultsFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Channel.
+        /// </summary>
+        public static string Channel {
+            get {
+                return ResourceManager.GetString("Channel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Ch..
+        /// </summary>
+        public static string ChannelAbrev {
+            get {
+                return ResourceManager.GetString("ChannelAbrev", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Channel Intensity Thumbnails.
+        /// </summary>
+        public static string ChannelIntensityThumbnails {
+            get {
+                return ResourceManager.GetString("ChannelIntensityThumbnails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Channel View.
+        /// </summary>
+        public static string ChannelView {
+            get {
+                return ResourceManager.GetString("ChannelView", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Channels.
+        /// </summary>
+        public static string Channels {
+            get {
+                return ResourceManager.GetString("Channels", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Charts.
+        /// </summary>
+        public static string Charts {
+            get {
+                return ResourceManager.GetString("Charts", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Close Results.
+        /// </summary>
+        public static string CloseResult {
+            get {
+                return ResourceManager.GetString("CloseResult", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Color.
+        /// </summary>
+        public static string Color {
+            get {
+                return ResourceManager.GetString("Color", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Comments.
+        /// </summary>
+        public static string Comments {
+            get {
+                return ResourceManager.GetString("Comments", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Company Name.
+        /// </summary>
+        public static string CompanyName {
+            get {
+                return ResourceManager.GetString("CompanyName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Composite.
+        /// </summary>
+        public static string Composite {
+            get {
+                return ResourceManager.GetString("Composite", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Confirmed.
+        /// </summary>
+        public static string Confirmed {
+            get {
+                return ResourceManager.GetString("Confirmed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Confirmed cells:.
+        /// </summary>
+        public static string ConfirmedCellCount {
+            get {
+                return ResourceManager.GetString("ConfirmedCellCount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Confirmed Target Cell Details.
+        /// </summary>
+        public static string ConfirmedTargetCellDetails {
+            get {
+                return ResourceManager.GetString("ConfirmedTargetCellDetails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Continue Analysis.
+        /// </summary>
+        public static string ContinueAnalysis {
+            get {
+                return ResourceManager.GetString("ContinueAnalysis", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Copy Graph.
+        /// </summary>
+        public static string CopyGraph {
+            get {
+                return ResourceManager.GetString("CopyGraph", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The report file could not be saved..
+        /// </summary>
+        public static string CouldNotSaveReportFile {
+            get {
+                return ResourceManager.GetString("CouldNotSaveReportFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The report file could not be saved: no report location is set..
+        /// </summary>
+        public static string CouldNotSaveReportFileNoLocation {
+            get {
+                return ResourceManager.GetString("CouldNotSaveReportFileNoLocation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Create Report.
+        /// </summary>
+        public static string CreateReport {
+            get {
+                return ResourceManager.GetString("CreateReport", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to DATE.
+        /// </summary>
+        public static string DateCaps {
+            get {
+                return ResourceManager.GetString("DateCaps", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to decimal places between.
+        /// </summary>
+        public static string DecimalPlacesBetween {
+            get {
+                return ResourceManager.GetString("DecimalPlacesBetween", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Declump smoothing must be between 0 and 1..
+        /// </summary>
+        public static string Declumping {
+            get {
+                return ResourceManager.GetString("Declumping", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Default.
+        /// </summary>
+        public static string Default {
+            get {
+                return ResourceManager.GetString("Default", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Default Template.
+        /// </summary>
+        public static string DefaultTemplateFileName {
+            get {
+                return ResourceManager.GetString("DefaultTemplateFileName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Definition.
+        /// </summary>
+        public static string Definition {
+            get {
+                return ResourceManager.GetString("Definition", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The definition may contain up to 250 characters: letters, numbers, spaces and ( ) _ - ..
+        /// </summary>
+        public static string DefinitionContainsInvalidChars {
+            get {
+                return ResourceManager.GetString("DefinitionContainsInvalidChars", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Diameter.
+        /// </summary>
+        public static string Diameter {
+            get {
+                return ResourceManager.GetString("Diameter", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Do not map.
+        /// </summary>
+        public static string DoNotMap {
+            get {
+                return ResourceManager.GetString("DoNotMap", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Document Information.
+        /// </summary>
+        public static string DocumentInformation {
+            get {
+                return ResourceManager.GetString("DocumentInformation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to duplicate the marker name.
+        /// </summary>
+        public static string DuplicateTheMarkerName {
+            get {
+                return ResourceManager.GetString("DuplicateTheMarkerName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Edit Graph Axes.
+        /// </summary>
+        public static string EditGraphAxes {
+            get {
+                return ResourceManager.GetString("EditGraphAxes", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Enabled channel.
+        /// </summary>
+        public static string EnabledChannel {
+            get {
+                return ResourceManager.GetString("EnabledChannel", resourceCulture);
             }
         }
         
@@ -30,11 +579,2108 @@ namespace WelviTix.Resources.GlobalizationResources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Slides are analyzed under the terms of the End User License Agreement..
+        /// </summary>
+        public static string EndUserLicenseSlides {
+            get {
+                return ResourceManager.GetString("EndUserLicenseSlides", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to END USER LICENSE.
+        /// </summary>
+        public static string EndUserLicenseSlidesTitle {
+            get {
+                return ResourceManager.GetString("EndUserLicenseSlidesTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to TEXT TEXT TEXT TEXT TEXT.
         /// </summary>
         public static string EndUserLicenseText {
             get {
                 return ResourceManager.GetString("EndUserLicenseText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Error.
+        /// </summary>
+        public static string Error {
+            get {
+                return ResourceManager.GetString("Error", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Error: the report file could not be saved..
+        /// </summary>
+        public static string ErrorCouldNotSaveReportFile {
+            get {
+                return ResourceManager.GetString("ErrorCouldNotSaveReportFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Estimated time remaining:.
+        /// </summary>
+        public static string EstimatedTimeRemaining {
+            get {
+                return ResourceManager.GetString("EstimatedTimeRemaining", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to More than two hours remain.
+        /// </summary>
+        public static string ExcessiveTimeRemains {
+            get {
+                return ResourceManager.GetString("ExcessiveTimeRemains", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Export Table.
+        /// </summary>
+        public static string ExportTable {
+            get {
+                return ResourceManager.GetString("ExportTable", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to File.
+        /// </summary>
+        public static string File {
+            get {
+                return ResourceManager.GetString("File", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The file is already open in another program. Close it and try again..
+        /// </summary>
+        public static string FileIsAlreadyOpen {
+            get {
+                return ResourceManager.GetString("FileIsAlreadyOpen", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The tile row and column counts must both be at least 1..
+        /// </summary>
+        public static string FileWizardBadImageSizing {
+            get {
+                return ResourceManager.GetString("FileWizardBadImageSizing", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The file pattern has an unknown field type..
+        /// </summary>
+        public static string FileWizardFieldType {
+            get {
+                return ResourceManager.GetString("FileWizardFieldType", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The folder could not be read or contains no files..
+        /// </summary>
+        public static string FileWizardFolderAccess {
+            get {
+                return ResourceManager.GetString("FileWizardFolderAccess", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to  images.
+        /// </summary>
+        public static string FileWizardImages {
+            get {
+                return ResourceManager.GetString("FileWizardImages", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Invalid selection.
+        /// </summary>
+        public static string FileWizardInvalidSelection {
+            get {
+                return ResourceManager.GetString("FileWizardInvalidSelection", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No tile information could be found in the file names..
+        /// </summary>
+        public static string FileWizardNoTileInfo {
+            get {
+                return ResourceManager.GetString("FileWizardNoTileInfo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Stacked images need a file pattern. Run the file wizard first..
+        /// </summary>
+        public static string FileWizardNotRun {
+            get {
+                return ResourceManager.GetString("FileWizardNotRun", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Omitting .
+        /// </summary>
+        public static string FileWizardOmitting {
+            get {
+                return ResourceManager.GetString("FileWizardOmitting", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Totalling .
+        /// </summary>
+        public static string FileWizardTotalling {
+            get {
+                return ResourceManager.GetString("FileWizardTotalling", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Fluor.
+        /// </summary>
+        public static string Fluor {
+            get {
+                return ResourceManager.GetString("Fluor", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Fluorescence.
+        /// </summary>
+        public static string Fluorescence {
+            get {
+                return ResourceManager.GetString("Fluorescence", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to FLUORESCENCE RANGE.
+        /// </summary>
+        public static string FluorescenceRange {
+            get {
+                return ResourceManager.GetString("FluorescenceRange", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Fri.
+        /// </summary>
+        public static string Fri {
+            get {
+                return ResourceManager.GetString("Fri", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to General.
+        /// </summary>
+        public static string General {
+            get {
+                return ResourceManager.GetString("General", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Graph.
+        /// </summary>
+        public static string Graph {
+            get {
+                return ResourceManager.GetString("Graph", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Graph Settings.
+        /// </summary>
+        public static string GraphSettings {
+            get {
+                return ResourceManager.GetString("GraphSettings", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Graphs.
+        /// </summary>
+        public static string Graphs {
+            get {
+                return ResourceManager.GetString("Graphs", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Horizontal Line.
+        /// </summary>
+        public static string HLine {
+            get {
+                return ResourceManager.GetString("HLine", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to HOME.
+        /// </summary>
+        public static string HOME {
+            get {
+                return ResourceManager.GetString("HOME", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Horizontal Zigzag.
+        /// </summary>
+        public static string HZig {
+            get {
+                return ResourceManager.GetString("HZig", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to has no input images defined.
+        /// </summary>
+        public static string HasNoInputImagesDefined {
+            get {
+                return ResourceManager.GetString("HasNoInputImagesDefined", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to has no marker name defined.
+        /// </summary>
+        public static string HasNoMarkerNameDefined {
+            get {
+                return ResourceManager.GetString("HasNoMarkerNameDefined", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Header Configuration.
+        /// </summary>
+        public static string HeaderConfig {
+            get {
+                return ResourceManager.GetString("HeaderConfig", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Help.
+        /// </summary>
+        public static string Help {
+            get {
+                return ResourceManager.GetString("Help", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to High Level Detection Summary.
+        /// </summary>
+        public static string HighLevelDetectionSummary {
+            get {
+                return ResourceManager.GetString("HighLevelDetectionSummary", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to ID.
+        /// </summary>
+        public static string ID {
+            get {
+                return ResourceManager.GetString("ID", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Identified target cells:.
+        /// </summary>
+        public static string IdentifiedTargetCellCount {
+            get {
+                return ResourceManager.GetString("IdentifiedTargetCellCount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Ignore Invalid Files.
+        /// </summary>
+        public static string IgnoreInvalidFiles {
+            get {
+                return ResourceManager.GetString("IgnoreInvalidFiles", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Image Pipeline Error.
+        /// </summary>
+        public static string ImagePipelineError {
+            get {
+                return ResourceManager.GetString("ImagePipelineError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Image pipeline stopped: maximum cell count exceeded..
+        /// </summary>
+        public static string ImagePipelineMaxCellCount {
+            get {
+                return ResourceManager.GetString("ImagePipelineMaxCellCount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Image Selection Error.
+        /// </summary>
+        public static string ImageSelectionError {
+            get {
+                return ResourceManager.GetString("ImageSelectionError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Include logo.
+        /// </summary>
+        public static string IncludeLogo {
+            get {
+                return ResourceManager.GetString("IncludeLogo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Fields may contain up to .
+        /// </summary>
+        public static string InputFieldsMayContain1 {
+            get {
+                return ResourceManager.GetString("InputFieldsMayContain1", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to  characters: letters, numbers, spaces and ( ) _ - ..
+        /// </summary>
+        public static string InputFieldsMayContain2 {
+            get {
+                return ResourceManager.GetString("InputFieldsMayContain2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to INPUT IMAGE LOCATIONS.
+        /// </summary>
+        public static string InputImageLocations {
+            get {
+                return ResourceManager.GetString("InputImageLocations", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Invalid.
+        /// </summary>
+        public static string Invalid {
+            get {
+                return ResourceManager.GetString("Invalid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Location.
+        /// </summary>
+        public static string Location {
+            get {
+                return ResourceManager.GetString("Location", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to LOWER BOUND.
+        /// </summary>
+        public static string LowerBound {
+            get {
+                return ResourceManager.GetString("LowerBound", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Max.
+        /// </summary>
+        public static string Max {
+            get {
+                return ResourceManager.GetString("Max", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to maximum aspect ratio.
+        /// </summary>
+        public static string MaxAspectRatio {
+            get {
+                return ResourceManager.GetString("MaxAspectRatio", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Maximum aspect ratio is not a valid number..
+        /// </summary>
+        public static string MaxAspectRatioIsInvalidInfNaN {
+            get {
+                return ResourceManager.GetString("MaxAspectRatioIsInvalidInfNaN", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Maximum aspect ratio is less than the minimum aspect ratio..
+        /// </summary>
+        public static string MaxAspectRatioIsLess {
+            get {
+                return ResourceManager.GetString("MaxAspectRatioIsLess", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to maximum fluorescence.
+        /// </summary>
+        public static string MaxFluor {
+            get {
+                return ResourceManager.GetString("MaxFluor", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Maximum fluorescence is invalid (must not exceed .
+        /// </summary>
+        public static string MaxFluorescenceIsInvalid {
+            get {
+                return ResourceManager.GetString("MaxFluorescenceIsInvalid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Maximum fluorescence is not a valid number..
+        /// </summary>
+        public static string MaxFluorescenceIsInvalidInfNaN {
+            get {
+                return ResourceManager.GetString("MaxFluorescenceIsInvalidInfNaN", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Maximum fluorescence is less than the minimum fluorescence..
+        /// </summary>
+        public static string MaxFluorescenceIsLess {
+            get {
+                return ResourceManager.GetString("MaxFluorescenceIsLess", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to maximum size in microns.
+        /// </summary>
+        public static string MaxMicronLength {
+            get {
+                return ResourceManager.GetString("MaxMicronLength", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Maximum object size is not a valid number..
+        /// </summary>
+        public static string MaxObjectSizeIsInvalidInfNaN {
+            get {
+                return ResourceManager.GetString("MaxObjectSizeIsInvalidInfNaN", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Maximum object size is less than the minimum object size..
+        /// </summary>
+        public static string MaxObjectSizeIsLess {
+            get {
+                return ResourceManager.GetString("MaxObjectSizeIsLess", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Maximum threshold value must be between the minimum threshold and 1..
+        /// </summary>
+        public static string MaxThresholdValueMustBeBetween {
+            get {
+                return ResourceManager.GetString("MaxThresholdValueMustBeBetween", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The maximum supported cell count (100000) was reached. The analysis has been stopped..
+        /// </summary>
+        public static string MaximumSupportedCellCountReached {
+            get {
+                return ResourceManager.GetString("MaximumSupportedCellCountReached", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to μm.
+        /// </summary>
+        public static string Microns {
+            get {
+                return ResourceManager.GetString("Microns", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to μm/μm.
+        /// </summary>
+        public static string MicronsPerMicrons {
+            get {
+                return ResourceManager.GetString("MicronsPerMicrons", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Microns per pixel resolution.
+        /// </summary>
+        public static string MicronsPerPixelResolution {
+            get {
+                return ResourceManager.GetString("MicronsPerPixelResolution", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to μm².
+        /// </summary>
+        public static string MicronsSquared {
+            get {
+                return ResourceManager.GetString("MicronsSquared", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Min.
+        /// </summary>
+        public static string Min {
+            get {
+                return ResourceManager.GetString("Min", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to minimum aspect ratio.
+        /// </summary>
+        public static string MinAspectRatio {
+            get {
+                return ResourceManager.GetString("MinAspectRatio", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Minimum aspect ratio must not be greater than the maximum..
+        /// </summary>
+        public static string MinAspectRatioError {
+            get {
+                return ResourceManager.GetString("MinAspectRatioError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Minimum aspect ratio must not be negative..
+        /// </summary>
+        public static string MinAspectRatioIsInvalid {
+            get {
+                return ResourceManager.GetString("MinAspectRatioIsInvalid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Minimum aspect ratio is not a valid number..
+        /// </summary>
+        public static string MinAspectRatioIsInvalidInfNaN {
+            get {
+                return ResourceManager.GetString("MinAspectRatioIsInvalidInfNaN", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to minimum fluorescence.
+        /// </summary>
+        public static string MinFluor {
+            get {
+                return ResourceManager.GetString("MinFluor", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Minimum fluorescence must not be greater than the maximum..
+        /// </summary>
+        public static string MinFluorError {
+            get {
+                return ResourceManager.GetString("MinFluorError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Minimum fluorescence must not be negative..
+        /// </summary>
+        public static string MinFluorescenceIsInvalid {
+            get {
+                return ResourceManager.GetString("MinFluorescenceIsInvalid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Minimum fluorescence is not a valid number..
+        /// </summary>
+        public static string MinFluorescenceIsInvalidInfNaN {
+            get {
+                return ResourceManager.GetString("MinFluorescenceIsInvalidInfNaN", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to minimum size in microns.
+        /// </summary>
+        public static string MinMicronLength {
+            get {
+                return ResourceManager.GetString("MinMicronLength", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Minimum size must not be greater than the maximum..
+        /// </summary>
+        public static string MinMicronLengthError {
+            get {
+                return ResourceManager.GetString("MinMicronLengthError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Minimum object size must not be negative..
+        /// </summary>
+        public static string MinObjectSizeIsInvalid {
+            get {
+                return ResourceManager.GetString("MinObjectSizeIsInvalid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Minimum object size is not a valid number..
+        /// </summary>
+        public static string MinObjectSizeIsInvalidInfNaN {
+            get {
+                return ResourceManager.GetString("MinObjectSizeIsInvalidInfNaN", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Minimum threshold value must be between 0 and 1..
+        /// </summary>
+        public static string MinThreshold {
+            get {
+                return ResourceManager.GetString("MinThreshold", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to minutes.
+        /// </summary>
+        public static string Minutes {
+            get {
+                return ResourceManager.GetString("Minutes", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Mon.
+        /// </summary>
+        public static string Mon {
+            get {
+                return ResourceManager.GetString("Mon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to There must be at least one tile per column..
+        /// </summary>
+        public static string MustHaveMoreThanOneTilePerColumn {
+            get {
+                return ResourceManager.GetString("MustHaveMoreThanOneTilePerColumn", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to There must be at least one tile per row..
+        /// </summary>
+        public static string MustHaveMoreThanOneTilePerRow {
+            get {
+                return ResourceManager.GetString("MustHaveMoreThanOneTilePerRow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to NONE.
+        /// </summary>
+        public static string NONE {
+            get {
+                return ResourceManager.GetString("NONE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to New Results.
+        /// </summary>
+        public static string NewResults {
+            get {
+                return ResourceManager.GetString("NewResults", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to New Results File.
+        /// </summary>
+        public static string NewResultsFile {
+            get {
+                return ResourceManager.GetString("NewResultsFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No channels are enabled..
+        /// </summary>
+        public static string NoChannelsAreEnabled {
+            get {
+                return ResourceManager.GetString("NoChannelsAreEnabled", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No channels enabled.
+        /// </summary>
+        public static string NoChannelsEnabled {
+            get {
+                return ResourceManager.GetString("NoChannelsEnabled", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No compositing color is set for channel #.
+        /// </summary>
+        public static string NoCompositingColor {
+            get {
+                return ResourceManager.GetString("NoCompositingColor", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No report location is set..
+        /// </summary>
+        public static string NoReportLocationSet {
+            get {
+                return ResourceManager.GetString("NoReportLocationSet", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to N/A.
+        /// </summary>
+        public static string NotApplicable {
+            get {
+                return ResourceManager.GetString("NotApplicable", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Notice.
+        /// </summary>
+        public static string Notice {
+            get {
+                return ResourceManager.GetString("Notice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to OK.
+        /// </summary>
+        public static string OK {
+            get {
+                return ResourceManager.GetString("OK", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The experiment contains no image sets..
+        /// </summary>
+        public static string OpenCvEmptyExperiment {
+            get {
+                return ResourceManager.GetString("OpenCvEmptyExperiment", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Only 8-bit and 16-bit grayscale images are supported..
+        /// </summary>
+        public static string OpenCvImageDepthRestriction {
+            get {
+                return ResourceManager.GetString("OpenCvImageDepthRestriction", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A detected object has a positive area but an empty mask..
+        /// </summary>
+        public static string OpenCvPositiveAreaZeroMask {
+            get {
+                return ResourceManager.GetString("OpenCvPositiveAreaZeroMask", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The object region and its mask differ in size..
+        /// </summary>
+        public static string OpenCvRegionMaskMismatch {
+            get {
+                return ResourceManager.GetString("OpenCvRegionMaskMismatch", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A secondary object refers to an undefined primary object..
+        /// </summary>
+        public static string OpenCvSecondaryToUndefined {
+            get {
+                return ResourceManager.GetString("OpenCvSecondaryToUndefined", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Open in Expanded Window.
+        /// </summary>
+        public static string OpenInExpandedWindow {
+            get {
+                return ResourceManager.GetString("OpenInExpandedWindow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to PROCEED.
+        /// </summary>
+        public static string PROCEED {
+            get {
+                return ResourceManager.GetString("PROCEED", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Page.
+        /// </summary>
+        public static string Page {
+            get {
+                return ResourceManager.GetString("Page", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Page numbers.
+        /// </summary>
+        public static string PageNum {
+            get {
+                return ResourceManager.GetString("PageNum", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Perimeter.
+        /// </summary>
+        public static string Perimeter {
+            get {
+                return ResourceManager.GetString("Perimeter", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please correct the invalid fields.
+        /// </summary>
+        public static string PleaseCorrectInvalidFields {
+            get {
+                return ResourceManager.GetString("PleaseCorrectInvalidFields", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please enter a valid.
+        /// </summary>
+        public static string PleaseEnterAValid {
+            get {
+                return ResourceManager.GetString("PleaseEnterAValid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please enter a valid whole number for.
+        /// </summary>
+        public static string PleaseEnterAValidWholeNumber {
+            get {
+                return ResourceManager.GetString("PleaseEnterAValidWholeNumber", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Position.
+        /// </summary>
+        public static string Position {
+            get {
+                return ResourceManager.GetString("Position", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Previous Results.
+        /// </summary>
+        public static string PreviousResults {
+            get {
+                return ResourceManager.GetString("PreviousResults", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Previous Results File.
+        /// </summary>
+        public static string PreviousResultsFile {
+            get {
+                return ResourceManager.GetString("PreviousResultsFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The primary analysis channel is bright field..
+        /// </summary>
+        public static string PrimaryAnalysisBrightField {
+            get {
+                return ResourceManager.GetString("PrimaryAnalysisBrightField", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Primary channel.
+        /// </summary>
+        public static string PrimaryChannel {
+            get {
+                return ResourceManager.GetString("PrimaryChannel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The primary analysis channel is not enabled..
+        /// </summary>
+        public static string PrimaryChannelIsNotEnabled {
+            get {
+                return ResourceManager.GetString("PrimaryChannelIsNotEnabled", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Process Steps.
+        /// </summary>
+        public static string ProcessStepMenu {
+            get {
+                return ResourceManager.GetString("ProcessStepMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to RETURN.
+        /// </summary>
+        public static string RETURN {
+            get {
+                return ResourceManager.GetString("RETURN", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to RANGE.
+        /// </summary>
+        public static string Range {
+            get {
+                return ResourceManager.GetString("Range", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to RARE CELL ANALYSIS SOFTWARE VERSION.
+        /// </summary>
+        public static string RareCellAnalysisSoftwareVersion {
+            get {
+                return ResourceManager.GetString("RareCellAnalysisSoftwareVersion", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Rare Cell Information.
+        /// </summary>
+        public static string RareCellInfo {
+            get {
+                return ResourceManager.GetString("RareCellInfo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Rare Cell # and Comments.
+        /// </summary>
+        public static string RareCellNumComments {
+            get {
+                return ResourceManager.GetString("RareCellNumComments", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Refresh Filtering.
+        /// </summary>
+        public static string RefreshFiltering {
+            get {
+                return ResourceManager.GetString("RefreshFiltering", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Remove Graph.
+        /// </summary>
+        public static string RemoveGraph {
+            get {
+                return ResourceManager.GetString("RemoveGraph", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Report File Settings.
+        /// </summary>
+        public static string ReportFileSettings {
+            get {
+                return ResourceManager.GetString("ReportFileSettings", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Generating report....
+        /// </summary>
+        public static string ReportGeneratingContents {
+            get {
+                return ResourceManager.GetString("ReportGeneratingContents", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Report Generation.
+        /// </summary>
+        public static string ReportGeneration {
+            get {
+                return ResourceManager.GetString("ReportGeneration", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Report generation complete.
+        /// </summary>
+        public static string ReportGenerationComplete {
+            get {
+                return ResourceManager.GetString("ReportGenerationComplete", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Report Logo.
+        /// </summary>
+        public static string ReportLogo {
+            get {
+                return ResourceManager.GetString("ReportLogo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Report Title.
+        /// </summary>
+        public static string ReportTitle {
+            get {
+                return ResourceManager.GetString("ReportTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Reset Values.
+        /// </summary>
+        public static string ResetValues {
+            get {
+                return ResourceManager.GetString("ResetValues", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Results.
+        /// </summary>
+        public static string ResultsFile {
+            get {
+                return ResourceManager.GetString("ResultsFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The results file contains invalid cell metrics..
+        /// </summary>
+        public static string ResultsFileBadCsv {
+            get {
+                return ResourceManager.GetString("ResultsFileBadCsv", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The results file contains an unexpected entry: .
+        /// </summary>
+        public static string ResultsFileBadSubfile {
+            get {
+                return ResourceManager.GetString("ResultsFileBadSubfile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The results file could not be read..
+        /// </summary>
+        public static string ResultsFileCouldNotBeDeserialized {
+            get {
+                return ResourceManager.GetString("ResultsFileCouldNotBeDeserialized", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The results file could not be opened..
+        /// </summary>
+        public static string ResultsFileCouldNotBeOpened {
+            get {
+                return ResourceManager.GetString("ResultsFileCouldNotBeOpened", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The results file could not be written..
+        /// </summary>
+        public static string ResultsFileCouldNotBeWritten {
+            get {
+                return ResourceManager.GetString("ResultsFileCouldNotBeWritten", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The results file has no cell metrics..
+        /// </summary>
+        public static string ResultsFileMissingCells {
+            get {
+                return ResourceManager.GetString("ResultsFileMissingCells", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to  in channel .
+        /// </summary>
+        public static string ResultsFileMissingChannelEnd {
+            get {
+                return ResourceManager.GetString("ResultsFileMissingChannelEnd", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The results are missing cell metrics for tile .
+        /// </summary>
+        public static string ResultsFileMissingChannelStart {
+            get {
+                return ResourceManager.GetString("ResultsFileMissingChannelStart", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The results file has no results data..
+        /// </summary>
+        public static string ResultsFileMissingJson {
+            get {
+                return ResourceManager.GetString("ResultsFileMissingJson", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The results file is missing thumbnail image .
+        /// </summary>
+        public static string ResultsFileMissingTile {
+            get {
+                return ResourceManager.GetString("ResultsFileMissingTile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to RESULTS FILE NAME.
+        /// </summary>
+        public static string ResultsFileName {
+            get {
+                return ResourceManager.GetString("ResultsFileName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Run File Wizard.
+        /// </summary>
+        public static string RunFileWizard {
+            get {
+                return ResourceManager.GetString("RunFileWizard", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Sample ID.
+        /// </summary>
+        public static string SampleID {
+            get {
+                return ResourceManager.GetString("SampleID", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to SAMPLE ID.
+        /// </summary>
+        public static string SampleIDCaps {
+            get {
+                return ResourceManager.GetString("SampleIDCaps", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to sample volume.
+        /// </summary>
+        public static string SampleVolume {
+            get {
+                return ResourceManager.GetString("SampleVolume", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to SAMPLE VOLUME.
+        /// </summary>
+        public static string SampleVolumeCaps {
+            get {
+                return ResourceManager.GetString("SampleVolumeCaps", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Sat.
+        /// </summary>
+        public static string Sat {
+            get {
+                return ResourceManager.GetString("Sat", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Save the template and results before returning to the home screen?.
+        /// </summary>
+        public static string SaveBeforeHome {
+            get {
+                return ResourceManager.GetString("SaveBeforeHome", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Save Error.
+        /// </summary>
+        public static string SaveError {
+            get {
+                return ResourceManager.GetString("SaveError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Save Results.
+        /// </summary>
+        public static string SaveResult {
+            get {
+                return ResourceManager.GetString("SaveResult", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Save Template.
+        /// </summary>
+        public static string SaveTemplate {
+            get {
+                return ResourceManager.GetString("SaveTemplate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Secondary channels.
+        /// </summary>
+        public static string SecondaryChannels {
+            get {
+                return ResourceManager.GetString("SecondaryChannels", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Secondary minimum overlap must be at least 0 and less than 1..
+        /// </summary>
+        public static string SecondaryObject {
+            get {
+                return ResourceManager.GetString("SecondaryObject", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to See the program log for more details.
+        /// </summary>
+        public static string SeeProgramLogForMoreDetails {
+            get {
+                return ResourceManager.GetString("SeeProgramLogForMoreDetails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select Date.
+        /// </summary>
+        public static string SelectDate {
+            get {
+                return ResourceManager.GetString("SelectDate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to SHAPE INFORMATION CHANNEL.
+        /// </summary>
+        public static string ShapeInfoChannel {
+            get {
+                return ResourceManager.GetString("ShapeInfoChannel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to SIZE RANGE.
+        /// </summary>
+        public static string SizeRange {
+            get {
+                return ResourceManager.GetString("SizeRange", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Slide ID.
+        /// </summary>
+        public static string SlideID {
+            get {
+                return ResourceManager.GetString("SlideID", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to SLIDE ID.
+        /// </summary>
+        public static string SlideIDCaps {
+            get {
+                return ResourceManager.GetString("SlideIDCaps", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Slide View.
+        /// </summary>
+        public static string SlideView {
+            get {
+                return ResourceManager.GetString("SlideView", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Source.
+        /// </summary>
+        public static string Source {
+            get {
+                return ResourceManager.GetString("Source", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Stacked image does not match the file pattern: .
+        /// </summary>
+        public static string StackedImageFailsPattern {
+            get {
+                return ResourceManager.GetString("StackedImageFailsPattern", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Stacked image set contains more images.
+        /// </summary>
+        public static string StackedImageSetContains {
+            get {
+                return ResourceManager.GetString("StackedImageSetContains", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Stacked image set contains fewer images.
+        /// </summary>
+        public static string StackedImageSetContainsFewerImages {
+            get {
+                return ResourceManager.GetString("StackedImageSetContainsFewerImages", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Stacked images are selected but no file pattern is defined..
+        /// </summary>
+        public static string StackedImageWithUndefinedPattern {
+            get {
+                return ResourceManager.GetString("StackedImageWithUndefinedPattern", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Starting analysis.
+        /// </summary>
+        public static string StartingAnalysis {
+            get {
+                return ResourceManager.GetString("StartingAnalysis", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Starting report.
+        /// </summary>
+        public static string StartingReport {
+            get {
+                return ResourceManager.GetString("StartingReport", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Stitched image set does not contain exactly two images.
+        /// </summary>
+        public static string StitchedImageSetDoesNotContainExactlyTwoImages {
+            get {
+                return ResourceManager.GetString("StitchedImageSetDoesNotContainExactlyTwoImages", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Stitched image set does not contain exactly one image.
+        /// </summary>
+        public static string StitchedImageSetDoesNotContainsMoreThanOneImage {
+            get {
+                return ResourceManager.GetString("StitchedImageSetDoesNotContainsMoreThanOneImage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Sun.
+        /// </summary>
+        public static string Sun {
+            get {
+                return ResourceManager.GetString("Sun", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Top Left.
+        /// </summary>
+        public static string TLeft {
+            get {
+                return ResourceManager.GetString("TLeft", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Top Right.
+        /// </summary>
+        public static string TRight {
+            get {
+                return ResourceManager.GetString("TRight", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Target Cell Confirmation.
+        /// </summary>
+        public static string TargetCellConfirmation {
+            get {
+                return ResourceManager.GetString("TargetCellConfirmation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Target Cell Identification Parameters.
+        /// </summary>
+        public static string TargetCellIdentificationParameters {
+            get {
+                return ResourceManager.GetString("TargetCellIdentificationParameters", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to TARGET CELL IDENTIFICATION PARAMETERS USED.
+        /// </summary>
+        public static string TargetCellIdentificationParametersUsed {
+            get {
+                return ResourceManager.GetString("TargetCellIdentificationParametersUsed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Target Cell List.
+        /// </summary>
+        public static string TargetCellList {
+            get {
+                return ResourceManager.GetString("TargetCellList", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Target Cell Lists and Graphs.
+        /// </summary>
+        public static string TargetCellListsAndGraphs {
+            get {
+                return ResourceManager.GetString("TargetCellListsAndGraphs", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to  has a maximum value that is not a number..
+        /// </summary>
+        public static string TargetCellParameterNotParsableMaxEnd {
+            get {
+                return ResourceManager.GetString("TargetCellParameterNotParsableMaxEnd", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to  has a minimum value that is not a number..
+        /// </summary>
+        public static string TargetCellParameterNotParsableMinEnd {
+            get {
+                return ResourceManager.GetString("TargetCellParameterNotParsableMinEnd", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Target cell parameter .
+        /// </summary>
+        public static string TargetCellParameterNotParsableStart {
+            get {
+                return ResourceManager.GetString("TargetCellParameterNotParsableStart", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Template.
+        /// </summary>
+        public static string Template {
+            get {
+                return ResourceManager.GetString("Template", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The template&apos;s microns per pixel resolution must be greater than 0..
+        /// </summary>
+        public static string TemplateCameraResolutionBad {
+            get {
+                return ResourceManager.GetString("TemplateCameraResolutionBad", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The template has an invalid channel index..
+        /// </summary>
+        public static string TemplateChannelIndexBad {
+            get {
+                return ResourceManager.GetString("TemplateChannelIndexBad", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Template.
+        /// </summary>
+        public static string TemplateFile {
+            get {
+                return ResourceManager.GetString("TemplateFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Template File Configuration.
+        /// </summary>
+        public static string TemplateFileConfiguration {
+            get {
+                return ResourceManager.GetString("TemplateFileConfiguration", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The results file has no template data..
+        /// </summary>
+        public static string TemplateFileMissingJson {
+            get {
+                return ResourceManager.GetString("TemplateFileMissingJson", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to TEMPLATE FILE NAME.
+        /// </summary>
+        public static string TemplateFileName {
+            get {
+                return ResourceManager.GetString("TemplateFileName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The template file .
+        /// </summary>
+        public static string TheTemplateFilePath1 {
+            get {
+                return ResourceManager.GetString("TheTemplateFilePath1", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to  could not be opened..
+        /// </summary>
+        public static string TheTemplateFilePath2 {
+            get {
+                return ResourceManager.GetString("TheTemplateFilePath2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Threshold smoothing must be greater than 0..
+        /// </summary>
+        public static string ThresholdGaussian {
+            get {
+                return ResourceManager.GetString("ThresholdGaussian", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to High end outlier threshold must be between 0 and 1..
+        /// </summary>
+        public static string ThresholdHighEndOutlier {
+            get {
+                return ResourceManager.GetString("ThresholdHighEndOutlier", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Low end outlier threshold must be between 0 and 1..
+        /// </summary>
+        public static string ThresholdLowEndOutlier {
+            get {
+                return ResourceManager.GetString("ThresholdLowEndOutlier", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Thu.
+        /// </summary>
+        public static string Thurs {
+            get {
+                return ResourceManager.GetString("Thurs", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Tile.
+        /// </summary>
+        public static string Tile {
+            get {
+                return ResourceManager.GetString("Tile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Total detected objects:.
+        /// </summary>
+        public static string TotalDetectedObjects {
+            get {
+                return ResourceManager.GetString("TotalDetectedObjects", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to TOTAL NUMBER OF CELLS IDENTIFIED.
+        /// </summary>
+        public static string TotalNumCellsIdentified {
+            get {
+                return ResourceManager.GetString("TotalNumCellsIdentified", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to TOTAL NUMBER OF TARGET CELLS CONFIRMED.
+        /// </summary>
+        public static string TotalNumTargetCellsConfirmed {
+            get {
+                return ResourceManager.GetString("TotalNumTargetCellsConfirmed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to TOTAL NUMBER OF TARGET CELLS IDENTIFIED.
+        /// </summary>
+        public static string TotalNumTargetCellsIdentified {
+            get {
+                return ResourceManager.GetString("TotalNumTargetCellsIdentified", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Tue.
+        /// </summary>
+        public static string Tues {
+            get {
+                return ResourceManager.GetString("Tues", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to add a new graph..
+        /// </summary>
+        public static string UnableToAddNewGraph {
+            get {
+                return ResourceManager.GetString("UnableToAddNewGraph", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to remove the graph..
+        /// </summary>
+        public static string UnableToRemoveGraph {
+            get {
+                return ResourceManager.GetString("UnableToRemoveGraph", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to set the analysis channel to &quot;.
+        /// </summary>
+        public static string UnableToSet1 {
+            get {
+                return ResourceManager.GetString("UnableToSet1", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to &quot;..
+        /// </summary>
+        public static string UnableToSet2 {
+            get {
+                return ResourceManager.GetString("UnableToSet2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Loading a template replaces the current one. Unsaved changes will be lost..
+        /// </summary>
+        public static string UnsavedTemplate {
+            get {
+                return ResourceManager.GetString("UnsavedTemplate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to up to.
+        /// </summary>
+        public static string UpTo {
+            get {
+                return ResourceManager.GetString("UpTo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UPPER BOUND.
+        /// </summary>
+        public static string UpperBound {
+            get {
+                return ResourceManager.GetString("UpperBound", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Username.
+        /// </summary>
+        public static string Username {
+            get {
+                return ResourceManager.GetString("Username", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to USERNAME.
+        /// </summary>
+        public static string UsernameCaps {
+            get {
+                return ResourceManager.GetString("UsernameCaps", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vertical Line.
+        /// </summary>
+        public static string VLine {
+            get {
+                return ResourceManager.GetString("VLine", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vertical Zigzag.
+        /// </summary>
+        public static string VZig {
+            get {
+                return ResourceManager.GetString("VZig", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to vs..
+        /// </summary>
+        public static string Versus {
+            get {
+                return ResourceManager.GetString("Versus", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to View EULA.
+        /// </summary>
+        public static string ViewEULA {
+            get {
+                return ResourceManager.GetString("ViewEULA", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Warning.
+        /// </summary>
+        public static string Warning {
+            get {
+                return ResourceManager.GetString("Warning", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Web Address.
+        /// </summary>
+        public static string WebAddress {
+            get {
+                return ResourceManager.GetString("WebAddress", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wed.
+        /// </summary>
+        public static string Wed {
+            get {
+                return ResourceManager.GetString("Wed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Welcome.
+        /// </summary>
+        public static string Welcome {
+            get {
+                return ResourceManager.GetString("Welcome", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to X Axis.
+        /// </summary>
+        public static string XAxis {
+            get {
+                return ResourceManager.GetString("XAxis", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to x-axis.
+        /// </summary>
+        public static string XAxisLower {
+            get {
+                return ResourceManager.GetString("XAxisLower", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to X.
+        /// </summary>
+        public static string XName {
+            get {
+                return ResourceManager.GetString("XName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Y Axis.
+        /// </summary>
+        public static string YAxis {
+            get {
+                return ResourceManager.GetString("YAxis", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to y-axis.
+        /// </summary>
+        public static string YAxisLower {
+            get {
+                return ResourceManager.GetString("YAxisLower", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Y.
+        /// </summary>
+        public static string YName {
+            get {
+                return ResourceManager.GetString("YName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to and.
+        /// </summary>
+        public static string and {
+            get {
+                return ResourceManager.GetString("and", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to between.
+        /// </summary>
+        public static string between {
+            get {
+                return ResourceManager.GetString("between", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to but not in channel.
+        /// </summary>
+        public static string butNotChannel {
+            get {
+                return ResourceManager.GetString("butNotChannel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to counts.
+        /// </summary>
+        public static string counts {
+            get {
+                return ResourceManager.GetString("counts", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to custom.
+        /// </summary>
+        public static string custom {
+            get {
+                return ResourceManager.GetString("custom", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to from the tiles per column and tiles per row counts.
+        /// </summary>
+        public static string fromTilesPerColumnAndTilesPerRowCounts {
+            get {
+                return ResourceManager.GetString("fromTilesPerColumnAndTilesPerRowCounts", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to is present in channel.
+        /// </summary>
+        public static string isPresentInChannel {
+            get {
+                return ResourceManager.GetString("isPresentInChannel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to is too high (maximum .
+        /// </summary>
+        public static string isTooHigh {
+            get {
+                return ResourceManager.GetString("isTooHigh", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to is too low (minimum .
+        /// </summary>
+        public static string isTooLow {
+            get {
+                return ResourceManager.GetString("isTooLow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to number of tile columns.
+        /// </summary>
+        public static string numCols {
+            get {
+                return ResourceManager.GetString("numCols", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to number of tile rows.
+        /// </summary>
+        public static string numRows {
+            get {
+                return ResourceManager.GetString("numRows", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to objects cached.
+        /// </summary>
+        public static string objectsCached {
+            get {
+                return ResourceManager.GetString("objectsCached", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to than expected.
+        /// </summary>
+        public static string thanExpected {
+            get {
+                return ResourceManager.GetString("thanExpected", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to to.
+        /// </summary>
+        public static string to {
+            get {
+                return ResourceManager.GetString("to", resourceCulture);
             }
         }
     }
