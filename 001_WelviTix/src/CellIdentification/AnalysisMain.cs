@@ -178,7 +178,7 @@ namespace WelviTix.CellIdentification
             // filled with 0 first, so those border strips read as black.
             if ( newSize.Width != res.Width || newSize.Height != res.Height )
             {
-                res.Rectangle( new Rect( 0, 0, res.Width, res.Height ), 0, -1 );
+                res.Rectangle( new Rect( 0, 0, res.Width, res.Height ), new Scalar( 0 ), -1 );
             }
 
             var oriRect = new Rect( ori, newSize );
@@ -272,7 +272,7 @@ namespace WelviTix.CellIdentification
                 // strip is filled with 0 (black).
                 if ( files[i, j] == null )
                 {
-                    res.Rectangle( oriRect, 0, -1 );
+                    res.Rectangle( oriRect, new Scalar( 0 ), -1 );
                     continue;
                 }
 

@@ -441,7 +441,7 @@ namespace WelviTix.CellIdentification
       /// <param name="config">Row/Col info needed to generate translated offsets.</param>
       /// <returns>Translated image offset for Mat region (imgsize == null) or in the full montage space (imgsize != null), which assumes that all
       /// contributing tiles have the same size.</returns>
-      public static OpenCvSharp.Point CalculateStackOffset(int tile, Size? imgsize, Point? offset, ImageInformation_t config)
+      public static OpenCvSharp.Point CalculateStackOffset(int tile, Size? imgsize = null, Point? offset = null, ImageInformation_t config = null)
       {
          uint rowId;                                 // 0-based row accounting for zigzags.
          uint colId;                                 // 0-based column without accounting for zigzags.
@@ -452,7 +452,7 @@ namespace WelviTix.CellIdentification
 
          // Return result based on explicit tile identification, or when experimental data exists.
          // The stack offset is mostly useful to have the chance to overlay locations on the journal image.
-         if (config.ScanDirection == ScanDirectionOptions_t.Horizontal ||
+         if (config.ScanDirection == ScanDirectionOptions_t.HorizontalLine ||
              config.ScanDirection == ScanDirectionOptions_t.HorizontalZigzag)
          {
             cols = config.ColumnTileCount;
@@ -478,7 +478,7 @@ namespace WelviTix.CellIdentification
 
          // Account for user-specified montage anchor (where always tile #1 starts.)
          // For all anchors, map (r, c) locations from 10x grid data numbering to 1.25x view montage appearance.
-         if (config.ScanDirection == ScanDirectionOptions_t.Horizontal ||
+         if (config.ScanDirection == ScanDirectionOptions_t.HorizontalLine ||
              config.ScanDirection == ScanDirectionOptions_t.HorizontalZigzag)
          {
             if (config.AnchorCorner == AnchorCornerOptions_t.TopRight)

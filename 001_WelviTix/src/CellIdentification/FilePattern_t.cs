@@ -174,8 +174,8 @@ namespace WelviTix.CellIdentification
 			}
 
 			// Assign possible types of feature
-			FieldMeta_t[] types = new FieldMeta_t[(int)TaggedField_t.FieldMaxValue];
-			bool[] inUse = new bool[(int)TaggedField_t.FieldMaxValue];
+			FieldMeta_t[] types = new FieldMeta_t[(int)TaggedField_t.FieldCount];
+			bool[] inUse = new bool[(int)TaggedField_t.FieldCount];
 			for (int featureType = 0; featureType < types.Length; featureType++)
 			{
 				types[featureType] = new FieldMeta_t();

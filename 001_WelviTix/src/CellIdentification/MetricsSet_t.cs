@@ -928,7 +928,7 @@ namespace WelviTix.CellIdentification
             // Clearing the one-pixel frame makes the corner flood reach all of the background
             // around the blobs, so only enclosed holes are left unfilled. Inverting those holes
             // and OR-ing them in fills them.
-            Cv2.Rectangle(temp, new Rect(ORIGIN, temp.Size()), 0);
+            Cv2.Rectangle(temp, new Rect(ORIGIN, temp.Size()), new Scalar(0));
             temp.FloodFill(ORIGIN, Scalar.All(255));
             Cv2.BitwiseNot(temp, temp);
             return input | temp;
@@ -1076,7 +1076,7 @@ namespace WelviTix.CellIdentification
                 Mat maskLarger = t.T(dataGray.Clone());
                 masksShared    = t.T(maskLarger.Dilate(mask, null, 1, BorderTypes.Default));
                 maskLarger     = maskLarger * (1.0 + Algorithm_t.Settings.DeclumpSmoothing);
-                Cv2.Compare(maskLarger, masksShared, masksShared, CmpType.GE);
+                Cv2.Compare(maskLarger, masksShared, masksShared, CmpTypes.GE);
 
                 //Blob IDs
                 maskLarger = ThresholdTo8Bit(t, dataGray, threshOffset, maxIntensity, ThresholdTypes.Binary);
@@ -1106,7 +1106,7 @@ namespace WelviTix.CellIdentification
                     // Each seed label starts at maxIntensity + 1 so it can never equal a pixel
                     // value copied from maskLarger. That lets InRange below separate watershed
                     // regions from background.
-                    masksShared.DrawContours(contours, i, (i + maxIntensity + 1), -1);
+                    masksShared.DrawContours(contours, i, new Scalar(i + maxIntensity + 1), -1);
                 }
 
                 //Value mapping for watershed
@@ -1166,7 +1166,7 @@ namespace WelviTix.CellIdentification
             //Final Analysis -- all data in terms of thumbnail!
             int currInd = 1;
             int indCount = 0;
-            dataGray = t.T(new Mat(dataGray.Size(), MatType.CV_8UC1, 0));
+            dataGray = t.T(new Mat(dataGray.Size(), MatType.CV_8UC1, new Scalar(0)));
             foreach (Point[] con in contours)
             {
                 //Support thread cancellation
@@ -1204,9 +1204,9 @@ namespace WelviTix.CellIdentification
                 // The contour is painted into the shared blank canvas, cropped, then erased so the
                 // next cell starts from an all-zero canvas. Without the erase, earlier cells would
                 // leak into later masks.
-                dataGray.DrawContours(contours, indCount - 1, 255, -1);
+                dataGray.DrawContours(contours, indCount - 1, new Scalar(255), -1);
                 Mat  maskInner    = t.T(dataGray.Clone(rectThumbRaw));
-                dataGray.DrawContours(contours, indCount - 1, 0, -1);
+                dataGray.DrawContours(contours, indCount - 1, new Scalar(0), -1);
                 dataCellMasks[currChannelIndex, currInd - 1] = ResultsManagerModel.Resource.T(maskInner.Dilate(mask, null, 1, BorderTypes.Default));
 
                 Mat matSubThumb = t.T(new Mat(rectThumbRaw.Size, matImageSub.Type(), Scalar.All(0)));
@@ -1224,11 +1224,11 @@ namespace WelviTix.CellIdentification
                 {
                     rectThumbRaw = new Rect((int)newX, (int)newY, (int)(threshSizeMax), (int)(threshSizeMax));
                     matImageSub  = t.T(dataRaw.Clone(rectThumbRaw));
-                    dataGray.DrawContours(contours, indCount - 1, 255, -1);
+                    dataGray.DrawContours(contours, indCount - 1, new Scalar(255), -1);
                     maskInner    = t.T(dataGray.Clone(rectThumbRaw));
-                    dataGray.DrawContours(contours, indCount - 1, 0, -1);
+                    dataGray.DrawContours(contours, indCount - 1, new Scalar(0), -1);
                     dataCellMasks[currChannelIndex, currInd - 1] = ResultsManagerModel.Resource.T(maskInner.Dilate(mask, null, 1, BorderTypes.Default));
-                    matSubThumb = t.T(new Mat(rectThumbRaw.Size, matImageSub.Type(), 0));
+                    matSubThumb = t.T(new Mat(rectThumbRaw.Size, matImageSub.Type(), new Scalar(0)));
                     dataCellThumbs[currChannelIndex, currInd - 1] = ConvertScaleAbsSafe(ResultsManagerModel.Resource, matImageSub);
                 }
 
@@ -1324,7 +1324,7 @@ namespace WelviTix.CellIdentification
 
                 //Initalize new data sources
                 Mat matSubSrc  = t.T((dataRaw.Clone(thumbSizeRect)));
-                Mat matMaskOut = t.T(new Mat(thumbSizeRect.Size, MatType.CV_8UC1, 0));
+                Mat matMaskOut = t.T(new Mat(thumbSizeRect.Size, MatType.CV_8UC1, new Scalar(0)));
 
                 //Process secondary channel
                 bestBlob = -1;

@@ -68,6 +68,12 @@ namespace WelviTix.Utilities
         /// "Fluorescence", which the bright-field branch relies on.
         /// </summary>
         public static readonly string[] MEMBER_NAMES =  { "Area", "Diameter", "AspectRatio", "Fluorescence", "Perimeter" };
+        /// <summary>
+        /// Indexes OPTION_NAMES, MEMBER_NAMES and UNIT_NAMES; a position is in microns, as a
+        /// diameter is.
+        /// </summary>
+        public enum Result { Area, Diameter, AspectRatio, Intensity, Perimeter, Center = Diameter }
+
         public static readonly string[] UNIT_NAMES = {
             Resources.GlobalizationResources.GlobalizationResources.MicronsSquared,
             Resources.GlobalizationResources.GlobalizationResources.Microns,

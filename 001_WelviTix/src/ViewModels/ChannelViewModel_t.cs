@@ -307,7 +307,7 @@ namespace WelviTix.ViewModels
             {
                 // Since the channel index specified is only relevant for non-stacked images,
                 // use it here to filter out all  other channels in stacked TIFFs.
-                uint norvenoKludge = MainModel_t.GetNorvenoKludge();
+                uint norvenoKludge = MainModel_t.GetBiotekKludge();
                 List<string> fileChoiceUpdated = new List<string>();
                 // Only files that parse against the pattern are kept; the rest are listed in
                 // errorText.

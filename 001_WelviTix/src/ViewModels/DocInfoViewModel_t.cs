@@ -161,8 +161,8 @@ namespace WelviTix.ViewModels
 
          // Both updates are raised before navigating, so listening views refresh from the entered
          // details.
-         appModel.ThrowUpdateResultsFile(this);
-         appModel.ThrowUpdateTemplateFile(this);
+         appModel.ThrowUpdateResultsFile(this, null);
+         appModel.ThrowUpdateTemplateFile(this, null);
 
          Navigator.Notify("GoToTemplateConfigView");
       }
@@ -177,7 +177,7 @@ namespace WelviTix.ViewModels
             if (!result) return;
          }
 
-         string[] fileChoice = await App.PlatformInterface.FileOpenPickerAsync(filter: FileType_t.TemplateFile, allowMultiple: false);
+         string[] fileChoice = await App.PlatformInterface.FileOpenPickerAsync(null, FileType_t.TemplateFile, false);
          if (fileChoice == null)
          {
             // For some reason the file picker failed

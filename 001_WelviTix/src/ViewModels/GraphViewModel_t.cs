@@ -1,5 +1,6 @@
 using System;
 using Syncfusion.SfChart.XForms;
+using Rect = Syncfusion.SfChart.XForms.Rect;
 using WelviTix.Models;
 using WelviTix.ViewModels.Graphing;
 using WelviTix.Resources.GlobalizationResources;

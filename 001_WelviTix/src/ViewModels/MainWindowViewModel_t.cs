@@ -7,7 +7,6 @@ using WelviTix.CellIdentification;
 using WelviTix.Resources.GlobalizationResources;
 using WelviTix.Utilities;
 using WelviTix.Views;
-using static Xamarin.Essentials.Permissions;
 using Syncfusion.SfChart.XForms;
 
 namespace WelviTix.ViewModels
@@ -26,7 +25,7 @@ namespace WelviTix.ViewModels
         /// <summary>
         /// Empty while the start page is showing, so the title bar shows no file name there.
         /// </summary>
-        public string ResultsFileName => (CurrentPageView is StartPageView_t) ? "" : ResultsManagerModel.ResultsFileName;
+        public string ResultsFileName => (CurrentPageView is StartPageView) ? "" : ResultsManagerModel.ResultsFileName;
         /// <summary>
         /// Null when no platform interface has been set.
         /// </summary>
@@ -177,7 +176,7 @@ namespace WelviTix.ViewModels
             ///////////////////////
 
             // initialize pages
-            StartPageView_t startPageView = new StartPageView_t()
+            StartPageView startPageView = new StartPageView()
             {
                 BindingContext = new StartPageViewModel_t(appModel)
             };
@@ -250,7 +249,7 @@ namespace WelviTix.ViewModels
 
         public async Task OpenResultsFileHelper()
         {
-            await appModel.OpenPreviousResultsFileHelperAsync();
+            await appModel.OpenPreviousResultsFileHelperAsync("");
         }
 
         // launch ResultsFile save at file picker and update title bar
@@ -258,14 +257,14 @@ namespace WelviTix.ViewModels
         {
             // The returned name is not used; the title refresh below reads the name back from the
             // results manager.
-            string fileName = await ResultsManagerModel.SaveResultsFilePickerAsync();
+            await ResultsManagerModel.SaveResultsFilePickerAsync();
             appModel.ThrowUpdateResultsFile(this, null);
         }
 
         // saving template file
         public async void SaveTemplateFileHelper()
         {
-            string fileName = await TemplateManagerModel.SaveTemplateFilePickerAsync();
+            await TemplateManagerModel.SaveTemplateFilePickerAsync();
             appModel.ThrowUpdateTemplateFile(this, null);
         }
 
@@ -337,7 +336,7 @@ namespace WelviTix.ViewModels
             }
 
             // transfer to document info frame views in MainPage.xaml.cs
-            ((MainWindowView_t)Application.Current.MainPage).DocumentInfoTapped(this, null);
+            ((MainWindowView)Application.Current.MainPage).DocumentInfoTapped(this, null);
 
             // show ResultsFile name when loading or clicking away from the start page
             NotifyPropertyChanged("ResultsFileName");
@@ -371,7 +370,7 @@ namespace WelviTix.ViewModels
 
             Logger.AddLog("Going to template configuration page...");
 
-            ((MainWindowView_t)Xamarin.Forms.Application.Current.MainPage).TemplateFileConfigTapped(this, null);
+            ((MainWindowView)Xamarin.Forms.Application.Current.MainPage).TemplateFileConfigTapped(this, null);
         }
 
         private void OnGoToTargetCellGraphView(object args)
@@ -392,8 +391,8 @@ namespace WelviTix.ViewModels
                 ResultsManagerModel.ApplyCurrentFiltering();
                 // These are the graph's columns; the confirmation page asks for its own set by
                 // passing true.
-                tableView.UpdateTable(UIConstants.GetParameterNames(),
-                                      UIConstants.GetMemberNames());
+                tableView.UpdateTable(UIConstants.GetParameterNames(false),
+                                      UIConstants.GetMemberNames(false));
                 if (tableView.BindingContext is TargetCellGraphViewModel_t tableModel)
                 {
                     tableModel.RefreshModel();
@@ -412,7 +411,7 @@ namespace WelviTix.ViewModels
             // attempt to change to the page view and as such requesting storted results file.
             ChangeView(ViewTypes.ViewGraph);
 
-            ((MainWindowView_t)Xamarin.Forms.Application.Current.MainPage).TargetCellGraph_Tapped(this, null);
+            ((MainWindowView)Xamarin.Forms.Application.Current.MainPage).TargetCellGraph_Tapped(this, null);
 
             // show ResultsFile name when not loading storted results file
             // in cases when Template file is still None and name is empty,
@@ -458,7 +457,7 @@ namespace WelviTix.ViewModels
             // attempt to change to the page view and as such requesting storted results file.
             ChangeView(ViewTypes.ViewConfirmation);
 
-            ((MainWindowView_t)Application.Current.MainPage).TargetCellConfirm_Tapped(this, null);
+            ((MainWindowView)Application.Current.MainPage).TargetCellConfirm_Tapped(this, null);
 
             // show ResultsFile name when not loading storted results file
             // in cases when Template file is still None and name is empty,

@@ -62,7 +62,7 @@ namespace WelviTix.ViewModels
         // launch ResultsFile open at file picker and update title bar
         private async void OpenPreviousResultsFileHelperAsync()
         {
-            await appModel.OpenPreviousResultsFileHelperAsync();
+            await appModel.OpenPreviousResultsFileHelperAsync("");
         }
     }
 }

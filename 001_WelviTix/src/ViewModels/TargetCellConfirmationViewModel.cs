@@ -1,5 +1,4 @@
 using WelviTix.Controls.PopupPages;
-using WelviTix.Controls.UiCustomizations;
 using WelviTix.Models;
 using WelviTix.Resources.GlobalizationResources;
 using WelviTix.Utilities;
@@ -311,7 +310,7 @@ namespace WelviTix.ViewModels
       /// </summary>
       public void NotifyCellUpdate(object sender, EventArgs args)
       {
-         ResultsManagerModel.results.CellIdentificationResults.UpdateState();
+         ResultsManagerModel.results.CellIdentificationResults.UpdateState(false);
          NotifyPropertyChanged("ConfirmedCellCount");
       }
 

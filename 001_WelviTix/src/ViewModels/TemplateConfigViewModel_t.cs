@@ -9,7 +9,6 @@ using WelviTix.Utilities;
 using Rg.Plugins.Popup.Services;
 using WelviTix.Views;
 using WelviTix.Resources.GlobalizationResources;
-using Syncfusion.XForms.ComboBox;
 using Xamarin.Forms;
 
 namespace WelviTix.ViewModels

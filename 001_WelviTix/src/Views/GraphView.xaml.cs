@@ -4,6 +4,7 @@ using Xamarin.Forms.Xaml;
 using WelviTix.ViewModels;
 
 using Syncfusion.SfChart.XForms;
+using Rect = Syncfusion.SfChart.XForms.Rect;
 using Syncfusion.SfDataGrid.XForms;
 
 

@@ -139,9 +139,9 @@ namespace WelviTix.Views
             // The Y is doubled so the popup lands below the header button, plus a 10 unit offset.
             double yPositionPopup = (FileButton.Y * 2) + 10; //weird thing with Y
 
-            MainWindowViewModel vm = (MainWindowViewModel)BindingContext;
+            MainWindowViewModel_t vm = (MainWindowViewModel_t)BindingContext;
 
-            FileMenuPopup popup = new FileMenuPopup(xPositionPopup, yPositionPopup);
+            FileMenuPopup_t popup = new FileMenuPopup_t(xPositionPopup, yPositionPopup);
 
             popup.SaveTemplateCommand = new Command(async () => 
             {
@@ -185,7 +185,7 @@ namespace WelviTix.Views
             double xPositionPopup = HelpButton.X + 10;
             double yPositionPopup = (HelpButton.Y * 2) + 10; //weird thing with Y
 
-            HelpMenuPopup popup = new HelpMenuPopup(xPositionPopup, yPositionPopup);
+            HelpMenuPopup_t popup = new HelpMenuPopup_t(xPositionPopup, yPositionPopup);
 
             popup.ViewEulaCommand = new Command(async () =>
             {

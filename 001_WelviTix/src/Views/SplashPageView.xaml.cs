@@ -8,8 +8,8 @@ namespace WelviTix.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SplashPageView : ContentPage
     {
-        public MainModel appModel;
-        public SplashPageView(MainModel appModelIn)
+        public MainModel_t appModel;
+        public SplashPageView(MainModel_t appModelIn)
         {
             InitializeComponent();
             appModel = appModelIn;
@@ -23,7 +23,7 @@ namespace WelviTix.Views
 
             // The main page is replaced before its binding context is set.
             Application.Current.MainPage = new MainWindowView();
-            var context = new MainWindowViewModel(appModel);
+            var context = new MainWindowViewModel_t(appModel);
             Application.Current.MainPage.BindingContext = context;
 
             // Runs only after the new page and its binding context are in place.

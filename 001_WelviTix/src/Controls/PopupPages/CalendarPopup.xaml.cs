@@ -1,15 +1,10 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using WelviTix.CameraElements;
-using WelviTix.Controls.Views;
 using WelviTix.Resources.GlobalizationResources;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Pages;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static WelviTix.CameraElements.CameraView;
-using WelviTix.Classes.Entity;
-using WelviTix.Utilities.Logger;
 using WelviTix.Utilities;
 using System.ComponentModel;
 

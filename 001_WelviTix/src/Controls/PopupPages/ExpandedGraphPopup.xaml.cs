@@ -1,6 +1,7 @@
 using System;
 
 using Syncfusion.SfChart.XForms;
+using Rect = Syncfusion.SfChart.XForms.Rect;
 
 using Rg.Plugins.Popup.Services;
 

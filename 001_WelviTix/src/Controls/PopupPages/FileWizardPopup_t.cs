@@ -99,7 +99,7 @@ namespace WelviTix.Controls.PopupPages {
       var image = TemplateManagerModel.templateSettings.ImageInformation;
 
       // Get first file from user
-      var fileChoice = await App.PlatformInterface.FileOpenPickerAsync(null, FileType_t.ImageFile);
+      var fileChoice = await App.PlatformInterface.FileOpenPickerAsync(null, FileType_t.ImageFile, false);
       if(fileChoice == null)
         return;
       // The pattern is inferred from exactly one sample file, so multi-selection is ignored.

@@ -1,4 +1,5 @@
 using Syncfusion.SfChart.XForms;
+using Rect = Syncfusion.SfChart.XForms.Rect;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

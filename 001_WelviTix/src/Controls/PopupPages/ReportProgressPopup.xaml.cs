@@ -51,7 +51,7 @@ namespace WelviTix.Controls.PopupPages
                 }
                 else
                 {
-                    StateLabel.Text = Resources.GlobalizationResources.GlobalizationResources.StartingReport;
+                    StateLabel.Text = WelviTix.Resources.GlobalizationResources.GlobalizationResources.StartingReport;
                 }
                 // Compared with a tolerance rather than ==, since the percentage is a double.
                 if (Math.Abs(val.pct - 100.0) < 0.0000001)
@@ -79,10 +79,10 @@ namespace WelviTix.Controls.PopupPages
             if (ResultsManagerModel.UnsavedChanges || TemplateManagerModel.UnsavedChanges)
             {
                 //Ask user if want to save before going to the Home Screen
-                doSave = await Application.Current.MainPage.DisplayAlert(Resources.GlobalizationResources.GlobalizationResources.ReportGeneration,
-                                                                    Resources.GlobalizationResources.GlobalizationResources.SaveBeforeHome,
-                                                                    Resources.GlobalizationResources.GlobalizationResources.OK,
-                                                                    Resources.GlobalizationResources.GlobalizationResources.CANCEL);
+                doSave = await Application.Current.MainPage.DisplayAlert(WelviTix.Resources.GlobalizationResources.GlobalizationResources.ReportGeneration,
+                                                                    WelviTix.Resources.GlobalizationResources.GlobalizationResources.SaveBeforeHome,
+                                                                    WelviTix.Resources.GlobalizationResources.GlobalizationResources.OK,
+                                                                    WelviTix.Resources.GlobalizationResources.GlobalizationResources.CANCEL);
             }
             if (doSave)
             {
@@ -94,7 +94,7 @@ namespace WelviTix.Controls.PopupPages
         //on clicking the cancel button
         private void CancelButtonClicked(object sender, EventArgs e)
         {
-            StatusLabel.Text = Resources.GlobalizationResources.GlobalizationResources.CancelingAnalysis;
+            StatusLabel.Text = WelviTix.Resources.GlobalizationResources.GlobalizationResources.CancelingAnalysis;
             CancelReportGeneration();
             // Blocks the UI thread for a second after signalling cancellation, before the popup
             // closes.
