@@ -1,8 +1,8 @@
 // Stand-in for Syncfusion's SfListView for Xamarin.Forms (the package cannot be had here). Written
 // from WelviTix's uses only (CalendarPopup.xaml's day grid, the confirmation page's thumbnails):
-// the properties they set or bind. Nothing is drawn, but each item's view is made from
-// ItemTemplate and kept as this view's Content, so the host sees and taps what the items show
-// (the calendar's day buttons).
+// the properties they set or bind. The confirmation page sets Grid's padding and spacing on it, so
+// it is a Grid. Nothing is drawn, but each item's view is made from ItemTemplate and kept as a
+// child, so the host sees and taps what the items show (the calendar's day buttons).
 using System.Collections;
 using System.Collections.Specialized;
 using Xamarin.Forms;
@@ -35,10 +35,10 @@ namespace Syncfusion.ListView.XForms
 
     /// <summary>
     /// A list of ItemsSource's items, each shown with ItemTemplate (a ViewCell or a View) and
-    /// bound to its item. Content is a StackLayout of those views, remade when ItemsSource,
+    /// bound to its item. Its one child is a StackLayout of those views, remade when ItemsSource,
     /// ItemTemplate or the source collection changes. LayoutManager shares its BindingContext.
     /// </summary>
-    public class SfListView : ContentView
+    public class SfListView : Grid
     {
         public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(
             nameof(ItemsSource), typeof(object), typeof(SfListView), null, propertyChanged: OnItemsSourceChanged);
@@ -119,7 +119,8 @@ namespace Syncfusion.ListView.XForms
                     panel.Children.Add(view);
                 }
             }
-            Content = panel;
+            Children.Clear();
+            Children.Add(panel);
         }
     }
 }

@@ -1,0 +1,586 @@
+// Stand-in for the UWP window and Xamarin.Forms' UWP renderers: a text screen. It writes the shown
+// page and popups as text (labels, buttons, entries, pickers, switches, with their x:Name where one
+// is set) and does on the elements what a person would do with the mouse (tap, set, select, drag).
+
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.CodeDom.Compiler;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Rg.Plugins.Popup.Services;
+using Xamarin.Forms;
+
+namespace HeadlessHost
+{
+    public class Screen
+    {
+        private readonly Host host;
+
+        public Screen(Host hostIn)
+        {
+            host = hostIn;
+        }
+
+        // ---- what is shown ----
+
+        /// <summary>
+        /// The shown pages, top first: the popups from the top down, then the main page.
+        /// </summary>
+        public List<Page> ShownPages()
+        {
+            List<Page> pages = new List<Page>();
+            IReadOnlyList<Rg.Plugins.Popup.Pages.PopupPage> stack = PopupNavigation.Instance.PopupStack;
+            for (int i = stack.Count - 1; i >= 0; i--)
+            {
+                pages.Add(stack[i]);
+            }
+            if (Application.Current?.MainPage != null)
+            {
+                pages.Add(Application.Current.MainPage);
+            }
+            return pages;
+        }
+
+        public string Render()
+        {
+            StringBuilder text = new StringBuilder();
+            List<Page> pages = ShownPages();
+            // The main page first, then each popup over it, the top one last.
+            for (int i = pages.Count - 1; i >= 0; i--)
+            {
+                Page page = pages[i];
+                bool isPopup = i < pages.Count - 1 || !(page == Application.Current?.MainPage);
+                text.AppendLine($"=== {(isPopup ? "popup" : "page")}: {page.GetType().Name}" +
+                    (string.IsNullOrEmpty(page.Title) ? "" : $" \"{page.Title}\"") + " ===");
+                Dictionary<Element, string> names = Names(page);
+                RenderElement(text, page, names, 0);
+            }
+            return text.ToString();
+        }
+
+        private void RenderElement(StringBuilder text, Element element, Dictionary<Element, string> names, int depth)
+        {
+            if (element is VisualElement visual && !visual.IsVisible)
+            {
+                return;
+            }
+            string line = Describe(element, names);
+            if (line != null)
+            {
+                text.Append(' ', 2 * depth + 2).AppendLine(line);
+                depth++;
+            }
+            foreach (Element child in Children(element))
+            {
+                RenderElement(text, child, names, depth);
+            }
+        }
+
+        private static IEnumerable<Element> Children(Element element)
+        {
+            return ((IElementController)element).LogicalChildren;
+        }
+
+        /// <summary>
+        /// One line for an element worth showing, or null.
+        /// </summary>
+        private string Describe(Element element, Dictionary<Element, string> names)
+        {
+            names.TryGetValue(element, out string name);
+            string text = ShownText(element);
+            string what;
+            switch (element)
+            {
+                case Entry entry:
+                    what = $"= \"{entry.Text}\"" + (string.IsNullOrEmpty(entry.Placeholder) ? "" : $" (placeholder \"{entry.Placeholder}\")") +
+                        (entry.IsReadOnly ? " (read only)" : "");
+                    break;
+                case Editor editor:
+                    what = $"= \"{editor.Text}\"" + (editor.IsReadOnly ? " (read only)" : "");
+                    break;
+                case Picker picker:
+                    what = $"= \"{(picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? picker.Items[picker.SelectedIndex] : "")}\"" +
+                        $" items: [{string.Join(" | ", picker.Items)}]";
+                    break;
+                case CheckBox checkBox:
+                    what = checkBox.IsChecked ? "[x]" : "[ ]";
+                    break;
+                case Switch toggle:
+                    what = toggle.IsToggled ? "on" : "off";
+                    break;
+                case RadioButton radio:
+                    what = radio.IsChecked ? "(o)" : "( )";
+                    break;
+                case ProgressBar progress:
+                    what = $"{progress.Progress:P0}";
+                    break;
+                case Button button:
+                    what = SourceName(button.ImageSource);
+                    break;
+                case Image image:
+                    what = SourceName(image.Source);
+                    break;
+                case ImageButton imageButton:
+                    what = SourceName(imageButton.Source);
+                    break;
+                default:
+                    what = ItemsText(element);
+                    break;
+            }
+            if (text == "")
+            {
+                text = null;
+            }
+            bool tappable = IsTappable(element);
+            bool shown = text != null || what != null || name != null || tappable;
+            if (!shown)
+            {
+                return null;
+            }
+            StringBuilder line = new StringBuilder(element.GetType().Name);
+            if (name != null)
+            {
+                line.Append(" #").Append(name);
+            }
+            if (text != null)
+            {
+                line.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
+            }
+            if (what != null)
+            {
+                line.Append(' ').Append(what.Replace("\n", "\\n"));
+            }
+            if (tappable)
+            {
+                line.Append(" [tap]");
+            }
+            if (element is VisualElement visual && !visual.IsEnabled)
+            {
+                line.Append(" (disabled)");
+            }
+            return line.ToString();
+        }
+
+        private static string SourceName(ImageSource source)
+        {
+            switch (source)
+            {
+                case FileImageSource file: return file.File;
+                case null: return null;
+                default: return "(image)";
+            }
+        }
+
+        // Grids and lists (the Syncfusion stand-ins): how many rows and which one is selected.
+        private static string ItemsText(Element element)
+        {
+            PropertyInfo itemsProperty = element.GetType().GetProperty("ItemsSource");
+            if (itemsProperty == null || !(itemsProperty.GetValue(element) is IEnumerable items))
+            {
+                return null;
+            }
+            List<object> rows = items.Cast<object>().ToList();
+            string text = $"rows: {rows.Count}";
+            object selected = element.GetType().GetProperty("SelectedItem")?.GetValue(element);
+            if (selected != null)
+            {
+                text += $", selected row {rows.IndexOf(selected)}";
+            }
+            return text;
+        }
+
+        /// <summary>
+        /// The text an element shows: label, button, title, placeholder.
+        /// </summary>
+        public static string ShownText(Element element)
+        {
+            switch (element)
+            {
+                case Label label:
+                    if (label.FormattedText != null)
+                    {
+                        return string.Concat(label.FormattedText.Spans.Select(s => s.Text));
+                    }
+                    return label.Text;
+                case Button button:
+                    return button.Text;
+                case Picker picker:
+                    return picker.Title;
+                case RadioButton radio:
+                    return radio.Content?.ToString();
+                case Page page:
+                    return null;
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>
+        /// The x:Name of each element. XAML pages keep named elements in generated fields of their
+        /// class; code-built pages set StyleId or keep them in fields of their own, read last.
+        /// </summary>
+        public static Dictionary<Element, string> Names(Element root)
+        {
+            Dictionary<Element, string> names = new Dictionary<Element, string>();
+            List<Element> elements = new List<Element>();
+            Collect(root, elements);
+            foreach (Element element in elements)
+            {
+                AddFieldNames(element, names, true);
+            }
+            foreach (Element element in elements)
+            {
+                if (!string.IsNullOrEmpty(element.StyleId) && !names.ContainsKey(element))
+                {
+                    names[element] = element.StyleId;
+                }
+            }
+            foreach (Element element in elements)
+            {
+                AddFieldNames(element, names, false);
+            }
+            return names;
+        }
+
+        private static void Collect(Element element, List<Element> elements)
+        {
+            elements.Add(element);
+            foreach (Element child in Children(element))
+            {
+                Collect(child, elements);
+            }
+        }
+
+        private static readonly Assembly FormsAssembly = typeof(Element).Assembly;
+
+        private static void AddFieldNames(Element element, Dictionary<Element, string> names, bool generated)
+        {
+            for (Type type = element.GetType(); type != null && type.Assembly != FormsAssembly; type = type.BaseType)
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (typeof(Element).IsAssignableFrom(field.FieldType) && !field.Name.Contains("<")
+                        && field.IsDefined(typeof(GeneratedCodeAttribute)) == generated
+                        && field.GetValue(element) is Element named && named != element && !names.ContainsKey(named))
+                    {
+                        names[named] = field.Name;
+                    }
+                }
+            }
+        }
+
+        // ---- finding ----
+
+        private static IEnumerable<Element> Walk(Element element)
+        {
+            if (element is VisualElement visual && !visual.IsVisible)
+            {
+                yield break;
+            }
+            yield return element;
+            foreach (Element child in Children(element))
+            {
+                foreach (Element descendant in Walk(child))
+                {
+                    yield return descendant;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The shown element with this x:Name, else with this text (exact, then ignoring case);
+        /// popups are searched first (top one first), then the main page.
+        /// </summary>
+        public Element Find(string nameOrText)
+        {
+            foreach (Page page in ShownPages())
+            {
+                Dictionary<Element, string> names = Names(page);
+                List<Element> elements = Walk(page).ToList();
+                Element found = elements.FirstOrDefault(e => names.TryGetValue(e, out string n) && n == nameOrText)
+                    ?? elements.FirstOrDefault(e => ShownText(e) == nameOrText)
+                    ?? elements.FirstOrDefault(e => string.Equals(ShownText(e), nameOrText, StringComparison.OrdinalIgnoreCase))
+                    ?? elements.FirstOrDefault(e => e is InputView input && input.Placeholder == nameOrText);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        private static bool IsTappable(Element element)
+        {
+            return element is Button || element is ImageButton
+                || (element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any());
+        }
+
+        private static bool IsSettable(Element element)
+        {
+            return element is Entry || element is Editor || element is Picker || element is CheckBox || element is Switch;
+        }
+
+        // ---- what a person does ----
+
+        /// <summary>
+        /// Runs one typed line on the main thread; returns what to print.
+        /// </summary>
+        public string Execute(string line)
+        {
+            List<string> words = Split(line);
+            if (words.Count == 0)
+            {
+                return null;
+            }
+            string command = words[0].ToLowerInvariant();
+            List<string> rest = words.Skip(1).ToList();
+            switch (command)
+            {
+                case "show":
+                    host.ShowScreen();
+                    return null;
+                case "tap":
+                    return Tap(string.Join(" ", rest));
+                case "set":
+                    return Set(rest);
+                case "select":
+                    return Select(rest);
+                case "drag":
+                    return Drag(rest);
+                case "quit":
+                    host.Quit();
+                    return null;
+                default:
+                    return "commands: show | tap <name or text> | set <name or title> <value> | select <grid name> <row> | " +
+                        "drag <chart name> <x1> <y1> <x2> <y2> | quit";
+            }
+        }
+
+        // Words split at spaces; double quotes keep spaces in a word.
+        private static List<string> Split(string line)
+        {
+            List<string> words = new List<string>();
+            StringBuilder word = null;
+            bool quoted = false;
+            foreach (char c in line.Trim())
+            {
+                if (c == '"')
+                {
+                    quoted = !quoted;
+                    word = word ?? new StringBuilder();
+                }
+                else if (c == ' ' && !quoted)
+                {
+                    if (word != null)
+                    {
+                        words.Add(word.ToString());
+                        word = null;
+                    }
+                }
+                else
+                {
+                    (word = word ?? new StringBuilder()).Append(c);
+                }
+            }
+            if (word != null)
+            {
+                words.Add(word.ToString());
+            }
+            return words;
+        }
+
+        private static bool IsEnabled(Element element)
+        {
+            for (Element e = element; e != null; e = e.Parent)
+            {
+                if (e is VisualElement visual && !visual.IsEnabled)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public string Tap(string target)
+        {
+            Element element = Find(target);
+            if (element == null)
+            {
+                return $"not found: {target}";
+            }
+            if (!IsEnabled(element))
+            {
+                return $"disabled: {target}";
+            }
+            switch (element)
+            {
+                case Button button:
+                    button.SendClicked();
+                    // A tap recognizer on the button itself gets the tap too.
+                    foreach (TapGestureRecognizer buttonTap in button.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+                    {
+                        buttonTap.SendTapped(button);
+                    }
+                    return null;
+                case ImageButton imageButton:
+                    imageButton.SendClicked();
+                    return null;
+                case CheckBox checkBox:
+                    checkBox.IsChecked = !checkBox.IsChecked;
+                    return null;
+                case Switch toggle:
+                    toggle.IsToggled = !toggle.IsToggled;
+                    return null;
+                case RadioButton radio:
+                    radio.IsChecked = true;
+                    return null;
+            }
+            // A tap lands on the element or on the nearest one around it that takes taps.
+            for (Element e = element; e != null; e = e.Parent)
+            {
+                if (e is View view)
+                {
+                    TapGestureRecognizer tap = view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+                    if (tap != null)
+                    {
+                        tap.SendTapped(view);
+                        return null;
+                    }
+                }
+            }
+            return $"nothing to tap at: {target}";
+        }
+
+        public string Set(List<string> words)
+        {
+            // The longest leading words that name an element; the rest is the value.
+            for (int count = words.Count - 1; count >= 1; count--)
+            {
+                string target = string.Join(" ", words.Take(count));
+                string value = string.Join(" ", words.Skip(count));
+                Element element = Find(target);
+                if (element == null)
+                {
+                    continue;
+                }
+                Element settable = Settable(element);
+                if (settable == null)
+                {
+                    return $"nothing to set at: {target}";
+                }
+                if (!IsEnabled(settable))
+                {
+                    return $"disabled: {target}";
+                }
+                return SetValue(settable, value);
+            }
+            return $"not found: {string.Join(" ", words)}";
+        }
+
+        // The element itself, or the first input beside it (a title label and its entry).
+        private static Element Settable(Element element)
+        {
+            for (Element e = element; e != null && !(e is Page); e = e.Parent)
+            {
+                Element found = Walk(e).FirstOrDefault(IsSettable);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        private static string SetValue(Element element, string value)
+        {
+            switch (element)
+            {
+                case Entry entry:
+                    if (entry.IsReadOnly) return "read only";
+                    entry.Text = value;
+                    entry.SendCompleted();
+                    return null;
+                case Editor editor:
+                    if (editor.IsReadOnly) return "read only";
+                    editor.Text = value;
+                    return null;
+                case Picker picker:
+                    int index = picker.Items.IndexOf(value);
+                    if (index < 0)
+                    {
+                        index = picker.Items.ToList().FindIndex(i => string.Equals(i, value, StringComparison.OrdinalIgnoreCase));
+                    }
+                    if (index < 0 && !(int.TryParse(value, out index) && index >= 0 && index < picker.Items.Count))
+                    {
+                        return $"no item {value} in [{string.Join(" | ", picker.Items)}]";
+                    }
+                    picker.SelectedIndex = index;
+                    return null;
+                case CheckBox checkBox:
+                    checkBox.IsChecked = IsOn(value);
+                    return null;
+                case Switch toggle:
+                    toggle.IsToggled = IsOn(value);
+                    return null;
+            }
+            return "nothing to set";
+        }
+
+        private static bool IsOn(string value)
+        {
+            switch (value.Trim().ToLowerInvariant())
+            {
+                case "on": case "true": case "yes": case "y": case "1": case "x": return true;
+                default: return false;
+            }
+        }
+
+        public string Select(List<string> words)
+        {
+            if (words.Count != 2 || !int.TryParse(words[1], out int row))
+            {
+                return "select <grid name> <row index>";
+            }
+            Element grid = Find(words[0]);
+            PropertyInfo selected = grid?.GetType().GetProperty("SelectedItem");
+            if (grid == null || selected == null)
+            {
+                return $"no grid: {words[0]}";
+            }
+            List<object> rows = (grid.GetType().GetProperty("ItemsSource")?.GetValue(grid) as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
+            if (row < 0 || row >= rows.Count)
+            {
+                return $"no row {row} (rows: {rows.Count})";
+            }
+            selected.SetValue(grid, rows[row]);
+            return null;
+        }
+
+        public string Drag(List<string> words)
+        {
+            double[] values = new double[4];
+            if (words.Count != 5 || !words.Skip(1).Select((w, i) => double.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out values[i])).All(ok => ok))
+            {
+                return "drag <chart name> <x1> <y1> <x2> <y2>";
+            }
+            Element chart = Find(words[0]);
+            MethodInfo zoom = chart?.GetType().GetMethod("SendSelectionZoom");
+            if (zoom == null)
+            {
+                return $"no chart: {words[0]}";
+            }
+            // The chart's own Rect, from the dragged corners.
+            Type rectType = zoom.GetParameters()[0].ParameterType;
+            object rect = Activator.CreateInstance(rectType);
+            rectType.GetProperty("Left").SetValue(rect, Math.Min(values[0], values[2]));
+            rectType.GetProperty("Right").SetValue(rect, Math.Max(values[0], values[2]));
+            rectType.GetProperty("Top").SetValue(rect, Math.Min(values[1], values[3]));
+            rectType.GetProperty("Bottom").SetValue(rect, Math.Max(values[1], values[3]));
+            zoom.Invoke(chart, new[] { rect });
+            return null;
+        }
+    }
+}
