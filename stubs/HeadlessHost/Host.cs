@@ -55,6 +55,8 @@ namespace HeadlessHost
         private long shownWorkCount = -1;
         private Page shownMainPage;
         private readonly ManualResetEventSlim exited = new ManualResetEventSlim();
+        // When the reader began waiting for a line (0 while it is not waiting).
+        private long readingSince;
 
         /// <summary>
         /// Starts the main loop on its own thread, does the head's steps there, and returns once
@@ -217,7 +219,9 @@ namespace HeadlessHost
                 {
                     break;
                 }
+                Interlocked.Exchange(ref readingSince, DateTime.UtcNow.Ticks);
                 string line = input.ReadLine();
+                Interlocked.Exchange(ref readingSince, 0);
                 TaskCompletionSource<string> answer = null;
                 lock (questions)
                 {
@@ -273,8 +277,9 @@ namespace HeadlessHost
         }
 
         /// <summary>
-        /// Waits until the UI is idle (or, interactively, waits on a question), printing the
-        /// screen whenever it has come to rest changed. False on timeout.
+        /// Waits until the UI is idle or waits on a question that the input has no line for yet
+        /// (interactively: on any question), printing the screen whenever it has come to rest
+        /// changed. False on timeout.
         /// </summary>
         private bool Settle(int quietMilliseconds)
         {
@@ -296,7 +301,8 @@ namespace HeadlessHost
                         // The loop stopped meanwhile.
                     }
                 }
-                ready = PendingQuestions > 0 ? interactive : Loop.IsIdle(quietMilliseconds);
+                ready = PendingQuestions > 0 ? interactive || (WaitingForInput(quietMilliseconds) && Loop.IsIdle(quietMilliseconds))
+                                             : Loop.IsIdle(quietMilliseconds);
                 if (ready || DateTime.UtcNow >= end)
                 {
                     break;
@@ -304,6 +310,13 @@ namespace HeadlessHost
                 Thread.Sleep(10);
             }
             return ready || HasExited;
+        }
+
+        // The reader has waited for a line for the quiet time: the UI waits on the person.
+        private bool WaitingForInput(int quietMilliseconds)
+        {
+            long since = Interlocked.Read(ref readingSince);
+            return since != 0 && DateTime.UtcNow.Ticks - since >= TimeSpan.FromMilliseconds(quietMilliseconds).Ticks;
         }
 
         /// <summary>
@@ -361,8 +374,9 @@ namespace HeadlessHost
         // ---- for tests ----
 
         /// <summary>
-        /// Runs a typed line (show, tap, set, select, drag, quit) and waits until the UI is idle.
-        /// False when it did not become idle within IdleTimeout.
+        /// Runs a typed line (show, tap, set, select, drag, quit) and waits until the UI is idle,
+        /// or waits on an alert or picker that the input has no line for yet. False when neither
+        /// happened within IdleTimeout.
         /// </summary>
         public bool Run(string command)
         {
