@@ -79,6 +79,21 @@ namespace HeadlessHost
             Invoke(() =>
             {
                 FormsPlatform.Init();
+                // As in a new process: no message subscribers (an earlier App's radio buttons
+                // would answer this App's radio button groups), no listeners of MainModel_t's
+                // static events, no navigation subscriptions or last token (Navigator keeps the
+                // first subscriber of each handler method).
+                const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+                typeof(MessagingCenter).GetMethod("ClearSubscribers", hidden).Invoke(null, null);
+                foreach (System.Reflection.FieldInfo field in typeof(WelviTix.Models.MainModel_t).GetFields(hidden).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
+                {
+                    field.SetValue(null, null);
+                }
+                ((System.Collections.IDictionary)typeof(Navigator).GetField("navDict", hidden).GetValue(null)).Clear();
+                typeof(Navigator).GetField("lastToken", hidden).SetValue(null, "");
+                // Nor the results and template an earlier App left: the two models' statics start over.
+                typeof(WelviTix.Models.ResultsManagerModel).TypeInitializer.Invoke(null, null);
+                typeof(WelviTix.Models.TemplateManagerModel).TypeInitializer.Invoke(null, null);
                 MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, OnAlert);
 
                 // A fresh window: no popup left from an earlier host in this process.

@@ -355,7 +355,7 @@ namespace HeadlessHost
                     return null;
                 default:
                     return "commands: show | tap <name or text> | set <name or title> <value> | select <grid name> <row> | " +
-                        "drag <chart name> <x1> <y1> <x2> <y2> | quit";
+                        "drag <chart or a name around it> <x1> <y1> <x2> <y2> | quit";
             }
         }
 
@@ -564,9 +564,11 @@ namespace HeadlessHost
             double[] values = new double[4];
             if (words.Count != 5 || !words.Skip(1).Select((w, i) => double.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out values[i])).All(ok => ok))
             {
-                return "drag <chart name> <x1> <y1> <x2> <y2>";
+                return "drag <chart or a name around it> <x1> <y1> <x2> <y2>";
             }
+            // The named element, or the first chart inside it (WelviTix's charts have no x:Name).
             Element chart = Find(words[0]);
+            chart = chart == null ? null : Walk(chart).FirstOrDefault(e => e.GetType().GetMethod("SendSelectionZoom") != null);
             MethodInfo zoom = chart?.GetType().GetMethod("SendSelectionZoom");
             if (zoom == null)
             {

@@ -690,15 +690,17 @@ namespace WelviTix.CellIdentification
             // centroid at the ROI origin instead of NaN.
             Point2f centroidIC = new Point2f((float)(pixC.M10 * r / (pixC.M00 + 1e-20)), (float)(pixC.M01 * r / (pixC.M00 + 1e-20)));
             Point2f centroidC = new Point2f((float)(pixIC.M10 * r / (pixIC.M00 + 1e-20)), (float)(pixIC.M01 * r / (pixIC.M00 + 1e-20)));
-            // The moment centroids are relative to the ROI, so the ROI location in microns is
-            // added to place them on the map.
-            centroid = centroidIC + bounds.Location;
-            centroidWeighted = centroidC + bounds.Location;
+            // The moment centroids are relative to the thumbnail crop that the mask and region
+            // cover, so the crop's location in microns is added to place them on the map.
+            centroid = centroidIC + new Point2f((float)(boundsThumb.X * r), (float)(boundsThumb.Y * r));
+            centroidWeighted = centroidC + new Point2f((float)(boundsThumb.X * r), (float)(boundsThumb.Y * r));
             centroidDisplacement = Point2f.Distance(centroid, centroidWeighted);
 
-            // Calculate axes lengths from the second order moments of the region.
-            double d0 = 0.5 / (pixIC.M00) * (pixIC.Mu20 + pixIC.Mu02 + Math.Sqrt(4.0 * pixIC.Mu11 * pixIC.Mu11 + (pixIC.Mu20 - pixIC.Mu02) * (pixIC.Mu20 - pixIC.Mu02)));
-            double d1 = 0.5 / (pixIC.M00) * (pixIC.Mu20 + pixIC.Mu02 - Math.Sqrt(4.0 * pixIC.Mu11 * pixIC.Mu11 + (pixIC.Mu20 - pixIC.Mu02) * (pixIC.Mu20 - pixIC.Mu02)));
+            // Calculate axes lengths from the second order moments of the region: d0 and d1 are 16
+            // times the eigenvalues of its covariance, so their roots are the full axis lengths (a
+            // disc of diameter D gives D).
+            double d0 = 8.0 / (pixIC.M00) * (pixIC.Mu20 + pixIC.Mu02 + Math.Sqrt(4.0 * pixIC.Mu11 * pixIC.Mu11 + (pixIC.Mu20 - pixIC.Mu02) * (pixIC.Mu20 - pixIC.Mu02)));
+            double d1 = 8.0 / (pixIC.M00) * (pixIC.Mu20 + pixIC.Mu02 - Math.Sqrt(4.0 * pixIC.Mu11 * pixIC.Mu11 + (pixIC.Mu20 - pixIC.Mu02) * (pixIC.Mu20 - pixIC.Mu02)));
             // Rounding can make d1 slightly negative, and M00 = 0 gives NaN. Both cases are
             // clamped to 0 before taking Math.Sqrt.
             if (d0 < 1e-20 || double.IsNaN(d0))
@@ -725,7 +727,7 @@ namespace WelviTix.CellIdentification
             if (pixIC.M00 < 1e-20)
                circularity = 0;
             else
-               circularity = perimeter / (Math.PI * perimeter);
+               circularity = perimeter / (Math.PI * axisMajor);
          }
 
          // Build intensity vector out of unique mask pixels (from bounding box ROI).

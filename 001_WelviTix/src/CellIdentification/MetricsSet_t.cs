@@ -24,8 +24,9 @@ namespace WelviTix.CellIdentification
 
         public const double THUMBNAIL_BORDER = 10.0;
         private readonly int[]      histChannels = new int[]    {0};
-        private readonly int[]      histSizes    = new int[]    {256};
-        private readonly float[][]  histRanges   = new float[][]{new float[] {0, 256}};
+        // One bin per grey value of [0, 65536), so the bin index is the value for 8-bit and 16-bit images alike.
+        private readonly int[]      histSizes    = new int[]    {65536};
+        private readonly float[][]  histRanges   = new float[][]{new float[] {0, 65536}};
         private static readonly char[] NEWLINES = new char[] {'\r', '\n'};
         public const int THUMBNAIL_CELL_COUNT = 100;
         public static readonly Scalar ScaleHighlight = new Scalar(0, 0, 255, 255);
@@ -1149,7 +1150,8 @@ namespace WelviTix.CellIdentification
 
                 Rect region = Cv2.BoundingRect(con);
                 Mat  matSub = t.T(dataRaw.Clone(region));
-                double mean = matSub.Mean().ToDouble();
+                // The template's fluorescence limits are on the 0-65535 scale of the results, as for a 16-bit image.
+                double mean = matSub.Mean().ToDouble() * 65535 / maxIntensity;
                 if (FilterObject(offBorder, region, dataRaw.Size(), mean, config))
                     continue;
                 objCount++;
@@ -1182,7 +1184,7 @@ namespace WelviTix.CellIdentification
 
                 Rect imgBounds = Cv2.BoundingRect(con);
                 Mat  matSub    = t.T(dataRaw.Clone(imgBounds));
-                double mean = matSub.Mean().ToDouble();
+                double mean = matSub.Mean().ToDouble() * 65535 / maxIntensity;
 
                 if (FilterObject(offBorder, imgBounds, dataRaw.Size(), mean, config))
                     continue;

@@ -8,8 +8,9 @@ namespace WelviTix.Controls
 {
     /// <summary>
     /// A picker with a title beside it. SelectedObject binds two-way by default; SelectedObjectChanged
-    /// is raised after each change of SelectedObject, so the new value has already reached a bound
-    /// view model. Without PickerData the picker only shows SelectedObject.
+    /// is raised after each pick in the picker, once the new value has reached a bound view model
+    /// (not when the bound value is set from code). Without PickerData the picker only shows
+    /// SelectedObject.
     /// </summary>
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TitledPickerControl_t : ContentView
@@ -43,7 +44,6 @@ namespace WelviTix.Controls
         {
             TitledPickerControl_t thisObj = (TitledPickerControl_t)bindable;
             thisObj.UpdatePicker();
-            thisObj.SelectedObjectChanged?.Invoke(thisObj, EventArgs.Empty);
         }
 
         private void UpdatePicker()
@@ -68,6 +68,7 @@ namespace WelviTix.Controls
             if (updatingPicker || ItemPicker.SelectedIndex < 0)
                 return;
             SelectedObject = ItemPicker.SelectedItem;
+            SelectedObjectChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 }

@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Compression;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 using Xamarin.Forms;
 using Xamarin.Essentials;
@@ -133,7 +134,7 @@ namespace WelviTix.Models
                     new KeyValuePair<string, string>(GlobalizationResources.TotalNumTargetCellsIdentified, results.CellIdentificationResults.FilteredCellCount.ToString()),
                     new KeyValuePair<string, string>(GlobalizationResources.TotalNumTargetCellsConfirmed, results.CellIdentificationResults.ConfirmedCellCount.ToString()),
                     new KeyValuePair<string, string>(GlobalizationResources.SampleVolumeCaps, string.Format("{0:F2} mL", templateSettings.ImageInformation.SampleVolume)),
-                    new KeyValuePair<string, string>(GlobalizationResources.ShapeInfoChannel, channels[reportSettings.AnalysisChannel].ChannelName),
+                    new KeyValuePair<string, string>(GlobalizationResources.ShapeInfoChannel, channels.Where(c => c.ChannelEnabled).ElementAt(reportSettings.AnalysisChannel).ChannelName), // an index into the enabled (analysed) channels, as the configuration popup lists them
                 }
             };
 

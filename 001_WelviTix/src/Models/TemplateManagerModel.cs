@@ -445,7 +445,9 @@ namespace WelviTix.Models
 
                 templateSettings = tempSettings;
             }
-            catch (LoggingException_t lEx)
+            // Json.NET passes on what the [OnDeserialized] validation throws inside a
+            // TargetInvocationException.
+            catch (Exception wrapped) when (wrapped.InnerException is LoggingException_t lEx)
             {
                 lEx.AddExceptionToLog();
 

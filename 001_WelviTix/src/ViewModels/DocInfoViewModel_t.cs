@@ -192,7 +192,7 @@ namespace WelviTix.ViewModels
          }
          TemplateManagerModel.ReadTemplateFile(fileChoice[0]);
 
-         NotifyPropertyChanged(nameof(TemplateFileName));
+         appModel.ThrowUpdateTemplateFile(this, null);
 
          MainModel_t.ThrowResultsChanged();
       }

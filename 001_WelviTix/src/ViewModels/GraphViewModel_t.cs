@@ -440,8 +440,6 @@ namespace WelviTix.ViewModels
 
 		public void RemoveGraph()
         {
-			ResultsManagerModel.results.Graphs[graphIndex].IsActive = false;
-
 			parent.RemoveGraph(this);
 		}
 

@@ -251,7 +251,7 @@ namespace WelviTix.ViewModels
 				{
 					// Hiding the slot through RefreshGraphData with visible false also stores it
 					// as inactive in the results.
-					GraphViewCollection[i].RefreshGraphData(false, false);
+					GraphViewCollection[i].RefreshGraphData(false, true);
 				}
 				else if (GraphViewCollection[i].Visible)
 				{

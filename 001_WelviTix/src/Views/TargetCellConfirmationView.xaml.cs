@@ -217,7 +217,7 @@ namespace WelviTix.Views
             {
                 StyleId = "DataGrid",
                 FrozenColumnsCount = 3,
-                SelectionMode = Syncfusion.SfDataGrid.XForms.SelectionMode.None,
+                SelectionMode = Syncfusion.SfDataGrid.XForms.SelectionMode.Single,
                 NavigationMode = NavigationMode.Cell,
                 AllowSorting = true,
                 AllowTriStateSorting = true,
@@ -610,6 +610,7 @@ namespace WelviTix.Views
             // This clears SlideGrid, so it must run before the indicator is added. Otherwise the
             // indicator would be removed again.
             InitializeSlideViewGrid();
+            CreateEllipses();
 
             // The indicator starts at -100,-100, outside the drawn grid, until a selected row
             // gives it a position.

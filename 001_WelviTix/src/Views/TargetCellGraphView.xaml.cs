@@ -83,9 +83,8 @@ namespace WelviTix.Views
 		/// </summary>
 		void TargetCellGridSelectionChanged(object sender, GridSelectionChangedEventArgs e)
 		{
-			// Runs only when exactly one side changed by a single row; a change that both adds and
-			// removes one row (moving selection from row A to row B) fails the XOR and is skipped.
-			if (e.AddedItems.Count == 1 ^ e.RemovedItems.Count == 1)
+			// Runs when a single row was added or removed, including a move from row A to row B.
+			if (e.AddedItems.Count == 1 || e.RemovedItems.Count == 1)
 			{
 				TargetCellGraphViewModel_t vm = (TargetCellGraphViewModel_t)BindingContext;
 				vm.UpdateCellSelectionFromTable();

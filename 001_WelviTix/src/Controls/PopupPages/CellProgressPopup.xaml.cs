@@ -33,6 +33,9 @@ namespace WelviTix.Controls.PopupPages
 
         private void UpdateProgress(object sender, ProgressArgs_t val)
         {
+            // The error is read when the update is raised, not when the main thread draws it, so an
+            // update raised before the failure does not report it a second time.
+            string error = appModel.AnalysisThreadHasException();
             // Any progress value whose magnitude is over 100 leaves the display unchanged.
             if (Math.Abs(val.pct) > 100)
             {
@@ -44,10 +47,10 @@ namespace WelviTix.Controls.PopupPages
                     // A failed analysis thread takes priority over every other update. The run is
                     // cancelled, the popup closes and the handler is detached before any progress
                     // is drawn.
-                    if (appModel.AnalysisThreadHasException() != null)
+                    if (error != null)
                     {
                         Utilities.Logger.AddError(WelviTix.Resources.GlobalizationResources.GlobalizationResources.ImagePipelineError, Utilities.LogCode.ErrOpenCV);
-                        Application.Current.MainPage.DisplayAlert(WelviTix.Resources.GlobalizationResources.GlobalizationResources.ImagePipelineError, appModel.AnalysisThreadHasException() + "\n\n" + WelviTix.Resources.GlobalizationResources.GlobalizationResources.SeeProgramLogForMoreDetails + ": " + Utilities.Logger.outputFile, WelviTix.Resources.GlobalizationResources.GlobalizationResources.OK);
+                        Application.Current.MainPage.DisplayAlert(WelviTix.Resources.GlobalizationResources.GlobalizationResources.ImagePipelineError, error + "\n\n" + WelviTix.Resources.GlobalizationResources.GlobalizationResources.SeeProgramLogForMoreDetails + ": " + Utilities.Logger.outputFile, WelviTix.Resources.GlobalizationResources.GlobalizationResources.OK);
                         appModel.CancelCellIdentificationAnalysis();
                         PopupNavigation.Instance.PopAsync(true);
                         MainModel_t.OnUpdateCellIdProgress -= UpdateProgress;

@@ -75,8 +75,8 @@ namespace WelviTix.Controls.PopupPages {
       // Loop over control rows
       for(var i = 0; i < Math.Min(channelMapFileChoices.Length, channelMaps.Length); i++) {
         // Check indicies of pickers are valid
-        if((channelMapNames[i].SelectedIndex < 0) || (channelMapNames[i].SelectedIndex >= channelMapNames.Length) ||
-           (channelMapFiles[i].SelectedIndex < 0) || (channelMapFiles[i].SelectedIndex >= channelMapFiles.Length))
+        if((channelMapNames[i].SelectedIndex < 0) || (channelMapNames[i].SelectedIndex >= channelMapNameChoices.Length) ||
+           (channelMapFiles[i].SelectedIndex < 0) || (channelMapFiles[i].SelectedIndex >= channelMapFileChoices.Length))
           continue;
 
         // Update mapping maybe
@@ -222,7 +222,7 @@ namespace WelviTix.Controls.PopupPages {
         if(expDist.Length == 0) {
           // Something failed
           channelMapCounts[i].Text = GlobalizationResources.FileWizardInvalidSelection;
-        } else if(i >= channelMapNameChoices.Length) {
+        } else if(channelMapNameIndices[channelMapNames[i].SelectedIndex] < 0) {
           // Not configuring this channel
           channelMapCounts[i].Text = GlobalizationResources.FileWizardOmitting +
               expDist[i].Length.ToString() + GlobalizationResources.FileWizardImages;

@@ -91,7 +91,10 @@ namespace WelviTix.Controls.PopupPages
         private async void SelectReportPathClicked(object sender, EventArgs e)
         {
             // Open a file dialog to select the report output file
-            reportOutputLocation = await App.PlatformInterface.FileSavePickerAsync("Report.pdf", FileType_t.PdfFile);
+            string fileChoice = await App.PlatformInterface.FileSavePickerAsync("Report.pdf", FileType_t.PdfFile);
+            // A cancelled picker (empty path) keeps the location, as the logo picker keeps the logo.
+            if (string.IsNullOrEmpty(fileChoice)) return;
+            reportOutputLocation = fileChoice;
             LocationLabel.Text = reportOutputLocation;
 
             // Delete 0 byte files

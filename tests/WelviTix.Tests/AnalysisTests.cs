@@ -1,0 +1,179 @@
+using System;
+using System.Linq;
+using OpenCvSharp;
+using WelviTix.CellIdentification;
+using WelviTix.Controls.PopupPages;
+using WelviTix.Models;
+using WelviTix.Utilities;
+using WelviTix.Views;
+using Xamarin.Forms;
+using Xunit;
+using static WelviTix.Resources.GlobalizationResources.GlobalizationResources;
+
+namespace WelviTix.Tests
+{
+    public class AnalysisTests
+    {
+        const double Scale = 1.648; // the template's default microns per pixel
+
+        [OpenCvTheory]
+        [InlineData(false, 1, false)]
+        [InlineData(false, 2, true)]
+        [InlineData(true, 2, false)]
+        [InlineData(true, 1, true)]
+        public void RunFromTemplatePageFindsEveryObjectAndProceedsToTargetCells(bool stitched, int channels, bool bit16)
+        {
+            using AppSession s = AppSession.StartAccepted();
+            string[][] files = TestImages.WriteTiles(s.Path("tiles"), channels, 2, 2, bit16, stitched);
+            TestImages.Configure(s, TestImages.ShowTemplatePage(s), files, 2, 2, stitched);
+
+            CellProgressPopup_t popup = TestImages.Analyse(s);
+            Assert.Equal("12", s.Host.Invoke(() => popup.FindByName<Label>("CellCountLabel").Text));
+            s.Run("tap PROCEED");
+            s.WaitUntil(() => s.CurrentPageView is TargetCellGraphView_t);
+            Assert.Null(s.Host.TopPopup);
+
+            Assert.Equal(channels, ResultsManagerModel.results.PrimaryResults.primaryMetrics.GetLength(0));
+            CellResults_t[] cells = ResultsManagerModel.results.CellIdentificationResults.Cells;
+            // Every object of the 2 x 2 montage once, at its centre (tile 1 top left, rows across).
+            var expected = from tile in Enumerable.Range(0, 4) from o in TestImages.Objects
+                           select ((tile % 2) * TestImages.TileSize + o.X, (tile / 2) * TestImages.TileSize + o.Y);
+            var found = cells.Select(c => ((int)Math.Round(c.X / Scale), (int)Math.Round(c.Y / Scale)));
+            Assert.Equal(expected.OrderBy(p => p), found.OrderBy(p => p));
+            Assert.All(cells, c => Assert.Equal(channels, c.Fluorescence.Count(f => f > 30000)));
+        }
+
+        [OpenCvFact]
+        public void KnownObjectsMetricsLieWithinTheTemplatesLimits()
+        {
+            using AppSession s = AppSession.StartAccepted();
+            string[][] files = TestImages.WriteTiles(s.Path("tiles"), 1, 2, 2, false);
+            TestImages.Configure(s, TestImages.ShowTemplatePage(s), files, 2, 2, false);
+            s.Run("set MinMicronLengthEntry 10");
+            s.Run("set MaxMicronLengthEntry 30");
+            s.Run("set MinFluorescenceEntry 20000");
+            CellIdentificationParameters_t limits = TemplateManagerModel.templateSettings.CellIdentificationParameters;
+            Assert.Equal((10.0, 30.0, 20000.0), (limits.SizeMicronsMin, limits.SizeMicronsMax, limits.FluorescenceMin));
+
+            CellProgressPopup_t popup = TestImages.Analyse(s);
+            Assert.Equal("12", s.Host.Invoke(() => popup.FindByName<Label>("CellCountLabel").Text));
+            double diameter = (2 * TestImages.Radius + 1) * Scale;
+            foreach (CalculatedMetrics_t m in ResultsManagerModel.results.PrimaryResults.primaryMetrics)
+            {
+                Assert.InRange(m.axisMajor, limits.SizeMicronsMin, limits.SizeMicronsMax);
+                Assert.InRange(m.axisMajor, 0.9 * diameter, 1.1 * diameter);
+                Assert.InRange(m.aspectRatio, 1.0, 1.1);
+                // The object's mask is dilated by a pixel.
+                Assert.InRange(m.areaObject, Math.PI * Math.Pow(TestImages.Radius * Scale, 2), Math.PI * Math.Pow((TestImages.Radius + 1.5) * Scale, 2));
+                Assert.InRange(m.circularity, 0.85, 1.1);
+                Assert.InRange(m.intensityMean * 65535, limits.FluorescenceMin, limits.FluorescenceMax);
+            }
+        }
+
+        [Fact]
+        public void PreflightErrorShowsItsReasonAndDoesNotRun()
+        {
+            using AppSession s = AppSession.StartAccepted();
+            string[][] files = TestImages.WriteTiles(s.Path("tiles"), 2, 2, 2, false);
+            System.IO.File.Delete(files[1][3]);
+            files[1] = files[1].Take(3).ToArray();
+            TestImages.Configure(s, TestImages.ShowTemplatePage(s), files, 2, 2, false);
+
+            s.Answer(CancelAnalysis);
+            s.Run("tap ProceedButton");
+            string said = s.Output.ToString();
+            Assert.Contains($"{Tile} 4 {isPresentInChannel} #1 {butNotChannel} #2", said);
+            Assert.DoesNotContain($"[{ContinueAnalysis}]", said);
+            Assert.Null(s.Host.TopPopup);
+            Assert.IsType<TemplateConfigView_t>(s.CurrentPageView);
+        }
+
+        [OpenCvFact]
+        public void PreflightWarningAsksAndContinuingRunsThenReturnCloses()
+        {
+            using AppSession s = AppSession.StartAccepted();
+            string[][] files = TestImages.WriteTiles(s.Path("tiles"), 1, 2, 2, false);
+            System.IO.File.Delete(files[0][3]);
+            files[0] = files[0].Take(3).ToArray();
+            TestImages.Configure(s, TestImages.ShowTemplatePage(s), files, 2, 2, false);
+
+            s.Answer(CancelAnalysis);
+            s.Run("tap ProceedButton");
+            Assert.Contains(StackedImageSetContainsFewerImages + " (3)", s.Output.ToString());
+            Assert.Null(s.Host.TopPopup);
+
+            s.Answer(ContinueAnalysis);
+            CellProgressPopup_t popup = TestImages.Analyse(s);
+            Assert.Equal("9", s.Host.Invoke(() => popup.FindByName<Label>("CellCountLabel").Text));
+            s.Run("tap RETURN");
+            Assert.Null(s.Host.TopPopup);
+            Assert.IsType<TemplateConfigView_t>(s.CurrentPageView);
+            Assert.Equal(9, ResultsManagerModel.results.CellIdentificationResults.TotalCellCount);
+        }
+
+        [OpenCvFact]
+        public void AnalysisErrorReachesTheProgressPopupsAlert()
+        {
+            using AppSession s = AppSession.StartAccepted();
+            string[][] files = TestImages.WriteTiles(s.Path("tiles"), 1, 1, 1, false, true);
+            TestImages.Configure(s, TestImages.ShowTemplatePage(s), files, 1, 1, true);
+            System.IO.File.Delete(files[0][0]);
+
+            s.Answer(OK);
+            s.Run("tap ProceedButton");
+            s.WaitUntil(() => s.Host.TopPopup == null);
+            // One alert, though the popup heard of progress before the failure too.
+            string said = s.Output.ToString();
+            string alert = said.Substring(said.IndexOf("ALERT: "));
+            Assert.Equal(said.LastIndexOf("ALERT: "), said.IndexOf("ALERT: "));
+            Assert.StartsWith("ALERT: " + ImagePipelineError, alert);
+            Assert.Contains(SeeProgramLogForMoreDetails + ": " + Logger.outputFile, alert);
+            Assert.Equal(0, ResultsManagerModel.results.CellIdentificationResults.TotalCellCount);
+        }
+
+        [OpenCvFact]
+        public void CancelStopsTheRunAndClosesThePopup()
+        {
+            using AppSession s = AppSession.StartAccepted();
+            string[][] files = TestImages.WriteTiles(s.Path("tiles"), 1, 2, 2, false);
+            var page = TestImages.ShowTemplatePage(s);
+            TestImages.Configure(s, page, files, 2, 2, false);
+
+            // Cancel is tapped as soon as the popup shows, before the worker has analysed a tile.
+            s.Host.Invoke(() =>
+            {
+                page.Proceed.Execute(null);
+                ((Button)s.Host.ScreenView.Find(CANCEL)).SendClicked();
+            });
+            s.WaitUntil(() => s.Host.TopPopup == null);
+            Assert.Equal(0, ResultsManagerModel.results.CellIdentificationResults.TotalCellCount);
+            Assert.DoesNotContain("ALERT", s.Output.ToString());
+        }
+
+        [Fact]
+        public void QuartilesMeanAndVarianceOfSortedPixels()
+        {
+            // As CalculatedMetrics_t reads them: positions n/4, n/2 and 3n/4 of the sorted pixels.
+            double[] five = { 10, 20, 30, 40, 50 };
+            Assert.Equal(new[] { 22.5, 35, 47.5 }, new[] { 1.25, 2.5, 3.75 }.Select(p => Algorithms.Interpolate(five, p)));
+            Assert.Equal(7.0, Algorithms.Interpolate(new double[] { 7 }, 0.75));
+            double[] eight = { 2, 4, 4, 4, 5, 5, 7, 9 };
+            double mean = Algorithms.Mean(eight, 0, eight.Length);
+            Assert.Equal((5.0, 4.0), (mean, Algorithms.Variance(eight, mean, 0, eight.Length)));
+        }
+
+        [Fact]
+        public void TrimmedHistogramMeanAndDeviationOfA16BitImage()
+        {
+            // MetricsSet_t's example: mean 1000 and deviation 200 on a 16-bit image, after the
+            // lowest and highest 5 of 100 pixels are left out.
+            float[] bins = new float[65536];
+            bins[0] = 5;
+            bins[800] = 45;
+            bins[1200] = 45;
+            bins[65535] = 5;
+            Algorithms.HistogramStatistics(bins, 90, 5, 5, out double mean, out double stdev);
+            Assert.Equal((1000.0, 200.0), (mean, stdev));
+        }
+    }
+}
