@@ -92,8 +92,9 @@ namespace HeadlessHost
                 ((System.Collections.IDictionary)typeof(Navigator).GetField("navDict", hidden).GetValue(null)).Clear();
                 typeof(Navigator).GetField("lastToken", hidden).SetValue(null, "");
                 // Nor the results and template an earlier App left: the two models' statics start over.
-                typeof(WelviTix.Models.ResultsManagerModel).TypeInitializer.Invoke(null, null);
-                typeof(WelviTix.Models.TemplateManagerModel).TypeInitializer.Invoke(null, null);
+                // (A type initializer that has run does not run again when invoked, so they are set.)
+                WelviTix.Models.ResultsManagerModel.results = new WelviTix.Models.Results_t();
+                WelviTix.Models.TemplateManagerModel.templateSettings = new WelviTix.Models.Template_t();
                 MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, OnAlert);
 
                 // A fresh window: no popup left from an earlier host in this process.
