@@ -29,6 +29,17 @@ namespace WelviTix.Tests
         }
 
         [Fact]
+        public void HelpViewEulaShowsItAgain()
+        {
+            using AppSession session = AppSession.StartAccepted();
+            session.Run("tap HelpButton");
+            session.Run("tap \"" + Resources.GlobalizationResources.GlobalizationResources.ViewEULA + "\"");
+            Assert.IsType<EulaPopup>(session.Host.TopPopup);
+            session.Run("tap Accept");
+            Assert.Null(session.Host.TopPopup);
+        }
+
+        [Fact]
         public void StartWithFileThatIsNotResultsShowsErrorAndStaysOnStartPage()
         {
             string notResults = Path.Combine(Path.GetTempPath(), "welvitix-not-results.brResult");
