@@ -93,8 +93,13 @@ namespace HeadlessHost
                 typeof(Navigator).GetField("lastToken", hidden).SetValue(null, "");
                 // Nor the results and template an earlier App left: the two models' statics start over.
                 // (A type initializer that has run does not run again when invoked, so they are set.)
-                WelviTix.Models.ResultsManagerModel.results = new WelviTix.Models.Results_t();
-                WelviTix.Models.TemplateManagerModel.templateSettings = new WelviTix.Models.Template_t();
+                // On a first start nothing is touched, so the models first run once App has its
+                // platform, as in the head.
+                if (Application.Current != null)
+                {
+                    WelviTix.Models.ResultsManagerModel.results = new WelviTix.Models.Results_t();
+                    WelviTix.Models.TemplateManagerModel.templateSettings = new WelviTix.Models.Template_t();
+                }
                 MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, OnAlert);
 
                 // A fresh window: no popup left from an earlier host in this process.
