@@ -42,7 +42,7 @@ namespace WelviTix.Tests
             TestImages.Configure(s, page, files, 2, 2, false);
             ChannelViewModel_t second = TestImages.Channel(s, page, 1);
             s.Host.Invoke(() => second.ChannelNameSelectedItem = "Bright Field");
-            // Picked as a person would: a session run after another in this process may show Ch.2.
+            // Picked as a person would: the picker shows no choice until one is made.
             s.Run("set AnalysisChannelPicker Ch.1");
             TestImages.Analyse(s);
             s.Run("tap PROCEED");
