@@ -1,6 +1,8 @@
 // Stand-in for the UWP window and Xamarin.Forms' UWP renderers: a text screen. It writes the shown
-// page and popups as text (labels, buttons, entries, pickers, switches, with their x:Name where one
-// is set) and does on the elements what a person would do with the mouse (tap, set, select, drag).
+// page and popups as text (labels, buttons, entries, pickers, switches, images, with their x:Name
+// where one is set; tables' rows, charts' axes and points, a slide's marks) and does on the elements
+// what a person would do with the mouse (tap, set, select, edit, drag). A name, text or image that
+// repeats on a page is printed with "#n" from its second element on, and found so.
 
 using System;
 using System.Collections;
@@ -11,7 +13,10 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using Rg.Plugins.Popup.Services;
+using Syncfusion.SfChart.XForms;
+using Syncfusion.SfDataGrid.XForms;
 using Xamarin.Forms;
+using Xamarin.Forms.Shapes;
 
 namespace HeadlessHost
 {
@@ -55,28 +60,40 @@ namespace HeadlessHost
                 bool isPopup = i < pages.Count - 1 || !(page == Application.Current?.MainPage);
                 text.AppendLine($"=== {(isPopup ? "popup" : "page")}: {page.GetType().Name}" +
                     (string.IsNullOrEmpty(page.Title) ? "" : $" \"{page.Title}\"") + " ===");
-                Dictionary<Element, string> names = Names(page);
-                RenderElement(text, page, names, 0);
+                RenderElement(text, page, Names(page), new Dictionary<string, int>(), 0);
             }
             return text.ToString();
         }
 
-        private void RenderElement(StringBuilder text, Element element, Dictionary<Element, string> names, int depth)
+        private void RenderElement(StringBuilder text, Element element, Dictionary<Element, string> names, Dictionary<string, int> seen, int depth)
         {
             if (element is VisualElement visual && !visual.IsVisible)
             {
                 return;
             }
-            string line = Describe(element, names);
+            string line = Describe(element, names, seen);
             if (line != null)
             {
                 text.Append(' ', 2 * depth + 2).AppendLine(line);
                 depth++;
+                foreach (string detail in Details(element))
+                {
+                    text.Append(' ', 2 * depth + 2).AppendLine(detail);
+                }
             }
             foreach (Element child in Children(element))
             {
-                RenderElement(text, child, names, depth);
+                RenderElement(text, child, names, seen, depth);
             }
+        }
+
+        // A name, text or image as printed: with "#n" from the n-th (n > 1) element of the page
+        // that shows it, in the order printed.
+        private static string Numbered(Dictionary<string, int> seen, string kind, string key)
+        {
+            seen.TryGetValue(kind + "\n" + key, out int count);
+            seen[kind + "\n" + key] = ++count;
+            return count > 1 ? $"{key}#{count}" : key;
         }
 
         private static IEnumerable<Element> Children(Element element)
@@ -87,7 +104,7 @@ namespace HeadlessHost
         /// <summary>
         /// One line for an element worth showing, or null.
         /// </summary>
-        private string Describe(Element element, Dictionary<Element, string> names)
+        private string Describe(Element element, Dictionary<Element, string> names, Dictionary<string, int> seen)
         {
             names.TryGetValue(element, out string name);
             string text = ShownText(element);
@@ -117,17 +134,26 @@ namespace HeadlessHost
                 case ProgressBar progress:
                     what = $"{progress.Progress:P0}";
                     break;
-                case Button button:
-                    what = SourceName(button.ImageSource);
+                case Button _:
+                case Image _:
+                case ImageButton _:
+                    what = ImageName(element);
+                    what = what == null ? null : Numbered(seen, "image", what);
                     break;
-                case Image image:
-                    what = SourceName(image.Source);
+                case SfDataGrid grid:
+                    what = $"rows: {Rows(grid.ItemsSource).Count}";
                     break;
-                case ImageButton imageButton:
-                    what = SourceName(imageButton.Source);
+                case Syncfusion.ListView.XForms.SfListView list:
+                    what = $"rows: {Rows(list.ItemsSource).Count}";
+                    break;
+                case SfChart chart:
+                    what = $"{AxisText("x", chart.PrimaryAxis)}, {AxisText("y", chart.SecondaryAxis)}";
+                    break;
+                case Shape shape:
+                    what = name == null ? null : $"at ({Number(shape.TranslationX)}, {Number(shape.TranslationY)})";
                     break;
                 default:
-                    what = ItemsText(element);
+                    what = ShapesText(element, names);
                     break;
             }
             if (text == "")
@@ -143,11 +169,13 @@ namespace HeadlessHost
             StringBuilder line = new StringBuilder(element.GetType().Name);
             if (name != null)
             {
-                line.Append(" #").Append(name);
+                line.Append(" #").Append(Numbered(seen, "name", name));
             }
             if (text != null)
             {
                 line.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
+                string numbered = Numbered(seen, "text", text);
+                line.Append(numbered.Substring(text.Length));
             }
             if (what != null)
             {
@@ -164,32 +192,91 @@ namespace HeadlessHost
             return line.ToString();
         }
 
-        private static string SourceName(ImageSource source)
+        /// <summary>
+        /// The image an element shows, by its file's name (as a person taps it); "(image)" for an
+        /// image not from a file; null for no image.
+        /// </summary>
+        public static string ImageName(Element element)
         {
+            ImageSource source = element is Button button ? button.ImageSource
+                : element is Image image ? image.Source : (element as ImageButton)?.Source;
             switch (source)
             {
-                case FileImageSource file: return file.File;
+                case FileImageSource file: return System.IO.Path.GetFileName(file.File);
                 case null: return null;
                 default: return "(image)";
             }
         }
 
-        // Grids and lists (the Syncfusion stand-ins): how many rows and which one is selected.
-        private static string ItemsText(Element element)
+        private static string Number(double value)
         {
-            PropertyInfo itemsProperty = element.GetType().GetProperty("ItemsSource");
-            if (itemsProperty == null || !(itemsProperty.GetValue(element) is IEnumerable items))
+            return double.IsNaN(value) ? "auto" : value.ToString("G6", CultureInfo.InvariantCulture);
+        }
+
+        // What a table's cell shows: a switch as on or off, a number to six significant digits.
+        private static string CellText(object value)
+        {
+            switch (value)
+            {
+                case bool on: return on ? "on" : "off";
+                case double number: return Number(number);
+                case float number: return Number(number);
+                default: return value?.ToString() ?? "";
+            }
+        }
+
+        private static string AxisText(string which, ChartAxis axis)
+        {
+            NumericalAxis numbers = axis as NumericalAxis;
+            return $"{which} \"{axis?.Title?.Text}\" {Number(numbers?.Minimum ?? double.NaN)}..{Number(numbers?.Maximum ?? double.NaN)}" +
+                $" (interval {Number(numbers?.Interval ?? double.NaN)})";
+        }
+
+        private static List<object> Rows(object itemsSource)
+        {
+            return (itemsSource as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
+        }
+
+        /// <summary>
+        /// The lines under an element that draws its own content: a table's columns (by number and
+        /// header) and its rows, the selected ones marked; a chart's series, each with its count
+        /// of points and, for those drawn over the first (the highlighted points), where they are.
+        /// </summary>
+        private static IEnumerable<string> Details(Element element)
+        {
+            if (element is SfDataGrid grid)
+            {
+                yield return "columns: " + string.Join(" | ", grid.Columns.Select((c, i) => $"{i} \"{c.HeaderText}\""));
+                List<object> rows = Rows(grid.ItemsSource);
+                for (int r = 0; r < rows.Count; r++)
+                {
+                    bool selected = grid.SelectedItems?.Contains(rows[r]) == true || Equals(grid.SelectedItem, rows[r]);
+                    yield return $"row {r}{(selected ? " (selected)" : "")}: " +
+                        string.Join(" | ", grid.Columns.Select(c => CellText(grid.GetCellValue(rows[r], c))));
+                }
+            }
+            else if (element is SfChart chart)
+            {
+                List<FastScatterSeries> series = chart.Series.OfType<FastScatterSeries>().ToList();
+                for (int i = 0; i < series.Count; i++)
+                {
+                    var points = series[i].GetPoints();
+                    yield return $"series {i + 1}: {points.Count} points" +
+                        (i == 0 || points.Count == 0 ? "" : " at " + string.Join(" ", points.Select(p => $"({Number(p.X)}, {Number(p.Y)})")));
+                }
+            }
+        }
+
+        // A layout of shapes (the slide view): how many of each kind it holds, the named ones aside.
+        private static string ShapesText(Element element, Dictionary<Element, string> names)
+        {
+            if (!(element is Layout<View> layout))
             {
                 return null;
             }
-            List<object> rows = items.Cast<object>().ToList();
-            string text = $"rows: {rows.Count}";
-            object selected = element.GetType().GetProperty("SelectedItem")?.GetValue(element);
-            if (selected != null)
-            {
-                text += $", selected row {rows.IndexOf(selected)}";
-            }
-            return text;
+            List<string> counts = layout.Children.OfType<Shape>().Where(shape => !names.ContainsKey(shape))
+                .GroupBy(shape => shape.GetType().Name).Select(kind => $"{kind.Count()} {kind.Key}").ToList();
+            return counts.Count == 0 ? null : "shapes: " + string.Join(", ", counts);
         }
 
         /// <summary>
@@ -291,19 +378,29 @@ namespace HeadlessHost
         }
 
         /// <summary>
-        /// The shown element with this x:Name, else with this text (exact, then ignoring case);
-        /// popups are searched first (top one first), then the main page.
+        /// The shown element with this x:Name, else with this text (exact, then ignoring case),
+        /// placeholder or image name; "name#n" is the n-th on its page. Popups are searched first
+        /// (top one first), then the main page.
         /// </summary>
         public Element Find(string nameOrText)
+        {
+            int hash = nameOrText.LastIndexOf('#');
+            return Find(nameOrText, 1)
+                ?? (hash > 0 && int.TryParse(nameOrText.Substring(hash + 1), out int n) && n >= 1 ? Find(nameOrText.Substring(0, hash), n) : null);
+        }
+
+        private Element Find(string key, int n)
         {
             foreach (Page page in ShownPages())
             {
                 Dictionary<Element, string> names = Names(page);
                 List<Element> elements = Walk(page).ToList();
-                Element found = elements.FirstOrDefault(e => names.TryGetValue(e, out string n) && n == nameOrText)
-                    ?? elements.FirstOrDefault(e => ShownText(e) == nameOrText)
-                    ?? elements.FirstOrDefault(e => string.Equals(ShownText(e), nameOrText, StringComparison.OrdinalIgnoreCase))
-                    ?? elements.FirstOrDefault(e => e is InputView input && input.Placeholder == nameOrText);
+                Element Nth(Func<Element, bool> match) => elements.Where(match).Skip(n - 1).FirstOrDefault();
+                Element found = Nth(e => names.TryGetValue(e, out string name) && name == key)
+                    ?? Nth(e => ShownText(e) == key)
+                    ?? Nth(e => string.Equals(ShownText(e), key, StringComparison.OrdinalIgnoreCase))
+                    ?? Nth(e => e is InputView input && input.Placeholder == key)
+                    ?? Nth(e => ImageName(e) == key);
                 if (found != null)
                 {
                     return found;
@@ -348,13 +445,16 @@ namespace HeadlessHost
                     return Set(rest);
                 case "select":
                     return Select(rest);
+                case "edit":
+                    return Edit(rest);
                 case "drag":
                     return Drag(rest);
                 case "quit":
                     host.Quit();
                     return null;
                 default:
-                    return "commands: show | tap <name or text> | set <name or title> <value> | select <grid name> <row> | " +
+                    return "commands: show | tap <name, text or image> | set <name or title> <value> | select <grid name> <row> | " +
+                        "edit <grid name> <row> <column header or number> <value> | " +
                         "drag <chart or a name around it> <x1> <y1> <x2> <y2> | quit";
             }
         }
@@ -544,19 +644,56 @@ namespace HeadlessHost
             {
                 return "select <grid name> <row index>";
             }
-            Element grid = Find(words[0]);
-            PropertyInfo selected = grid?.GetType().GetProperty("SelectedItem");
-            if (grid == null || selected == null)
+            string missing = FindRow(words[0], row, out SfDataGrid grid, out object item);
+            if (missing == null)
             {
-                return $"no grid: {words[0]}";
+                grid.SelectedItem = item;
             }
-            List<object> rows = (grid.GetType().GetProperty("ItemsSource")?.GetValue(grid) as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
-            if (row < 0 || row >= rows.Count)
+            return missing;
+        }
+
+        // The named grid and its row by number; what to print when either is not there.
+        private string FindRow(string gridName, int index, out SfDataGrid grid, out object row)
+        {
+            grid = Find(gridName) as SfDataGrid;
+            row = null;
+            if (grid == null)
             {
-                return $"no row {row} (rows: {rows.Count})";
+                return $"no grid: {gridName}";
             }
-            selected.SetValue(grid, rows[row]);
+            List<object> rows = Rows(grid.ItemsSource);
+            if (index < 0 || index >= rows.Count)
+            {
+                return $"no row {index} (rows: {rows.Count})";
+            }
+            row = rows[index];
             return null;
+        }
+
+        /// <summary>
+        /// Types a value into a table's cell, as a person does in the grid: a switch takes on or
+        /// off, other cells the text. The column is given by its header or its number.
+        /// </summary>
+        public string Edit(List<string> words)
+        {
+            if (words.Count < 4 || !int.TryParse(words[1], out int row))
+            {
+                return "edit <grid name> <row> <column header or number> <value>";
+            }
+            string missing = FindRow(words[0], row, out SfDataGrid grid, out object item);
+            if (missing != null)
+            {
+                return missing;
+            }
+            GridColumn column = grid.Columns.FirstOrDefault(c => c.HeaderText == words[2])
+                ?? (int.TryParse(words[2], out int number) && number >= 0 && number < grid.Columns.Count ? grid.Columns[number] : null);
+            if (column == null)
+            {
+                return $"no column {words[2]}";
+            }
+            string text = string.Join(" ", words.Skip(3));
+            object value = grid.GetCellValue(item, column) is bool ? (object)IsOn(text) : text;
+            return grid.SendCellEdit(item, column, value) ? null : $"read only: {words[2]}";
         }
 
         public string Drag(List<string> words)

@@ -1,7 +1,8 @@
 // Stand-in for Syncfusion's SfChart for Xamarin.Forms (the package cannot be had here). Written
 // from WelviTix's uses only (CopyView.xaml, ExpandedGraphPopup.xaml, GraphViewModel_t and the
 // graph popups): the axes, scatter series and zoom behaviour they set, the selection-zoom events
-// they handle and the scatter series' points inside a rectangle. Nothing is drawn.
+// they handle and the scatter series' points inside a rectangle. Nothing is drawn; the host reads
+// the axes and each series' points to show the chart as text.
 //
 // Coordinates: WelviTix turns the zoom event's ZoomRect straight into the Rectangle it passes to
 // FastScatterSeries.GetDataPoints, and keeps axis ranges in the same Rect (Left..Right the X
@@ -280,21 +281,35 @@ namespace Syncfusion.SfChart.XForms
         public double ScatterWidth { get; set; }
 
         /// <summary>
-        /// The items of ItemsSource whose point lies inside r (edges included), r in data values:
-        /// X from r.Left to r.Right, Y from r.Top to r.Bottom. Items whose values cannot be read
-        /// are left out.
+        /// The points as drawn: each item of ItemsSource with its X and Y values. Items whose
+        /// values cannot be read have no point.
+        /// </summary>
+        public List<(object Item, double X, double Y)> GetPoints()
+        {
+            var points = new List<(object Item, double X, double Y)>();
+            if (ItemsSource is IEnumerable items)
+            {
+                foreach (var item in items)
+                {
+                    if (TryGetValue(item, XBindingPath, out double x) && TryGetValue(item, YBindingPath, out double y))
+                    {
+                        points.Add((item, x, y));
+                    }
+                }
+            }
+            return points;
+        }
+
+        /// <summary>
+        /// The items whose point lies inside r (edges included), r in data values: X from r.Left
+        /// to r.Right, Y from r.Top to r.Bottom.
         /// </summary>
         public List<object> GetDataPoints(Rectangle r)
         {
             var points = new List<object>();
-            if (!(ItemsSource is IEnumerable items))
+            foreach (var (item, x, y) in GetPoints())
             {
-                return points;
-            }
-            foreach (var item in items)
-            {
-                if (TryGetValue(item, XBindingPath, out double x) && TryGetValue(item, YBindingPath, out double y)
-                    && x >= Math.Min(r.Left, r.Right) && x <= Math.Max(r.Left, r.Right)
+                if (x >= Math.Min(r.Left, r.Right) && x <= Math.Max(r.Left, r.Right)
                     && y >= Math.Min(r.Top, r.Bottom) && y <= Math.Max(r.Top, r.Bottom))
                 {
                     points.Add(item);

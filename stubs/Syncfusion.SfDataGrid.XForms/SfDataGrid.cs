@@ -1,7 +1,8 @@
 // Stand-in for Syncfusion's SfDataGrid for Xamarin.Forms (the package cannot be had here). Written
 // from WelviTix's uses only (ChartsView.xaml, the target cell graph and confirmation views): the
 // properties they set, the selection they bind and the events they handle. Nothing is drawn; the
-// host reads ItemsSource and Columns to show the rows and sets SelectedItem for a person's tap.
+// host reads ItemsSource, Columns and each cell's value to show the rows, sets SelectedItem for a
+// person's tap and edits a cell as a person types into it.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -144,6 +145,49 @@ namespace Syncfusion.SfDataGrid.XForms
 #pragma warning disable CS0067
         public event QueryColumnDraggingEventHandler QueryColumnDragging;
 #pragma warning restore CS0067
+
+        /// <summary>
+        /// The value that a row's cell in this column shows: the row item's value at the column's
+        /// MappingName, read through a binding as the cell's own (a path such as "Area[0]").
+        /// </summary>
+        public object GetCellValue(object row, GridColumn column)
+        {
+            return new GridCellValue(row, column.MappingName).Value;
+        }
+
+        /// <summary>
+        /// For the host, in place of a person editing a cell: commits value to the row item's
+        /// property at the column's MappingName, converted to its type as the cell's binding does.
+        /// False, and nothing is written, unless both the grid and the column allow editing.
+        /// </summary>
+        public bool SendCellEdit(object row, GridColumn column, object value)
+        {
+            if (!AllowEditing || !column.AllowEditing)
+            {
+                return false;
+            }
+            new GridCellValue(row, column.MappingName).Value = value;
+            return true;
+        }
+
+        // A cell's value, bound both ways to its row item.
+        private sealed class GridCellValue : BindableObject
+        {
+            private static readonly BindableProperty ValueProperty = BindableProperty.Create(
+                nameof(Value), typeof(object), typeof(GridCellValue), null, BindingMode.TwoWay);
+
+            public GridCellValue(object row, string path)
+            {
+                SetBinding(ValueProperty, new Binding(path, BindingMode.TwoWay));
+                BindingContext = row;
+            }
+
+            public object Value
+            {
+                get { return GetValue(ValueProperty); }
+                set { SetValue(ValueProperty, value); }
+            }
+        }
 
         private static object CoerceSelectedItem(BindableObject bindable, object value)
         {

@@ -25,7 +25,8 @@ namespace WelviTix.Tests
         {
             using AppSession s = AppSession.StartAccepted();
             string[][] files = TestImages.WriteTiles(s.Path("tiles"), channels, 2, 2, bit16, stitched);
-            TestImages.Configure(s, TestImages.ShowTemplatePage(s), files, 2, 2, stitched);
+            TestImages.ShowTemplatePage(s);
+            TestImages.Configure(s, files, 2, 2, stitched);
 
             CellProgressPopup_t popup = TestImages.Analyse(s);
             Assert.Equal("12", s.Host.Invoke(() => popup.FindByName<Label>("CellCountLabel").Text));
@@ -48,7 +49,8 @@ namespace WelviTix.Tests
         {
             using AppSession s = AppSession.StartAccepted();
             string[][] files = TestImages.WriteTiles(s.Path("tiles"), 1, 2, 2, false);
-            TestImages.Configure(s, TestImages.ShowTemplatePage(s), files, 2, 2, false);
+            TestImages.ShowTemplatePage(s);
+            TestImages.Configure(s, files, 2, 2, false);
             s.Run("set MinMicronLengthEntry 10");
             s.Run("set MaxMicronLengthEntry 30");
             s.Run("set MinFluorescenceEntry 20000");
@@ -77,7 +79,8 @@ namespace WelviTix.Tests
             string[][] files = TestImages.WriteTiles(s.Path("tiles"), 2, 2, 2, false);
             System.IO.File.Delete(files[1][3]);
             files[1] = files[1].Take(3).ToArray();
-            TestImages.Configure(s, TestImages.ShowTemplatePage(s), files, 2, 2, false);
+            TestImages.ShowTemplatePage(s);
+            TestImages.Configure(s, files, 2, 2, false);
 
             s.Answer(CancelAnalysis);
             s.Run("tap ProceedButton");
@@ -95,7 +98,8 @@ namespace WelviTix.Tests
             string[][] files = TestImages.WriteTiles(s.Path("tiles"), 1, 2, 2, false);
             System.IO.File.Delete(files[0][3]);
             files[0] = files[0].Take(3).ToArray();
-            TestImages.Configure(s, TestImages.ShowTemplatePage(s), files, 2, 2, false);
+            TestImages.ShowTemplatePage(s);
+            TestImages.Configure(s, files, 2, 2, false);
 
             s.Answer(CancelAnalysis);
             s.Run("tap ProceedButton");
@@ -116,7 +120,8 @@ namespace WelviTix.Tests
         {
             using AppSession s = AppSession.StartAccepted();
             string[][] files = TestImages.WriteTiles(s.Path("tiles"), 1, 1, 1, false, true);
-            TestImages.Configure(s, TestImages.ShowTemplatePage(s), files, 1, 1, true);
+            TestImages.ShowTemplatePage(s);
+            TestImages.Configure(s, files, 1, 1, true);
             System.IO.File.Delete(files[0][0]);
 
             s.Answer(OK);
@@ -137,7 +142,7 @@ namespace WelviTix.Tests
             using AppSession s = AppSession.StartAccepted();
             string[][] files = TestImages.WriteTiles(s.Path("tiles"), 1, 2, 2, false);
             var page = TestImages.ShowTemplatePage(s);
-            TestImages.Configure(s, page, files, 2, 2, false);
+            TestImages.Configure(s, files, 2, 2, false);
 
             // Cancel is tapped as soon as the popup shows, before the worker has analysed a tile.
             s.Host.Invoke(() =>

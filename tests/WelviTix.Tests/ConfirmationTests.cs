@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -12,7 +13,6 @@ using WelviTix.Models;
 using WelviTix.ViewModels;
 using WelviTix.Views;
 using Xamarin.Forms;
-using Xamarin.Forms.Shapes;
 using Xunit;
 using R = WelviTix.Resources.GlobalizationResources.GlobalizationResources;
 
@@ -46,32 +46,27 @@ namespace WelviTix.Tests
             Assert.Contains($"rows: {rows.Length}", s.Host.Screen);
             Assert.Equal(rows.Length.ToString(), ConfirmedCountShown(s));
 
-            // The confirm switch, as the grid's switch column sets it (comments: see the export).
-            s.Host.Invoke(() => rows[1].IsConfirmed = false);
-            s.Host.WaitIdle();
+            // The confirm switch, turned off in the grid (comments: see the export).
+            s.Run($"edit DataGrid 1 {R.Confirmed} off");
             Assert.Equal((rows.Length - 1).ToString(), ConfirmedCountShown(s));
 
             s.Run("select DataGrid 2");
-            Assert.Contains("selected row 2", s.Host.Screen);
+            Assert.Contains($"row 2 (selected): on | {rows[2].Index} | ", s.Host.Screen);
             ChannelThumbnail_t[] shown = s.Host.Invoke(() => ((IEnumerable<object>)s.Find<SfListView>("ThumbnailList").ItemsSource).Cast<ChannelThumbnail_t>().ToArray());
             Assert.Equal(new[] { "DAPI", "GFP", R.Composite }, shown.Select(t => t.Name));
             Assert.All(shown, t => Assert.NotEmpty(t.imageData));
 
             // The slide: 3 + 3 tile lines, a mark per cell, and the selection's mark moved from its
             // hidden place onto the cell.
-            Grid slide = s.Find<Grid>("SlideGrid");
-            Ellipse[] marks = s.Host.Invoke(() => slide.Children.OfType<Ellipse>().ToArray());
-            Assert.Equal(rows.Length + 1, marks.Length);
-            Ellipse mark = marks.Last();
-            Assert.Equal(6, s.Host.Invoke(() => slide.Children.OfType<Line>().Count()));
             double slideWidth = 2 * 16.6, cellX = rows[2].X / (2 * TestImages.TileSize * TemplateManagerModel.templateSettings.ImageInformation.MicronPerPixelScale);
-            Assert.Equal(cellX * slideWidth - 5, s.Host.Invoke(() => mark.TranslationX), 6);
+            Assert.Contains($"Grid #SlideGrid shapes: 6 Line, {rows.Length} Ellipse", s.Host.Screen);
+            Assert.Contains($"Ellipse #cellIndicator at ({(cellX * slideWidth - 5).ToString("G6", CultureInfo.InvariantCulture)}, ", s.Host.Screen);
 
             // The expand arrow: one thumbnail column, then two again.
             GridLayout layout = s.Host.Invoke(() => (GridLayout)s.Find<SfListView>("ThumbnailList").LayoutManager);
-            s.Host.Invoke(() => page.ExpandChannelView.Execute(null));
+            s.Run("tap forward.png");
             Assert.Equal(1, s.Host.Invoke(() => layout.SpanCount));
-            s.Host.Invoke(() => page.ExpandChannelView.Execute(null));
+            s.Run("tap backward.png");
             Assert.Equal(2, s.Host.Invoke(() => layout.SpanCount));
         }
 
@@ -80,7 +75,8 @@ namespace WelviTix.Tests
         {
             using AppSession s = ShowConfirmation(out TargetCellConfirmationViewModel_t page);
             CellResults_t cell = s.Host.Invoke(() => page.TargetCellData[0]);
-            s.Host.Invoke(() => { cell.IsConfirmed = false; cell.Comments = "debris"; });
+            s.Run($"edit DataGrid 0 {R.Confirmed} off");
+            s.Run($"edit DataGrid 0 {R.Comments} debris");
             s.Answer(s.Path("cells.csv"));
             s.Run("tap ExportButton");
 
@@ -97,11 +93,11 @@ namespace WelviTix.Tests
         [OpenCvFact]
         public void ReportConfigurationApplyStoresAndCancelLeaves()
         {
-            using AppSession s = ShowConfirmation(out TargetCellConfirmationViewModel_t page);
+            using AppSession s = ShowConfirmation(out _);
             string logo = s.Path("logo.png");
             TestImages.WritePng(logo, new ushort[8, 16], false);
 
-            s.Host.Invoke(() => page.ReportConfig.Execute(null));
+            s.Run("tap settings_icon.png");
             Assert.IsType<ReportConfigurationPopup_t>(s.Host.TopPopup);
             s.Run("set CompanyNameLabel Acme Labs");
             s.Run("set WebsiteOrAddressLabel acme.example");
@@ -118,13 +114,13 @@ namespace WelviTix.Tests
                 (Settings.CompanyName, Settings.WebsiteOrAddress, Settings.ReportTitle, Settings.IncludePageNumber, Settings.ReportLogoPath, Settings.ReportOutputLocation, Settings.AnalysisChannel));
 
             // Cancelled pickers keep the logo and location; Cancel keeps everything.
-            s.Host.Invoke(() => page.ReportConfig.Execute(null));
+            s.Run("tap settings_icon.png");
             s.Answer("", "");
             s.Run("tap LogoImage");
             s.Run("tap LocationLabel");
             s.Run("tap " + R.ApplyLower);
             Assert.Equal((logo, s.Path("report.pdf")), (Settings.ReportLogoPath, Settings.ReportOutputLocation));
-            s.Host.Invoke(() => page.ReportConfig.Execute(null));
+            s.Run("tap settings_icon.png");
             s.Run("set CompanyNameLabel Other");
             s.Run("tap " + R.CANCEL);
             Assert.Null(s.Host.TopPopup);
@@ -137,9 +133,10 @@ namespace WelviTix.Tests
             Assembly.SetEntryAssembly(typeof(HeadlessHost.Host).Assembly);
             using AppSession s = ShowConfirmation(out TargetCellConfirmationViewModel_t page);
             CellResults_t[] rows = s.Host.Invoke(() => page.TargetCellData);
-            s.Host.Invoke(() => { rows[1].IsConfirmed = false; rows[2].Comments = "round and bright"; });
+            s.Run($"edit DataGrid 1 {R.Confirmed} off");
+            s.Run($"edit DataGrid 2 {R.Comments} \"round and bright\"");
             string pdf = s.Path("report.pdf");
-            s.Host.Invoke(() => page.ReportConfig.Execute(null));
+            s.Run("tap settings_icon.png");
             s.Run("set ReportTitleLabel Slide 7 report");
             s.Answer(pdf);
             s.Run("tap LocationLabel");
@@ -167,16 +164,16 @@ namespace WelviTix.Tests
             Assembly.SetEntryAssembly(typeof(HeadlessHost.Host).Assembly);
             using AppSession s = AppSession.StartAccepted();
             string[][] files = TestImages.WriteTiles(s.Path("tiles"), 3, 2, 2, false);
-            TemplateConfigViewModel_t template = TestImages.ShowTemplatePage(s);
-            TestImages.Configure(s, template, files, 2, 2, false);
+            TestImages.ShowTemplatePage(s);
+            TestImages.Configure(s, files, 2, 2, false);
             // Channels 1 and 3 analysed: the report's channel list is Ch.1 [DAPI], Ch.3 [CY5].
-            s.Host.Invoke(() => TestImages.Channel(s, template, 1).ChannelIsSelected = false);
+            s.Run($"set \"{R.Channel} 2\" off");
             s.Run("set AnalysisChannelPicker Ch.1");
             TestImages.Analyse(s);
             s.Run("tap PROCEED");
             s.Run("tap PROCEED");
             s.WaitUntil(() => s.CurrentPageView is TargetCellConfirmationView_t);
-            s.Host.Invoke(() => ((TargetCellConfirmationViewModel_t)((View)s.CurrentPageView).BindingContext).ReportConfig.Execute(null));
+            s.Run("tap settings_icon.png");
             s.Run("set ChannelListPicker \"Ch.3 [CY5]\"");
             s.Answer(s.Path("report.pdf"));
             s.Run("tap LocationLabel");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Syncfusion.SfChart.XForms;
 using Syncfusion.SfDataGrid.XForms;
 using WelviTix.Controls.PopupPages;
@@ -38,10 +39,9 @@ namespace WelviTix.Tests
                     TestImages.WritePng(file, px, false);
                 }
             }
-            TemplateConfigViewModel_t page = TestImages.ShowTemplatePage(s);
-            TestImages.Configure(s, page, files, 2, 2, false);
-            ChannelViewModel_t second = TestImages.Channel(s, page, 1);
-            s.Host.Invoke(() => second.ChannelNameSelectedItem = "Bright Field");
+            TestImages.ShowTemplatePage(s);
+            TestImages.Configure(s, files, 2, 2, false);
+            s.Run("set ChannelNamePicker#2 \"Bright Field\"");
             // Picked as a person would: the picker shows no choice until one is made.
             s.Run("set AnalysisChannelPicker Ch.1");
             TestImages.Analyse(s);
@@ -74,15 +74,18 @@ namespace WelviTix.Tests
             Assert.Equal(new[] { "Index", "Area[0]", "Diameter[0]", "AspectRatio[0]", "Fluorescence[0]", "Perimeter[0]", "Fluorescence[1]" },
                 s.Host.Invoke(() => grid.Columns.Select(c => c.MappingName).ToArray()));
             Assert.Contains("SfDataGrid #TargetCellGrid rows: 12", s.Host.Screen);
+            Assert.Contains($"columns: 0 \"{ID}\" | 1 \"Area [DAPI]\" | 2 \"Diameter [DAPI]\"", s.Host.Screen);
             Assert.Contains("Label \"12\"", s.Host.Screen);
             Assert.Equal(12, page.TargetCellCount);
 
             CellResults_t[] rows = page.TargetCellData;
             s.Run("select TargetCellGrid 0");
             Assert.Equal(new object[] { rows[0] }, (IEnumerable<object>)Shown(page)[0].SelectionData);
+            Assert.Contains($"row 0 (selected): {rows[0].Index} | ", s.Host.Screen);
             // From one row to another in single selection.
             s.Run("select TargetCellGrid 4");
             Assert.Equal(new object[] { rows[4] }, (IEnumerable<object>)Shown(page)[0].SelectionData);
+            Assert.Equal(new[] { "row 4 (selected)" }, Regex.Matches(s.Host.Screen, @"row \d+ \(selected\)").Select(m => m.Value));
         }
 
         [OpenCvFact]
@@ -95,8 +98,9 @@ namespace WelviTix.Tests
             Assert.Equal(5, channels[0].Parameters.Count);
             Assert.Equal(TargetCellParameterFieldName_t.Fluorescence, Assert.Single(channels[1].Parameters).FieldName);
 
-            // As the grid's cells write them: DAPI area at least 300 drops the small cells.
-            s.Host.Invoke(() => channels[0].Parameters[0].MinValue = "300");
+            // Typed into the grid's cells: DAPI area at least 300 drops the small cells.
+            s.Run("edit FilterDataGrid 0 Min 300");
+            Assert.Contains($"row 0: on | {Area} | 300 | ", s.Host.Screen);
             s.Run("tap Refresh Filtering");
             Assert.Equal(8, page.TargetCellCount);
             Assert.Contains("Label \"8\"", s.Host.Screen);
@@ -106,8 +110,8 @@ namespace WelviTix.Tests
             Assert.InRange(Shown(page)[0].XAxisMinimum, Cells(c => c.Area[0] < 300)[0].Area[0], page.TargetCellData.Min(c => c.Area[0]));
 
             // Bright-field fluorescence at most 38000 drops the large ones; area off brings back the small.
-            s.Host.Invoke(() => channels[1].Parameters[0].MaxValue = "38000");
-            s.Host.Invoke(() => channels[0].Parameters[0].IsEnabled = false);
+            s.Run("edit FilterDataGrid#2 0 Max 38000");
+            s.Run("edit FilterDataGrid 0 0 off");
             s.Run("tap Refresh Filtering");
             Assert.Equal(Cells(c => c.Area[0] < 700), page.TargetCellData);
             Assert.Equal(8, page.TargetCellCount);
@@ -128,6 +132,13 @@ namespace WelviTix.Tests
             NumericalAxis y = s.Host.Invoke(() => (NumericalAxis)chart.SecondaryAxis);
             Assert.Equal((graph.YAxisMinimum, graph.YAxisMaximum, 1000.0), s.Host.Invoke(() => (y.Minimum, y.Maximum, y.Interval)));
             Assert.InRange(Cells(c => true).Min(c => c.Fluorescence[0]) - graph.YAxisMinimum, 2000, 3000);
+            Assert.Contains($"y \"Fluor [DAPI]\" {graph.YAxisMinimum}..{graph.YAxisMaximum} (interval 1000)", s.Host.Screen);
+
+            // The second graph's picker is its own.
+            s.Run("tap SettingsButton");
+            s.Run("tap " + AddNewGraph);
+            s.Run("set y-axis#2 Perimeter [DAPI]");
+            Assert.Equal(("Fluorescence[0]", "Perimeter[0]"), (graph.YAxisMember, Shown(Page(s))[1].YAxisMember));
         }
 
         [OpenCvFact]
@@ -141,6 +152,11 @@ namespace WelviTix.Tests
             Assert.Null(s.Host.TopPopup);
             Assert.Equal(new[] { "Graph 1", "Graph 2" }, Shown(page).Select(g => g.GraphTitle));
             Assert.True(ResultsManagerModel.results.Graphs[1].IsActive);
+            // The second graph's menu is its own.
+            s.Run("tap SettingsButton#2");
+            s.Run("tap " + OpenInExpandedWindow);
+            Assert.Same(Shown(page)[1], s.Host.Invoke(() => s.Host.TopPopup.BindingContext));
+            s.Run("tap x");
 
             // The first graph's menu removes it; the other becomes Graph 1.
             s.Run("tap SettingsButton");
@@ -174,6 +190,7 @@ namespace WelviTix.Tests
             Assert.Null(s.Host.TopPopup);
             Assert.Equal((200.0, 500.0, 10.0), (graph.XAxisMinimum, graph.XAxisMaximum, graph.XAxisInterval));
             Assert.Equal((200.0, 500.0), (ResultsManagerModel.results.Graphs[0].AxisZoom.Left, ResultsManagerModel.results.Graphs[0].AxisZoom.Right));
+            Assert.Contains("SfChart x \"Area [DAPI]\" 200..500 (interval 10)", s.Host.Screen);
 
             s.Run("tap SettingsButton");
             s.Run("tap " + EditGraphAxes);
@@ -227,8 +244,10 @@ namespace WelviTix.Tests
             Assert.Equal(small, page.TargetCellDataSelectedItems);
             Assert.Equal(small, (IEnumerable<object>)Shown(page)[0].SelectionData);
             Assert.Equal(small, (IEnumerable<object>)Shown(page)[1].SelectionData);
+            Assert.Equal(2, Regex.Matches(s.Host.Screen, @"series 2: 4 points at (\(\d+(\.\d+)?, \d+(\.\d+)?\) ?){4}\n").Count);
             s.Run("tap Target Cell List");
-            Assert.Equal(small, s.Host.Invoke(() => s.Find<SfDataGrid>("TargetCellGrid").SelectedItems.ToArray()));
+            CellResults_t[] rows = page.TargetCellData;
+            Assert.Equal(small.Select(c => $"row {Array.IndexOf(rows, c)} (selected)"), Regex.Matches(s.Host.Screen, @"row \d+ \(selected\)").Select(m => m.Value));
 
             // A box around no cell clears the selection.
             s.Run("drag GraphFrameUWP 2000 0 3000 1000");

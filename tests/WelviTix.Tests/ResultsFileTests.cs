@@ -36,11 +36,6 @@ namespace WelviTix.Tests
             return session.Host.Invoke(() => entry.EntryText);
         }
 
-        private static IEnumerable<Element> Descendants(Element element)
-        {
-            return new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(Descendants));
-        }
-
         private static string Title(AppSession session)
         {
             return session.Host.Invoke(() => ((MainWindowViewModel_t)session.Host.MainPage.BindingContext).ResultsFileName);
@@ -148,13 +143,11 @@ namespace WelviTix.Tests
             using AppSession session = AppSession.StartAccepted();
             session.Run("tap NewResultsButton");
             session.Run("tap DateButton");
-            CalendarPopup_t calendar = Assert.IsType<CalendarPopup_t>(session.Host.TopPopup);
+            Assert.IsType<CalendarPopup_t>(session.Host.TopPopup);
             // The month arrows: two forward, one back.
-            Image[] arrows = session.Host.Invoke(() => Descendants(calendar).OfType<Image>().ToArray());
-            foreach (Image arrow in new[] { arrows[1], arrows[1], arrows[0] })
+            foreach (string arrow in new[] { "right_arrow.png", "right_arrow.png", "left_arrow.png" })
             {
-                session.Host.Invoke(() => arrow.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(arrow));
-                session.Host.WaitIdle();
+                session.Run("tap " + arrow);
             }
             DateTime nextMonth = DateTime.Now.AddMonths(1);
             session.Run("tap 15");

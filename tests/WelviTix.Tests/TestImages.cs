@@ -143,24 +143,20 @@ namespace WelviTix.Tests
         /// each channel of files enabled, named and coloured, and its images picked (stacked: through
         /// the file wizard given the first file; stitched: each channel's Source).
         /// </summary>
-        public static void Configure(AppSession s, TemplateConfigViewModel_t page, string[][] files, int rows, int cols, bool stitched)
+        public static void Configure(AppSession s, string[][] files, int rows, int cols, bool stitched)
         {
             s.Run($"set ColumnTileCountEntry {cols}");
             s.Run($"set RowTileCountEntry {rows}");
             if (stitched)
                 s.Run("tap StitchedRadioButton");
             string[] names = { "DAPI", "GFP", "CY5", "RFP" };
-            Color[] colors = { Color.Blue, Color.Green, Color.Red, Color.Orange };
+            string[] colors = { "Blue", "Green", "Red", "Yellow" };
             for (int c = 0; c < files.Length; c++)
             {
-                ChannelViewModel_t channel = Channel(s, page, c);
-                s.Host.Invoke(() =>
-                {
-                    channel.ChannelIsSelected = true;
-                    channel.ChannelNameSelectedItem = names[c];
-                    channel.ChannelColor = colors[c];
-                });
-                s.Host.WaitIdle();
+                // Each channel card repeats its names: the screen numbers them from the second on.
+                s.Run($"set \"{Resources.GlobalizationResources.GlobalizationResources.Channel} {c + 1}\" on");
+                s.Run($"set ChannelNamePicker#{c + 1} {names[c]}");
+                s.Run($"set ColorPicker#{c + 1} {colors[c]}");
             }
             if (!stitched)
             {
@@ -173,21 +169,14 @@ namespace WelviTix.Tests
             {
                 for (int c = 0; c < files.Length; c++)
                 {
-                    ChannelViewModel_t channel = Channel(s, page, c);
                     s.Answer(files[c][0]);
-                    s.Host.Invoke(() => channel.SelectSourceImages.Execute(null));
-                    s.Host.WaitIdle();
+                    s.Run($"tap ImageSourceButton#{c + 1}");
                 }
             }
             Template_t t = TemplateManagerModel.templateSettings;
             Assert.Equal(((uint)cols, (uint)rows, !stitched), (t.ImageInformation.ColumnTileCount, t.ImageInformation.RowTileCount, t.ImageInformation.PreferStacked));
             for (int c = 0; c < files.Length; c++)
                 Assert.Equal(files[c].Length, ResultsManagerModel.results.ChannelMetadata[c].FileNames.Length);
-        }
-
-        public static ChannelViewModel_t Channel(AppSession s, TemplateConfigViewModel_t page, int c)
-        {
-            return s.Host.Invoke(() => (ChannelViewModel_t)page.ChannelViews[c].BindingContext);
         }
 
         /// <summary>
@@ -207,7 +196,8 @@ namespace WelviTix.Tests
         {
             AppSession s = AppSession.StartAccepted();
             string[][] files = WriteTiles(s.Path("tiles"), channels, rows, cols, bit16, stitched);
-            Configure(s, ShowTemplatePage(s), files, rows, cols, stitched);
+            ShowTemplatePage(s);
+            Configure(s, files, rows, cols, stitched);
             Analyse(s);
             s.Run("tap PROCEED");
             s.WaitUntil(() => s.CurrentPageView is TargetCellGraphView_t);
