@@ -87,13 +87,13 @@ namespace HeadlessHost
             }
         }
 
-        // A name, text or image as printed: with "#n" from the n-th (n > 1) element of the page
-        // that shows it, in the order printed.
-        private static string Numbered(Dictionary<string, int> seen, string kind, string key)
+        // What follows a name, text or image as printed: "#n" on the n-th (n > 1) element of the
+        // page that shows it, in the order printed.
+        private static string Suffix(Dictionary<string, int> seen, string kind, string key)
         {
             seen.TryGetValue(kind + "\n" + key, out int count);
             seen[kind + "\n" + key] = ++count;
-            return count > 1 ? $"{key}#{count}" : key;
+            return count > 1 ? $"#{count}" : "";
         }
 
         private static IEnumerable<Element> Children(Element element)
@@ -138,7 +138,7 @@ namespace HeadlessHost
                 case Image _:
                 case ImageButton _:
                     what = ImageName(element);
-                    what = what == null ? null : Numbered(seen, "image", what);
+                    what = what == null ? null : what + Suffix(seen, "image", what);
                     break;
                 case SfDataGrid grid:
                     what = $"rows: {Rows(grid.ItemsSource).Count}";
@@ -169,13 +169,11 @@ namespace HeadlessHost
             StringBuilder line = new StringBuilder(element.GetType().Name);
             if (name != null)
             {
-                line.Append(" #").Append(Numbered(seen, "name", name));
+                line.Append(" #").Append(name).Append(Suffix(seen, "name", name));
             }
             if (text != null)
             {
-                line.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
-                string numbered = Numbered(seen, "text", text);
-                line.Append(numbered.Substring(text.Length));
+                line.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"').Append(Suffix(seen, "text", text));
             }
             if (what != null)
             {
@@ -220,7 +218,6 @@ namespace HeadlessHost
             {
                 case bool on: return on ? "on" : "off";
                 case double number: return Number(number);
-                case float number: return Number(number);
                 default: return value?.ToString() ?? "";
             }
         }
@@ -250,8 +247,7 @@ namespace HeadlessHost
                 List<object> rows = Rows(grid.ItemsSource);
                 for (int r = 0; r < rows.Count; r++)
                 {
-                    bool selected = grid.SelectedItems?.Contains(rows[r]) == true || Equals(grid.SelectedItem, rows[r]);
-                    yield return $"row {r}{(selected ? " (selected)" : "")}: " +
+                    yield return $"row {r}{(grid.SelectedItems?.Contains(rows[r]) == true ? " (selected)" : "")}: " +
                         string.Join(" | ", grid.Columns.Select(c => CellText(grid.GetCellValue(rows[r], c))));
                 }
             }
@@ -704,21 +700,20 @@ namespace HeadlessHost
                 return "drag <chart or a name around it> <x1> <y1> <x2> <y2>";
             }
             // The named element, or the first chart inside it (WelviTix's charts have no x:Name).
-            Element chart = Find(words[0]);
-            chart = chart == null ? null : Walk(chart).FirstOrDefault(e => e.GetType().GetMethod("SendSelectionZoom") != null);
-            MethodInfo zoom = chart?.GetType().GetMethod("SendSelectionZoom");
-            if (zoom == null)
+            Element named = Find(words[0]);
+            SfChart chart = named == null ? null : Walk(named).OfType<SfChart>().FirstOrDefault();
+            if (chart == null)
             {
                 return $"no chart: {words[0]}";
             }
             // The chart's own Rect, from the dragged corners.
-            Type rectType = zoom.GetParameters()[0].ParameterType;
-            object rect = Activator.CreateInstance(rectType);
-            rectType.GetProperty("Left").SetValue(rect, Math.Min(values[0], values[2]));
-            rectType.GetProperty("Right").SetValue(rect, Math.Max(values[0], values[2]));
-            rectType.GetProperty("Top").SetValue(rect, Math.Min(values[1], values[3]));
-            rectType.GetProperty("Bottom").SetValue(rect, Math.Max(values[1], values[3]));
-            zoom.Invoke(chart, new[] { rect });
+            chart.SendSelectionZoom(new Syncfusion.SfChart.XForms.Rect
+            {
+                Left = Math.Min(values[0], values[2]),
+                Right = Math.Max(values[0], values[2]),
+                Top = Math.Min(values[1], values[3]),
+                Bottom = Math.Max(values[1], values[3])
+            });
             return null;
         }
     }
