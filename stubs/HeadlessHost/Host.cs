@@ -81,8 +81,8 @@ namespace HeadlessHost
                 FormsPlatform.Init();
                 // As in a new process: no message subscribers (an earlier App's radio buttons
                 // would answer this App's radio button groups), no listeners of MainModel_t's
-                // static events, no navigation subscriptions or last token (Navigator keeps the
-                // first subscriber of each handler method).
+                // static events, no navigation subscriptions or last token (an earlier App's
+                // view models, never unsubscribed, would be told of this App's navigation too).
                 const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
                 typeof(MessagingCenter).GetMethod("ClearSubscribers", hidden).Invoke(null, null);
                 foreach (System.Reflection.FieldInfo field in typeof(WelviTix.Models.MainModel_t).GetFields(hidden).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))

@@ -514,12 +514,8 @@ namespace HeadlessHost
             switch (element)
             {
                 case Button button:
+                    // As on UWP, the button takes the press itself: a tap recognizer on it gets nothing.
                     button.SendClicked();
-                    // A tap recognizer on the button itself gets the tap too.
-                    foreach (TapGestureRecognizer buttonTap in button.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
-                    {
-                        buttonTap.SendTapped(button);
-                    }
                     return null;
                 case ImageButton imageButton:
                     imageButton.SendClicked();

@@ -24,6 +24,7 @@ namespace WelviTix.CellIdentification
             GC.Collect( GC.MaxGeneration, GCCollectionMode.Forced, true );
 
             finalMetrics = new MetricsSet_t();
+            var setMetrics = new List<MetricsSet_t>();
 
             // 'Experiment' in this case actually refers to a set of near-identical
             // experiments from multiple tiles and color channels. Every tile from
@@ -49,14 +50,21 @@ namespace WelviTix.CellIdentification
                 {
                     // Experiment numbers start at 1 in the log and progress messages.
                     TimeSpan expTime = RunAnalysisFile( cancelToken, tExp, (ushort)( iExp + 1 ),
-                                                        experimentList[iExp], config, out finalMetrics );
+                                                        experimentList[iExp], config, out MetricsSet_t expMetrics );
                     totalExpTime = totalExpTime.Add( expTime );
+                    setMetrics.Add( expMetrics );
                 }
 
                 // A full collection runs after each experiment so large buffers are released
                 // before the next set of tiles is loaded.
                 GC.Collect( GC.MaxGeneration, GCCollectionMode.Forced, true );
             }
+
+            // The sets' metrics are joined, so the cells of every set are returned.
+            if ( setMetrics.Count == 1 )
+                finalMetrics = setMetrics[0];
+            else if ( setMetrics.Count > 1 )
+                finalMetrics = new MetricsSet_t( setMetrics, experimentList[0].GetChannelList() );
 
             Logger.AddLog( "Analysis " +
                            ( cancelToken.IsCancellationRequested ? "--cancelled--" : "completed" ) +
@@ -284,6 +292,8 @@ namespace WelviTix.CellIdentification
                     Logger.AddLog(
                         $"File of unexpected size: ({targetSize.Width} x {targetSize.Height}) original vs. " +
                         $"({regionNow.Width} x {regionNow.Height}) loaded." );
+                    // Its strip is filled with 0 (black), as for a missing neighbour.
+                    res.Rectangle( oriRect, new Scalar( 0 ), -1 );
                     continue;
                 }
 

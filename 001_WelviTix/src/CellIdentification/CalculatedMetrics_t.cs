@@ -4,6 +4,7 @@ using WelviTix.Utilities;
 using WelviTix.ViewModels;
 using OpenCvSharp;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -246,21 +247,21 @@ namespace WelviTix.CellIdentification
          ret.Append(confirmed).Append(',');                         // Confirmed
          if (hasShape)
          {
-            ret.Append(centroid.X).Append(',');                     // Centroid X
-            ret.Append(centroid.Y).Append(',');                     // Centroid Y
-            ret.Append(areaObject).Append(',');                     // Area
-            ret.Append(axisMajor).Append(',');                      // Length
-            ret.Append(aspectRatio).Append(',');                    // Aspect ratio
+            ret.Append(centroid.X.ToString(CultureInfo.InvariantCulture)).Append(',');                     // Centroid X
+            ret.Append(centroid.Y.ToString(CultureInfo.InvariantCulture)).Append(',');                     // Centroid Y
+            ret.Append(areaObject.ToString(CultureInfo.InvariantCulture)).Append(',');                     // Area
+            ret.Append(axisMajor.ToString(CultureInfo.InvariantCulture)).Append(',');                      // Length
+            ret.Append(aspectRatio.ToString(CultureInfo.InvariantCulture)).Append(',');                    // Aspect ratio
             // The mean is scaled by 65535, which turns an intensity in the 0..1 range into a
             // 16-bit count to match the short header's "0-65535" column.
-            ret.Append(intensityMean * 65535.0).Append(',');       // Fluorescence
-            ret.Append(perimeter).Append(',');                      // Perimeter
+            ret.Append((intensityMean * 65535.0).ToString(CultureInfo.InvariantCulture)).Append(',');       // Fluorescence
+            ret.Append(perimeter.ToString(CultureInfo.InvariantCulture)).Append(',');                      // Perimeter
          }
          else
          {
             // Five empty columns keep Fluorescence in its header position when there is no shape.
             ret.Append(",,,,,");               // Centroid X, Centroid Y, Area, Length, Aspect ratio
-            ret.Append(intensityMean * 65535.0).Append(',');       // Fluorescence
+            ret.Append((intensityMean * 65535.0).ToString(CultureInfo.InvariantCulture)).Append(',');       // Fluorescence
             ret.Append(",");                   // Perimeter
          }
          // Commas are escaped as "\_"; the CSV-line constructor undoes this.
@@ -293,36 +294,36 @@ namespace WelviTix.CellIdentification
 
          if (hasShape)
          {
-            ret.Append(areaObject).Append(',');
-            ret.Append(areaBounds).Append(',');
-            ret.Append(axisMajor).Append(',');
-            ret.Append(axisMinor).Append(',');
-            ret.Append(bounds.X).Append(',');
-            ret.Append(bounds.Y).Append(',');
-            ret.Append(bounds.Width).Append(',');
-            ret.Append(bounds.Height).Append(',');
-            ret.Append(centroid.X).Append(',');
-            ret.Append(centroid.Y).Append(',');
-            ret.Append(centroidWeighted.X).Append(',');
-            ret.Append(centroidWeighted.Y).Append(',');
-            ret.Append(centroidDisplacement).Append(',');
-            ret.Append(aspectRatio).Append(',');
-            ret.Append(circularity).Append(',');
-            ret.Append(extent).Append(',');
-            ret.Append(orientation).Append(',');
-            ret.Append(perimeter).Append(',');
+            ret.Append(areaObject.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(areaBounds.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(axisMajor.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(axisMinor.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(bounds.X.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(bounds.Y.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(bounds.Width.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(bounds.Height.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(centroid.X.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(centroid.Y.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(centroidWeighted.X.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(centroidWeighted.Y.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(centroidDisplacement.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(aspectRatio.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(circularity.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(extent.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(orientation.ToString(CultureInfo.InvariantCulture)).Append(',');
+            ret.Append(perimeter.ToString(CultureInfo.InvariantCulture)).Append(',');
          }
          else
             ret.Append(",,,,,,,,,,,,,,,,,,");
 
-         ret.Append(intensityMean).Append(',');
-         ret.Append(intensityStdev).Append(',');
-         ret.Append(intensityMin).Append(',');
-         ret.Append(intensityQuartileLow).Append(',');
-         ret.Append(intensityMedian).Append(',');
-         ret.Append(intensityQuartileHigh).Append(',');
-         ret.Append(intensityMax).Append(',');
-         ret.Append(intensityIntegrated).Append(',');
+         ret.Append(intensityMean.ToString(CultureInfo.InvariantCulture)).Append(',');
+         ret.Append(intensityStdev.ToString(CultureInfo.InvariantCulture)).Append(',');
+         ret.Append(intensityMin.ToString(CultureInfo.InvariantCulture)).Append(',');
+         ret.Append(intensityQuartileLow.ToString(CultureInfo.InvariantCulture)).Append(',');
+         ret.Append(intensityMedian.ToString(CultureInfo.InvariantCulture)).Append(',');
+         ret.Append(intensityQuartileHigh.ToString(CultureInfo.InvariantCulture)).Append(',');
+         ret.Append(intensityMax.ToString(CultureInfo.InvariantCulture)).Append(',');
+         ret.Append(intensityIntegrated.ToString(CultureInfo.InvariantCulture)).Append(',');
 
          ret.Append(comments.Replace(",", "\\_")).Append("\r\n");
       }
@@ -381,7 +382,7 @@ namespace WelviTix.CellIdentification
             confirmed = true;
 
          // Do we have bounding box information following the central centroid point?
-         bool bbaScanned = double.TryParse(dataFields[dataFields.Length - 27], out double value);
+         bool bbaScanned = double.TryParse(dataFields[dataFields.Length - 27], NumberStyles.Float, CultureInfo.InvariantCulture, out double value);
          hasShape = bbaScanned;
 
          // The array holds the trailing numeric fields plus one slot for the comment, which is why
@@ -391,7 +392,7 @@ namespace WelviTix.CellIdentification
          // The "&=" means any single unparsable number clears success, but the parsing loop still
          // runs to the end.
          for (int i = 0; i < doubleFields.Length - 1; i++)
-            success &= double.TryParse(dataFields[dataFields.Length - doubleFields.Length + i], out doubleFields[i]);
+            success &= double.TryParse(dataFields[dataFields.Length - doubleFields.Length + i], NumberStyles.Float, CultureInfo.InvariantCulture, out doubleFields[i]);
          if (hasShape)
          {
             // With 27 slots, Length-27 is slot 0 and the intensities start at slot 18. Without
@@ -610,9 +611,9 @@ namespace WelviTix.CellIdentification
          }
 
          // The per-marker columns skip the brightness marker, so markers after it shift one column
-         // to the left (j=1).
+         // to the left (j=1). With no brightness marker (-1), none shift.
          int j;
-         if (i < brightId)
+         if (brightId < 0 || i < brightId)
             j = 0;
          else
             j = 1;

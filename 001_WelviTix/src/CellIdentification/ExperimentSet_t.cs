@@ -168,15 +168,18 @@ namespace WelviTix.CellIdentification
          // Get number of tiles from the parsed experiment with the actual data.
          ImageInformation_t imgInfo = TemplateManagerModel.templateSettings.ImageInformation;
 
-         // Experiments are added to the first set; a set is created when none exists yet.
+         // Experiments are added to the set of their map; a set is created for each new map.
          List<List<ExperimentMetadata_t>> sets = new List<List<ExperimentMetadata_t>>();
-         // Only one set is ever created: every later experiment finds the first set and is
-         // appended to it.
+         // A map holds RowTileCount*ColumnTileCount tiles: tiles 1 to that count are the first
+         // map, and the "b1_"/"a2_" tile offset places the second map's tiles after them.
+         long mapTiles = imgInfo.RowTileCount * imgInfo.ColumnTileCount;
          foreach (ExperimentMetadata_t ex in origset)
          {
             bool foundMatch = false;
             foreach (List<ExperimentMetadata_t> exfind in sets)
             {
+               if ((ex.tile - 1) / mapTiles != (exfind[0].tile - 1) / mapTiles)
+                  continue;
                foundMatch = true;
 
                // When stitching, the experiment is copied to every tile of the map.

@@ -719,9 +719,10 @@ namespace WelviTix.Models
             unitHeight /= pdf.opt.thumbnailCount;
             if (totalChannels - 1 >= pdf.opt.thumbnailCount)
             {
-                // Integer division counts thumbnail rows. With a 595-point page, (595/2 − 30)/3 ≈
-                // 89.2 per row; 4 channels give (3/3)+1 = 2 rows, about 178.3 points.
-                unitHeight *= ((totalChannels - 1) / pdf.opt.thumbnailCount) + 1;
+                // Integer division counts thumbnail rows for the channels plus the composite. With
+                // a 595-point page, (595/2 − 30)/3 ≈ 89.2 per row; 4 channels give (4/3)+1 = 2
+                // rows, about 178.3 points, and 6 channels give 3.
+                unitHeight *= (totalChannels / pdf.opt.thumbnailCount) + 1;
             }
             else
             {

@@ -598,7 +598,8 @@ namespace WelviTix.Models
 			{
 				var r = JsonConvert.DeserializeObject<Results_t>(jsonText, settings);
 				// The results object is replaced only on success; after a failed parse the
-				// previous results stay in place and the alert is not awaited.
+				// previous results stay in place, the alert is not awaited and the error goes on
+				// to the caller.
 				results = r;
 			}
 			catch (Exception e)
@@ -607,6 +608,8 @@ namespace WelviTix.Models
 				Application.Current.MainPage.DisplayAlert(GlobalizationResources.Error,
 					GlobalizationResources.ResultsFileCouldNotBeDeserialized + "\n" + e.Message,
 					GlobalizationResources.OK);
+				// The caller must not go on as if the file had been read.
+				throw;
 			}
 		}
 

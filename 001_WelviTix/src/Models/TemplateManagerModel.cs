@@ -441,7 +441,9 @@ namespace WelviTix.Models
                 // Deserialization is done into a local first, so templateSettings is only replaced
                 // once parsing and any [OnDeserialized] validation have both succeeded; on failure
                 // the loaded template stays as it was.
-                tempSettings = JsonConvert.DeserializeObject<Template_t>(jsonText, settings);
+                // An empty file or a JSON null gives no template, which is an error as well.
+                tempSettings = JsonConvert.DeserializeObject<Template_t>(jsonText, settings)
+                               ?? throw new JsonSerializationException("The file holds no template.");
 
                 templateSettings = tempSettings;
             }

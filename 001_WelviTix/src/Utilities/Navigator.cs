@@ -33,9 +33,9 @@ namespace WelviTix.Utilities
             else {
                 var match = false;
                 foreach(var cb in navDict[token]) {
-                    // Duplicates are detected by method signature text, not by target, so a second
-                    // instance whose handler is the same method is not added.
-                    if (cb.Method.ToString() == callback.Method.ToString()) {
+                    // Duplicates are detected by delegate equality (method and target), as
+                    // Unsubscribe removes them, so a second instance's handler is added too.
+                    if (cb.Equals(callback)) {
                         match = true;
                         break;
                     }
@@ -55,8 +55,7 @@ namespace WelviTix.Utilities
         public static void Unsubscribe(string token, Action<object> callback)
         {
             if (navDict.ContainsKey(token)) {
-                // Removal uses delegate equality, which includes the target, unlike the signature
-                // match used by Subscribe.
+                // Removal uses delegate equality, which includes the target, as Subscribe does.
                 navDict[token].Remove(callback);
             }
         }

@@ -91,8 +91,8 @@ namespace WelviTix.Utilities
                 names.AddRange(MEMBER_SPECIAL);
             }
 
-            // Produces names like "Area[0]", where the index counts only enabled non-bright-field
-            // channels.
+            // Produces names like "Area[0]", where the index counts the enabled channels, bright
+            // field included, as the channel rows of the results do.
             foreach (var info in TemplateManagerModel.templateSettings.ChannelInformation) {
                 if (!info.ChannelEnabled) continue;
 
@@ -100,6 +100,7 @@ namespace WelviTix.Utilities
                 if ("bright field" == info.ChannelName.ToLowerInvariant()) {
                     // bright field (aka Fluorescence) has only one valid option  
                     names.Add(MEMBER_NAMES[MEMBER_NAMES.Length - 2] + "[" + channelIndex.ToString() + "]");
+                    ++channelIndex;
                     continue;
                 }
 

@@ -131,9 +131,7 @@ namespace WelviTix.Views
                 CornerRadius = 4,
                 ImageSource = PlatformImage("Resources/Assets/settings_icon.png", "settings_icon")
             };
-            var reportConfigTap = new TapGestureRecognizer();
-            reportConfigTap.SetBinding(TapGestureRecognizer.CommandProperty, "ReportConfig");
-            reportConfigButton.GestureRecognizers.Add(reportConfigTap);
+            reportConfigButton.SetBinding(Button.CommandProperty, "ReportConfig");
             reportButtons.Children.Add(reportConfigButton);
 
             var createReportButton = new Button

@@ -5,6 +5,7 @@ using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using WelviTix.Models;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace WelviTix.Controls.PopupPages
 {
@@ -148,15 +149,15 @@ namespace WelviTix.Controls.PopupPages
             Utilities.Navigator.Notify("GoToTargetCellGraphView", null);
         }
 
-        void CancelButtonClicked(object sender, EventArgs e)
+        async void CancelButtonClicked(object sender, EventArgs e)
         {
             StatusLabel.Text = WelviTix.Resources.GlobalizationResources.GlobalizationResources.CancelingAnalysis;
             appModel.CancelCellIdentificationAnalysis();
-            // Blocks until the analysis thread reports inactive, so the popup closes only after
-            // cancellation has finished.
+            // Waits, without holding the UI thread, until the analysis thread reports inactive, so
+            // the popup closes only after cancellation has finished.
             while (appModel.AnalysisThreadIsActive())
             {
-                Thread.Sleep(1000);
+                await Task.Delay(1000);
             }
             MainModel_t.OnUpdateCellIdProgress -= UpdateProgress;
             PopupNavigation.Instance.PopAsync(true);

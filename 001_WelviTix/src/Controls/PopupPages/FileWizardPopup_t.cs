@@ -76,7 +76,7 @@ namespace WelviTix.Controls.PopupPages {
       for(var i = 0; i < Math.Min(channelMapFileChoices.Length, channelMaps.Length); i++) {
         // Check indicies of pickers are valid
         if((channelMapNames[i].SelectedIndex < 0) || (channelMapNames[i].SelectedIndex >= channelMapNameChoices.Length) ||
-           (channelMapFiles[i].SelectedIndex < 0) || (channelMapFiles[i].SelectedIndex >= channelMapFileChoices.Length))
+           (channelMapFiles[i].SelectedIndex < 0) || (channelMapFiles[i].SelectedIndex >= chanMap.Length))
           continue;
 
         // Update mapping maybe

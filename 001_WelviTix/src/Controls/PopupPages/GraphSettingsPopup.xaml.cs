@@ -25,13 +25,13 @@ namespace WelviTix.Controls.PopupPages
             set
             {
                 // Unparseable text is ignored, so the rect keeps the last valid value while the
-                // entry still shows what was typed. Writing the formatted number back normalises
-                // the text, e.g. "1.50" becomes "1.5", and the binding then sees no further
-                // change.
+                // entry still shows what was typed. The text is written back as given, so a value
+                // set from code is shown, and text being typed (e.g. "1." on the way to "1.5")
+                // stays as it is.
                 if (Double.TryParse(value, out double d))
                 {
                     newZoomRect.Left = d;
-                    XAxisMinEntry.Text = d.ToString();
+                    XAxisMinEntry.Text = value;
                 }
             }
         }
@@ -46,7 +46,7 @@ namespace WelviTix.Controls.PopupPages
                 if (Double.TryParse(value, out double d))
                 {
                     newZoomRect.Right = d;
-                    XAxisMaxEntry.Text = d.ToString();
+                    XAxisMaxEntry.Text = value;
                 }
             }
         }
@@ -64,7 +64,7 @@ namespace WelviTix.Controls.PopupPages
                 if (Double.TryParse(value, out double d))
                 {
                     newZoomRect.Top = d;
-                    YAxisMinEntry.Text = d.ToString();
+                    YAxisMinEntry.Text = value;
                 }
             }
         }
@@ -79,7 +79,7 @@ namespace WelviTix.Controls.PopupPages
                 if (Double.TryParse(value, out double d))
                 {
                     newZoomRect.Bottom = d;
-                    YAxisMaxEntry.Text = d.ToString();
+                    YAxisMaxEntry.Text = value;
                 }
             }
         }
