@@ -86,11 +86,15 @@ namespace WelviTix.UWP
             // Log message.
             Logger.AddError("Application Fatal Error: Unobserved Exception.", LogCode.ErrUnknownOther, args.Exception.Message);
 
-            // Final Dialog.
-            MessageDialog msg = new MessageDialog("Error: Unobserved Exception.\n" + args.Exception.Message + "\n\nPlease see Program Log for more details.");
-            msg.Commands.Add(new UICommand("Terminate"));
-            await msg.ShowAsync();
-            Application.Current.Exit();
+            // Final Dialog. This event is raised on the finalizer thread, so the dialog is shown
+            // on the UI thread.
+            await Windows.ApplicationModel.Core.CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
+            {
+                MessageDialog msg = new MessageDialog("Error: Unobserved Exception.\n" + args.Exception.Message + "\n\nPlease see Program Log for more details.");
+                msg.Commands.Add(new UICommand("Terminate"));
+                await msg.ShowAsync();
+                Application.Current.Exit();
+            });
         }
 
         /// <summary>

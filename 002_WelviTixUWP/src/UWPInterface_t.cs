@@ -337,11 +337,11 @@ namespace WelviTix.UWP
         public bool CreateFile(string fileName)
         {
             string localName = Path.GetFileName(fileName);
-            // This lookup sits outside the try, so a missing or inaccessible parent folder throws
-            // instead of returning false.
-            StorageFolder parent = StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(fileName)).AsTask().Result;
             try
             {
+                // The lookup sits inside the try, so a missing or inaccessible parent folder
+                // returns false.
+                StorageFolder parent = StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(fileName)).AsTask().Result;
                 // Any existing file is replaced. Opening it for writing afterwards checks that the
                 // file can actually be written.
                 StorageFile file = parent.CreateFileAsync(localName, CreationCollisionOption.ReplaceExisting).AsTask().Result;
