@@ -575,8 +575,8 @@ namespace WelviTix.CellIdentification
                break;
             }
 
-         // Parse one entry per marker.
-         for (int i = 0; i < markers.Length; i++)
+         // Parse one entry per marker, or a single unmarked entry when there are no markers.
+         for (int i = 0; i < ret.Length; i++)
             ret[i] = new CalculatedMetrics_t(fields, markers, i, brightId);
 
          return ret;

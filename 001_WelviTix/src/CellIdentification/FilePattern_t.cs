@@ -411,7 +411,7 @@ namespace WelviTix.CellIdentification
 			}
 
 			// If did not resolve the tile, fail
-			return tile >= 0 && chan >= 0;
+			return tile > 0 && chan >= 0;
 		}
 
 		public bool IsValidFilter()

@@ -212,7 +212,7 @@ namespace WelviTix.CellIdentification
                 Mat colScheme = t.T(new Mat(imgSize, MatType.CV_8UC3, colBGR));
                 // Scaling by 1/255 makes the mask pixels 255 carry the full channel colour and
                 // pixels 0 go black.
-                mask = (Mat)mask.Mul(colScheme, 1.0 / 255.0);
+                mask = t.T((Mat)mask.Mul(colScheme, 1.0 / 255.0));
                 //Invert grayscale for non-composite in order to get white outline for reabing on dark color background
                 if (!composite)
                 {
@@ -220,7 +220,7 @@ namespace WelviTix.CellIdentification
                 }
                 // In single mode the whole tinted crop replaces ret, so only the last channel
                 // drawn shows.
-                ch  = (Mat)ch.Mul(mask, 1.0 / 255.0);
+                ch  = t.T((Mat)ch.Mul(mask, 1.0 / 255.0));
                 var maskStepTwo = dataCellMasks[i, id];
                 if (!composite)
                 {
@@ -233,7 +233,7 @@ namespace WelviTix.CellIdentification
             }
             if (size > 0)
             {
-                ret = ret.Resize(new Size(size, size));
+                ret = tExp.T(ret.Resize(new Size(size, size)));
             }
             return ret;
         }
@@ -577,8 +577,8 @@ namespace WelviTix.CellIdentification
         private MetricsSet_t(List<CalculatedMetrics_t[]> metricsData, ushort[] markerOrder, ExperimentMetadata_t meta)
         {
             generalMetadata = meta;
-            // With no marker header row, one row is still allocated, but markerOrder is empty, so
-            // ind is empty too.
+            // With no marker header row, one row is still allocated, and ind has one entry that
+            // points at the row's single unmarked column.
             primaryMetrics = new CalculatedMetrics_t[Math.Max(1, markerOrder.Length), metricsData.Count];
             dataCellMasks  = new Mat[Math.Max(1, markerOrder.Length), metricsData.Count];
             dataCellThumbs = new Mat[Math.Max(1, markerOrder.Length), metricsData.Count];
@@ -586,17 +586,17 @@ namespace WelviTix.CellIdentification
             //Build reordered array pointers -- where in the raw data to find the data in expected order in the 2d arrays (masks, thumbs, metrics)
             //Max value is 5 from BioTek output strings
             int tailInd = 0;
-            int[] ind = new int[markerOrder.Length];
+            int[] ind = new int[Math.Max(1, markerOrder.Length)];
             // This loop turns the column order into marker-number order: for markers 3,1,2 the
-            // result is ind = [2,0,1], so row 0 holds marker 1's column. Marker numbers above 6
-            // are never matched and leave ind at 0.
+            // result is ind = [1,2,0], so row 0 holds marker 1's column. Marker numbers above 6
+            // are never matched and leave the last entries of ind at 0.
             for (int j = 0; j <= 6; j++)
             {
                 for (int i = 0; i < markerOrder.Length; i++)
                 {
                     if (j == markerOrder[i])
                     {
-                        ind[i] = tailInd++;
+                        ind[tailInd++] = i;
                         break;
                     }
                 }

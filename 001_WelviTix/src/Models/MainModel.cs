@@ -480,8 +480,11 @@ namespace WelviTix.Models
                         meta = new ExperimentMetadata_t(file, biotekKludge, i);
                     }
 
-                    // In stacked mode the tile is added even when the name failed the pattern. The
-                    // failing names are reported separately in the warning pass.
+                    // In stacked mode a name that failed the pattern adds no tile, as the analysis
+                    // skips it too. The failing names are reported separately in the warning pass.
+                    if (!String.IsNullOrEmpty(meta.parseError))
+                        continue;
+
                     tiles[i].Add(meta.tile);
                 }
             }

@@ -311,10 +311,12 @@ namespace WelviTix.Models
             {
                 // The [OnDeserialized] validator runs inside this call, so an out-of-range value
                 // throws here and the catch keeps the previous Settings; a partly invalid file is
-                // ignored as a whole rather than applied field by field.
+                // ignored as a whole rather than applied field by field. An empty file or a JSON
+                // null gives null, which also keeps the previous Settings.
                 tempSettings = JsonConvert.DeserializeObject<Algorithm_t>(jsonText, settings);
 
-                Settings = tempSettings;
+                if (tempSettings != null)
+                    Settings = tempSettings;
             }
             catch (Exception)
             {

@@ -371,7 +371,7 @@ namespace WelviTix.Utilities
                     // Walks backwards so that removals do not shift the indices still to be
                     // visited; entries older than 600 s are dropped, and so are the oldest ones
                     // when the count exceeds 1000.
-                    if (errorList[i].timestamp < (DateTime.Now.AddSeconds(-EXPIRATION_TIME)) || i <= errorList.Count - MAX_ERROR_ENTRIES) {
+                    if (errorList[i].timestamp < (DateTime.Now.AddSeconds(-EXPIRATION_TIME)) || i < errorList.Count - MAX_ERROR_ENTRIES) {
                         errorList.Remove(errorList[i]);
                     }
                 }

@@ -12,7 +12,7 @@ namespace WelviTix.Utilities
 {
     public static class UIConstants
     {
-        private static readonly Regex CHARACTER_FILTER_WITHOUT_NEWLINE = new Regex(@"^[a-zA-Z0-9() _\-.]*$");
+        private static readonly Regex CHARACTER_FILTER_WITHOUT_NEWLINE = new Regex(@"^[a-zA-Z0-9() _\-.]*\z");
         private static readonly Regex CHARACTER_FILTER_WITH_NEWLINE = new Regex(@"^[a-zA-Z0-9() _\-.\r\n]*$");
 
         /// <summary>

@@ -295,7 +295,10 @@ namespace WelviTix.ViewModels
             {
                await App.PlatformInterface.LaunchFileAsync(TemplateManagerModel.templateSettings.ReportSettings.ReportOutputLocation);
             });
-         } catch (Exception ex) { }
+         } catch (Exception ex)
+         {
+            Logger.AddError("Could not open the report file: " + ex.Message, LogCode.ErrAccessFile, ex.ToString());
+         }
       }
 
       private async void OpenReportConfigHelper()

@@ -43,7 +43,7 @@ namespace WelviTix.Controls.PopupPages
                 // Out-of-range progress values are ignored.
             }
             else
-                Device.InvokeOnMainThreadAsync(() =>
+                Device.InvokeOnMainThreadAsync(async () =>
                 {
                     // A failed analysis thread takes priority over every other update. The run is
                     // cancelled, the popup closes and the handler is detached before any progress
@@ -109,15 +109,15 @@ namespace WelviTix.Controls.PopupPages
                         StateLabel.Text = WelviTix.Resources.GlobalizationResources.GlobalizationResources.StartingAnalysis;
                     }
 
-                    // At exactly 100%, the total count is polled up to 5 times, one second apart,
-                    // while it is still negative. After that the completed view is shown with
-                    // whatever count is available.
+                    // At exactly 100%, the total count is polled up to 5 times, one second apart
+                    // without blocking the main thread, while it is still negative. After that the
+                    // completed view is shown with whatever count is available.
                     if (Math.Abs(val.pct - 100) < 0.0000001)
                     {
                         int attempts = 0;
                         while (appModel.GetTotalCellObjectCount() < 0 && attempts < 5)
                         {
-                            Thread.Sleep(1000);
+                            await Task.Delay(1000);
                             ++attempts;
                         }
 

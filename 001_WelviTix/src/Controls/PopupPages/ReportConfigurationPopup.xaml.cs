@@ -43,10 +43,10 @@ namespace WelviTix.Controls.PopupPages
             // Set the Logo, if possible
             if (!string.IsNullOrEmpty(TemplateManagerModel.templateSettings.ReportSettings.ReportLogoPath))
             {
-                // The stream is opened once and handed out by the factory on every call, so a
-                // second reload of the image source would get the same, already-read stream.
-                Stream stream = App.PlatformInterface.OpenFile(TemplateManagerModel.templateSettings.ReportSettings.ReportLogoPath, false);
-                LogoImage.Source = ImageSource.FromStream(() => { return stream; });
+                // The factory opens a new stream on every call, so a reload of the image source
+                // reads the file again.
+                string logoPath = TemplateManagerModel.templateSettings.ReportSettings.ReportLogoPath;
+                LogoImage.Source = ImageSource.FromStream(() => { return App.PlatformInterface.OpenFile(logoPath, false); });
             }
 
             // Set the combobox of channels, if possible
@@ -79,9 +79,14 @@ namespace WelviTix.Controls.PopupPages
             {
                 // Copy the byte array
                 pickImageData = new byte[stream.Length];
-                // A single Read call is assumed to fill the whole buffer; the length is cast to
-                // int, so files over 2 GB cannot be held here.
-                stream.Read(pickImageData, 0, (int)stream.Length);
+                // Read is repeated until the whole buffer is filled or the stream ends; the length
+                // is cast to int, so files over 2 GB cannot be held here.
+                int total = 0;
+                int count;
+                while (total < pickImageData.Length && (count = stream.Read(pickImageData, total, pickImageData.Length - total)) > 0)
+                {
+                    total += count;
+                }
             }
 
             // Set the image source from a byte stream

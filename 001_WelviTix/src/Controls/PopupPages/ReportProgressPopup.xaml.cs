@@ -92,13 +92,13 @@ namespace WelviTix.Controls.PopupPages
             Navigator.Notify("GoToStartPageView", null);
         }
         //on clicking the cancel button
-        private void CancelButtonClicked(object sender, EventArgs e)
+        async private void CancelButtonClicked(object sender, EventArgs e)
         {
             StatusLabel.Text = WelviTix.Resources.GlobalizationResources.GlobalizationResources.CancelingAnalysis;
             CancelReportGeneration();
-            // Blocks the UI thread for a second after signalling cancellation, before the popup
-            // closes.
-            System.Threading.Thread.Sleep(1000);
+            // Waits a second after signalling cancellation, without blocking the UI thread, so the
+            // status text shows before the popup closes.
+            await System.Threading.Tasks.Task.Delay(1000);
             MainModel_t.OnUpdateReportProgress -= UpdateProgress;
             PopupNavigation.Instance.PopAsync();
         }
