@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Text;
 using OpenCvSharp;
 using WelviTix.CellIdentification;
 using WelviTix.Controls.PopupPages;
@@ -153,6 +155,63 @@ namespace WelviTix.Tests
             s.WaitUntil(() => s.Host.TopPopup == null);
             Assert.Equal(0, ResultsManagerModel.results.CellIdentificationResults.TotalCellCount);
             Assert.DoesNotContain("ALERT", s.Output.ToString());
+        }
+
+        [OpenCvFact]
+        public void CancelDuringTheRunLeavesTheScreenAnsweringUntilTheRunStops()
+        {
+            using AppSession s = AppSession.StartAccepted();
+            // Tiles large enough that each takes the worker a while.
+            string[][] files = { Enumerable.Range(1, 4).Select(t => s.Path($"well_t{t:00}_c0.png")).ToArray() };
+            ushort[,] px = new ushort[3000, 3000];
+            for (int y = 0; y < 3000; y++)
+                for (int x = 0; x < 3000; x++)
+                    px[y, x] = (ushort)((x / 20 + y / 20) % 7 == 0 ? 200 : 20 + (x * 7 + y * 3) % 3);
+            foreach (string file in files[0])
+                TestImages.WritePng(file, px, false);
+            TestImages.ShowTemplatePage(s);
+            TestImages.Configure(s, files, 2, 2, false);
+
+            s.Run("tap ProceedButton");
+            Assert.False(s.Host.Invoke(() => ((CellProgressPopup_t)s.Host.TopPopup).FindByName<View>("DoneProgressContent").IsVisible));
+            s.Run("tap " + CANCEL);
+            // The screen answers while the worker stops: the popup is still up, and closes once
+            // the worker has stopped.
+            Assert.IsType<CellProgressPopup_t>(s.Host.TopPopup);
+            s.WaitUntil(() => s.Host.TopPopup == null);
+            Assert.Equal(0, ResultsManagerModel.results.CellIdentificationResults.TotalCellCount);
+        }
+
+        [Fact]
+        public void CsvLineReadsAndWritesTheSameUnderACommaDecimalCulture()
+        {
+            // ID, channel, tile, active, confirmed, 18 shape fields, 8 intensities, comment.
+            string line = "3,0,2,True,False," + string.Join(",", Enumerable.Range(1, 26).Select(i => (i + 0.5).ToString(CultureInfo.InvariantCulture))) + ",round";
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                CalculatedMetrics_t m = new CalculatedMetrics_t(line, 0, 0, out bool success);
+                Assert.True(success);
+                Assert.Equal(1.5, m.areaObject);
+                StringBuilder written = new StringBuilder();
+                m.ToString(written, true);
+                Assert.Equal(line + "\r\n", written.ToString());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void ReferenceLineWithoutABrightnessMarkerReadsEachMarkersOwnColumns()
+        {
+            // Each field holds its own column number. Markers 1 and 2: mean, max and integrated
+            // intensity from columns 7+i, 9+i and 11+i.
+            string[] fields = Enumerable.Range(0, 20).Select(i => i.ToString()).ToArray();
+            CalculatedMetrics_t[] read = CalculatedMetrics_t.ParseData(fields, new ushort[] { 1, 2 });
+            Assert.Equal(new[] { (7.0, 9.0, 11.0), (8.0, 10.0, 12.0) }, read.Select(m => (m.intensityMean, m.intensityMax, m.intensityIntegrated)));
         }
 
         [Fact]

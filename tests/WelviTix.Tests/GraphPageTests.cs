@@ -184,7 +184,9 @@ namespace WelviTix.Tests
             s.Run("tap " + EditGraphAxes);
             Assert.IsType<GraphSettingsPopup_t>(s.Host.TopPopup);
             Assert.Equal(right.ToString(), s.Find<Entry>("XAxisMaxEntry").Text);
-            s.Run("set XAxisMinEntry 200");
+            // On the way to a fraction, the entry keeps what is typed.
+            s.Run("set XAxisMinEntry 200.");
+            Assert.Equal("200.", s.Find<Entry>("XAxisMinEntry").Text);
             s.Run("set XAxisMaxEntry 500");
             s.Run("tap " + APPLY);
             Assert.Null(s.Host.TopPopup);

@@ -238,6 +238,20 @@ namespace WelviTix.Tests
             Assert.Contains("ALERT: " + Error + "\n  " + ResultsFileCouldNotBeOpened, session.Output.ToString());
             Assert.IsType<StartPageView>(session.CurrentPageView);
 
+            // A results file whose results text does not read is not opened either.
+            string badResults = session.Path("bad.brResult");
+            System.IO.File.Copy(path, badResults);
+            using (ZipArchive zip = ZipFile.Open(badResults, ZipArchiveMode.Update))
+            {
+                zip.GetEntry("Results.json").Delete();
+                using StreamWriter writer = new StreamWriter(zip.CreateEntry("Results.json").Open());
+                writer.Write("{ not results");
+            }
+            session.Answer(badResults, "OK", "OK");
+            session.Run("tap PreviousResultsButton");
+            Assert.Contains("ALERT: " + Error + "\n  " + ResultsFileCouldNotBeDeserialized, session.Output.ToString());
+            Assert.IsType<StartPageView>(session.CurrentPageView);
+
             session.Answer(path);
             session.Run("tap PreviousResultsButton");
             Assert.IsType<DocInfoView_t>(session.CurrentPageView);

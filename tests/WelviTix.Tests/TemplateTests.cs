@@ -146,6 +146,13 @@ namespace WelviTix.Tests
             s.Run("set \"Channel 3\" off");
             Assert.Equal("Ch.1 [Mito]", s.Find<Label>("CompositeImageOrderLabel").Text);
             Assert.Equal(new[] { "Ch.1" }, s.Find<Picker>("AnalysisChannelPicker").Items);
+
+            // The graph page's columns: a bright-field channel has one, and the channel after it
+            // reads its own row of the results.
+            s.Run("set \"Channel 3\" on");
+            s.Run("set ChannelNamePicker \"Bright Field\"");
+            Assert.Equal(new[] { "Fluorescence[0]", "Area[1]", "Diameter[1]", "AspectRatio[1]", "Fluorescence[1]", "Perimeter[1]" },
+                s.Host.Invoke(() => Utilities.UIConstants.GetMemberNames(false)));
         }
 
         [Fact]
@@ -271,6 +278,13 @@ namespace WelviTix.Tests
             s.Answer(R.APPLY, invalid, R.OK);
             s.Run("tap TemplateSourceButton");
             Assert.Contains(R.MinObjectSizeIsInvalid, s.Output.ToString());
+
+            // An empty file holds no template.
+            string empty = s.Path("empty.brTemplate");
+            File.WriteAllText(empty, "");
+            s.Answer(R.APPLY, empty, R.OK);
+            s.Run("tap TemplateSourceButton");
+            Assert.Contains(R.TheTemplateFilePath1 + empty + R.TheTemplateFilePath2, s.Output.ToString());
             Assert.Equal(5, Model(s, t => t.CellIdentificationParameters.SizeMicronsMin));
         }
     }
