@@ -182,6 +182,30 @@ namespace WelviTix.Tests
             Assert.Equal(0, ResultsManagerModel.results.CellIdentificationResults.TotalCellCount);
         }
 
+        [OpenCvFact]
+        public void TwoMapsAreAnalysedEachOnItsOwnAndBothKeepTheirCells()
+        {
+            using AppSession s = AppSession.StartAccepted();
+            // Stacked tiles of two maps, named "a1_" and "b1_": the second map's tiles follow the
+            // first's (5 to 8).
+            string[][] files = { new string[8] };
+            for (int map = 0; map < 2; map++)
+            {
+                string[] tiles = TestImages.WriteTiles(s.Path("map" + map), 1, 2, 2, false)[0];
+                for (int t = 0; t < 4; t++)
+                {
+                    files[0][map * 4 + t] = s.Path((map == 0 ? "a1_" : "b1_") + System.IO.Path.GetFileName(tiles[t]));
+                    System.IO.File.Move(tiles[t], files[0][map * 4 + t]);
+                }
+            }
+            TestImages.ShowTemplatePage(s);
+            TestImages.Configure(s, files, 2, 2, false);
+
+            CellProgressPopup_t popup = TestImages.Analyse(s);
+            Assert.Equal("24", s.Host.Invoke(() => popup.FindByName<Label>("CellCountLabel").Text));
+            Assert.Equal(Enumerable.Range(1, 8), ResultsManagerModel.results.PrimaryResults.primaryMetrics.Cast<CalculatedMetrics_t>().Select(m => m.tile).Distinct().OrderBy(t => t));
+        }
+
         [Fact]
         public void CsvLineReadsAndWritesTheSameUnderACommaDecimalCulture()
         {

@@ -169,7 +169,7 @@ namespace WelviTix.Tests
             {
                 for (int c = 0; c < files.Length; c++)
                 {
-                    s.Answer(string.Join(";", files[c]));
+                    s.Answer(files[c][0]);
                     s.Run($"tap ImageSourceButton#{c + 1}");
                 }
             }
