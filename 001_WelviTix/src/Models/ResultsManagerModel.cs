@@ -608,7 +608,6 @@ namespace WelviTix.Models
 				Application.Current.MainPage.DisplayAlert(GlobalizationResources.Error,
 					GlobalizationResources.ResultsFileCouldNotBeDeserialized + "\n" + e.Message,
 					GlobalizationResources.OK);
-				// The caller must not go on as if the file had been read.
 				throw;
 			}
 		}
