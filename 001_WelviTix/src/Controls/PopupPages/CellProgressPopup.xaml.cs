@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using WelviTix.Models;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace WelviTix.Controls.PopupPages
