@@ -136,7 +136,7 @@ namespace WelviTix.UWP
 
                 // initialize the Xamarin.Forms Runtime.
                 // add the custom renderers included with the Syncfusion.Xforms.Win package to the assembliesToInclude variable
-                Xamarin.Forms.Forms.Init((IActivatedEventArgs)e, assembliesToInclude);
+                Xamarin.Forms.Forms.Init(e, assembliesToInclude);
                 // Place the frame in the current Window
                 Window.Current.Content = rootFrame;
             }
@@ -237,10 +237,10 @@ namespace WelviTix.UWP
             // Forms and the renderers exactly once.
             base.OnFileActivated(args);
             // initialize the Xamarin.Forms Runtime.
-            Frame rootFrame2 = Window.Current.Content as Frame;
+            Frame rootFrame = Window.Current.Content as Frame;
             // Do not repeat app initialization when the Window already has content,
             // just ensure that the window is active.
-            if (rootFrame2 == null)
+            if (rootFrame == null)
             {
 
                 List<Assembly> assembliesToInclude = new List<Assembly>();
@@ -257,25 +257,25 @@ namespace WelviTix.UWP
                 }
 
                 // Create a Frame to act as the navigation context and navigate to the first page
-                rootFrame2 = new Frame();
+                rootFrame = new Frame();
 
-                rootFrame2.NavigationFailed += OnNavigationFailed;
+                rootFrame.NavigationFailed += OnNavigationFailed;
 
                 // initialize the Xamarin.Forms Runtime.
                 // add the custom renderers included with the Syncfusion.Xforms.Win package to the assembliesToInclude variable
                 Xamarin.Forms.Forms.Init(args, assembliesToInclude);
                 // Place the frame in the current Window
-                Window.Current.Content = rootFrame2;
+                Window.Current.Content = rootFrame;
             }
             // If a page is already shown, the newly opened file's path is not passed on; only the
             // window is activated.
-            if (rootFrame2.Content == null)
+            if (rootFrame.Content == null)
             {
                 // When the navigation stack isn't restored navigate to the first page,
                 // configuring the new page by passing required information as a navigation
                 // parameter
                 Arguments = args.Files.Count > 0 ? args.Files[0].Path : "";
-                rootFrame2.Navigate(typeof(MainPage), Arguments);
+                rootFrame.Navigate(typeof(MainPage), Arguments);
             }
             // Ensure the current window is active
             Window.Current.Activate();
