@@ -16,7 +16,6 @@ using Windows.Graphics.Imaging;
 using Windows.UI.Xaml.Media.Imaging;
 using Windows.UI.Xaml;
 using Windows.System;
-using Windows.Graphics.Printing3D;
 
 using Xamarin.Forms.Platform.UWP;
 using Xamarin.Forms;
@@ -49,7 +48,7 @@ namespace WelviTix.UWP
             {
                 throw new ArgumentException(
                     $"The {view} parameter does not have a render",
-                    $"{ExceptionStringArgument}");
+                    ExceptionStringArgument);
             }
 
             // Convert to stream 
@@ -272,9 +271,9 @@ namespace WelviTix.UWP
                     // With write access the existing content is dropped by setting Size to 0, so a
                     // write-open always starts from an empty file. Read-only opens keep the
                     // content.
-                    IRandomAccessStream classic = file.OpenAsync(access).AsTask().Result;
-                    classic.Size = 0;
-                    stream = classic.AsStream();
+                    IRandomAccessStream randomAccessStream = file.OpenAsync(access).AsTask().Result;
+                    randomAccessStream.Size = 0;
+                    stream = randomAccessStream.AsStream();
                 }
                 else
                 {
