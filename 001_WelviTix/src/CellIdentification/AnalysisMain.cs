@@ -407,14 +407,14 @@ namespace WelviTix.CellIdentification
 
                     // Run the full analysis
                     GC.Collect();
-                    var results2 = new MetricsSet_t( t, tile, expNow, channels, stackLoc,
+                    var tileMetrics = new MetricsSet_t( t, tile, expNow, channels, stackLoc,
                                                      cancelToken, config, out deltaTime );
                     tile.Dispose();
 
-                    results.Add( results2 );
+                    results.Add( tileMetrics );
                     // The second dimension of primaryMetrics is taken as the number of cells found
                     // in this tile.
-                    cellCount += results2.primaryMetrics.GetLength( 1 );
+                    cellCount += tileMetrics.primaryMetrics.GetLength( 1 );
                     analysisTime = analysisTime.Add( deltaTime );
                     GC.Collect();
 
@@ -428,7 +428,7 @@ namespace WelviTix.CellIdentification
                     // Progress is held at 99 until the results are merged and compared below. Only
                     // that final step reports 100.
                     if ( pctCompleted < 0.99 )
-                        MainModel_t.ThrowUpdateCellIdProgress( null, 100.0 * primaryProcessed / currentExpCount,
+                        MainModel_t.ThrowUpdateCellIdProgress( null, Constants.PROGRESS_SCALAR * primaryProcessed / currentExpCount,
                                                                cellCount );
                     else
                         MainModel_t.ThrowUpdateCellIdProgress( null, 99.0,
@@ -556,7 +556,7 @@ namespace WelviTix.CellIdentification
                     var pctCompleted = (double)primaryProcessed / currentExpCount;
 
                     if ( pctCompleted < 0.99 )
-                        MainModel_t.ThrowUpdateCellIdProgress( null, 100.0 * primaryProcessed / currentExpCount,
+                        MainModel_t.ThrowUpdateCellIdProgress( null, Constants.PROGRESS_SCALAR * primaryProcessed / currentExpCount,
                                                                -1 );
                     else
                         MainModel_t.ThrowUpdateCellIdProgress( null, 99.0,

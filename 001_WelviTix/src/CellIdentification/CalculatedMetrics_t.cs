@@ -382,8 +382,7 @@ namespace WelviTix.CellIdentification
             confirmed = true;
 
          // Do we have bounding box information following the central centroid point?
-         bool bbaScanned = double.TryParse(dataFields[dataFields.Length - 27], NumberStyles.Float, CultureInfo.InvariantCulture, out double value);
-         hasShape = bbaScanned;
+         hasShape = double.TryParse(dataFields[dataFields.Length - 27], NumberStyles.Float, CultureInfo.InvariantCulture, out double value);
 
          // The array holds the trailing numeric fields plus one slot for the comment, which is why
          // the loop stops one short. With shape there are 26 numbers and the comment (27); without
@@ -545,8 +544,8 @@ namespace WelviTix.CellIdentification
       public static OpenCvSharp.Point CalculateBorderOffset(Size imgsize, Template_t config)
       {
          // Border offset is twice the maximum cell size, converted from microns to pixels.
-         int borderOffsetInChips = (int)(2 * config.CellIdentificationParameters.SizeMicronsMax / config.ImageInformation.MicronPerPixelScale);
-         return new Point(Math.Min(borderOffsetInChips, imgsize.Width), Math.Min(borderOffsetInChips, imgsize.Height));
+         int borderOffsetPixels = (int)(2 * config.CellIdentificationParameters.SizeMicronsMax / config.ImageInformation.MicronPerPixelScale);
+         return new Point(Math.Min(borderOffsetPixels, imgsize.Width), Math.Min(borderOffsetPixels, imgsize.Height));
       }
 
       /// <summary>
@@ -689,12 +688,12 @@ namespace WelviTix.CellIdentification
             extent = (areaBounds < 1e-20) ? 1 : areaObject / areaBounds;
             // Adding 1e-20 to the divisor avoids division by zero for an empty mask, giving a
             // centroid at the ROI origin instead of NaN.
-            Point2f centroidIC = new Point2f((float)(pixC.M10 * r / (pixC.M00 + 1e-20)), (float)(pixC.M01 * r / (pixC.M00 + 1e-20)));
-            Point2f centroidC = new Point2f((float)(pixIC.M10 * r / (pixIC.M00 + 1e-20)), (float)(pixIC.M01 * r / (pixIC.M00 + 1e-20)));
+            Point2f centroidC = new Point2f((float)(pixC.M10 * r / (pixC.M00 + 1e-20)), (float)(pixC.M01 * r / (pixC.M00 + 1e-20)));
+            Point2f centroidIC = new Point2f((float)(pixIC.M10 * r / (pixIC.M00 + 1e-20)), (float)(pixIC.M01 * r / (pixIC.M00 + 1e-20)));
             // The moment centroids are relative to the thumbnail crop that the mask and region
             // cover, so the crop's location in microns is added to place them on the map.
-            centroid = centroidIC + new Point2f((float)(boundsThumb.X * r), (float)(boundsThumb.Y * r));
-            centroidWeighted = centroidC + new Point2f((float)(boundsThumb.X * r), (float)(boundsThumb.Y * r));
+            centroid = centroidC + new Point2f((float)(boundsThumb.X * r), (float)(boundsThumb.Y * r));
+            centroidWeighted = centroidIC + new Point2f((float)(boundsThumb.X * r), (float)(boundsThumb.Y * r));
             centroidDisplacement = Point2f.Distance(centroid, centroidWeighted);
 
             // Calculate axes lengths from the second order moments of the region: d0 and d1 are 16

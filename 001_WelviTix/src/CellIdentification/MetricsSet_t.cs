@@ -336,7 +336,7 @@ namespace WelviTix.CellIdentification
             {
                 if (i % THUMBNAIL_CELL_COUNT == 0)
                 {
-                    if ((double)i / (double)countNew < 0.99)
+                    if ((double)i / countNew < 0.99)
                         MainModel_t.ThrowUpdateCellIdProgress(null, -100.0 * i / countNew, i);
                 }
                 if (indChanFile < 0 || indChan < 0 || dataNew.primaryMetrics[indChan, i] == null)
@@ -784,8 +784,7 @@ namespace WelviTix.CellIdentification
                     {
                         strmEntry.CopyTo(bufferStream);
                         byte[] buffer = bufferStream.ToArray();
-                        var decodedImage = t.T(Mat.FromImageData(buffer, ImreadModes.AnyDepth));
-                        rawThumbs[ind] = decodedImage;
+                        rawThumbs[ind] = t.T(Mat.FromImageData(buffer, ImreadModes.AnyDepth));
                     }
                 }
             }
@@ -863,15 +862,15 @@ namespace WelviTix.CellIdentification
                     throw new LoggingException_t(GlobalizationResources.ResultsFileBadCsv, LogCode.ErrResultsParsing);
                 }
 
-                int markerInd = markers.IndexOf((int)newVal.channel);
+                int markerInd = markers.IndexOf(newVal.channel);
                 if (markerInd < 0 || newVal.id < 0 || newVal.id >= tileSize)
                 {
                     throw new LoggingException_t(GlobalizationResources.ResultsFileBadCsv, LogCode.ErrResultsParsing);
                 }
 
                 primaryMetrics[markerInd, newVal.id] = newVal;
-                currA = (int)newVal.id;
-                currM = (int)newVal.tile;
+                currA = newVal.id;
+                currM = newVal.tile;
             }
 
             //Load Mats
@@ -967,8 +966,8 @@ namespace WelviTix.CellIdentification
 
         private static bool FilterObject(Point offBorder, Rect roi, Size imgSize, double mean, Template_t config)
         {
-            var sizeMicronsMin = config.CellIdentificationParameters.SizeMicronsMin / config.ImageInformation.MicronPerPixelScale;
-            var sizeMicronsMax = config.CellIdentificationParameters.SizeMicronsMax / config.ImageInformation.MicronPerPixelScale;
+            var sizePixelsMin = config.CellIdentificationParameters.SizeMicronsMin / config.ImageInformation.MicronPerPixelScale;
+            var sizePixelsMax = config.CellIdentificationParameters.SizeMicronsMax / config.ImageInformation.MicronPerPixelScale;
             //Size investigate
             if (!(roi.X > offBorder.X && roi.X <= imgSize.Width - offBorder.X && roi.Y > offBorder.Y && roi.Y <= imgSize.Height - offBorder.Y))
                 return true;
@@ -977,7 +976,7 @@ namespace WelviTix.CellIdentification
             if (!string.IsNullOrEmpty(Algorithm_t.Settings.CompareFile))
                 return false;
 
-            if (roi.Height < sizeMicronsMin || roi.Height > sizeMicronsMax || roi.Width < sizeMicronsMin || roi.Width > sizeMicronsMax)
+            if (roi.Height < sizePixelsMin || roi.Height > sizePixelsMax || roi.Width < sizePixelsMin || roi.Width > sizePixelsMax)
                 return true;
 
             //Shape investigate -- length vs width
@@ -985,7 +984,7 @@ namespace WelviTix.CellIdentification
             int lenMinor = (roi.Width > roi.Height ? roi.Height : roi.Width);
             // Both lengths are whole numbers, so this only rejects zero, which guards the ratio
             // below against division by zero.
-            if (lenMajor < 0.0000001 || lenMinor < 0.0000001)
+            if (lenMajor < Constants.MIN_VALUE || lenMinor < Constants.MIN_VALUE)
                 return true;
             if ((double)lenMajor / lenMinor < config.CellIdentificationParameters.AspectRatioMin || (double)lenMajor / lenMinor > config.CellIdentificationParameters.AspectRatioMax)
                 return true;
@@ -1277,7 +1276,7 @@ namespace WelviTix.CellIdentification
             Mat mask          = t.T (Cv2.GetStructuringElement(MorphShapes.Rect, MASK_SIMPLE));
             // A channel named "bright field" in any letter case skips blob detection, so it always
             // takes the no-match path.
-            bool brightField  = TemplateManagerModel.templateSettings.ChannelInformation[meta.channel].ChannelName.ToLowerInvariant() == "bright field";
+            bool brightField  = TemplateManagerModel.templateSettings.ChannelInformation[meta.channel].ChannelName.ToLowerInvariant() == ChannelInformation_t.BRIGHT_FIELD_NAME;
             ushort indPrimary = (ushort)(TemplateManagerModel.templateSettings.CellIdentificationParameters.PrimaryChannelIndex - 1);
             // indPrimary is stored as a ushort, so if the primary channel is not in channelList,
             // the -1 from IndexOf becomes 65535.
@@ -1347,7 +1346,7 @@ namespace WelviTix.CellIdentification
                     {
                         Rect regionNew = Cv2.BoundingRect(contours[i]);
                         Rect regionInt = regionNew & rawSizeRect;
-                        if (regionInt.Width < 0.0000001 || regionInt.Height < 0.0000001)
+                        if (regionInt.Width < Constants.MIN_VALUE || regionInt.Height < Constants.MIN_VALUE)
                         {
                             continue; //Do not match -- objects do not overlap/intersect
                         }
