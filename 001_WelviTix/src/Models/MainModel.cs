@@ -369,14 +369,14 @@ namespace WelviTix.Models
 
             // microns per pixel
 
-            if (ii.MicronPerPixelScale > 2.0)
+            if (ii.MicronPerPixelScale > Constants.MAX_MICRONS_PER_PIXEL)
             {
-                textErrWarn.Append(GlobalizationResources.MicronsPerPixelResolution + " " + GlobalizationResources.isTooHigh).Append(2.0).Append(").");
+                textErrWarn.Append(GlobalizationResources.MicronsPerPixelResolution + " " + GlobalizationResources.isTooHigh).Append(Constants.MAX_MICRONS_PER_PIXEL).Append(").");
                 textErrWarn.Append("\r\n");
             }
-            if (ii.MicronPerPixelScale < 0.01)
+            if (ii.MicronPerPixelScale < Constants.MIN_MICRONS_PER_PIXEL)
             {
-                textErrWarn.Append(GlobalizationResources.MicronsPerPixelResolution + " " + GlobalizationResources.isTooLow).Append(0.01).Append(").");
+                textErrWarn.Append(GlobalizationResources.MicronsPerPixelResolution + " " + GlobalizationResources.isTooLow).Append(Constants.MIN_MICRONS_PER_PIXEL).Append(").");
                 textErrWarn.Append("\r\n");
             }
 
@@ -550,7 +550,7 @@ namespace WelviTix.Models
                 textErrWarn.Append("\r\n");
             }
             // The upper bound is 65535, the largest UInt16 value, which the message also shows.
-            if (cell.FluorescenceMax > 65535.0)
+            if (cell.FluorescenceMax > UInt16.MaxValue)
             {
                 textErrWarn.Append(GlobalizationResources.MaxFluorescenceIsInvalid).Append(UInt16.MaxValue).Append(").");
                 textErrWarn.Append("\r\n");
@@ -671,7 +671,7 @@ namespace WelviTix.Models
 
                 // primary channel is bright field 
 
-                if (ci[cell.PrimaryChannelIndex - 1].ChannelName.ToLowerInvariant() == "bright field")
+                if (ci[cell.PrimaryChannelIndex - 1].ChannelName.ToLowerInvariant() == ChannelInformation_t.BRIGHT_FIELD_NAME)
                 {
                     textErrWarn.Append(GlobalizationResources.PrimaryAnalysisBrightField);
                     textErrWarn.Append("\r\n");
@@ -684,7 +684,7 @@ namespace WelviTix.Models
                     if (!ci[i].ChannelEnabled)
                         continue;
 
-                    if (ci[i].ChannelName.ToLowerInvariant() == "bright field")
+                    if (ci[i].ChannelName.ToLowerInvariant() == ChannelInformation_t.BRIGHT_FIELD_NAME)
                         continue;
 
                     // Bright field channels are exempt from the colour check. Any other enabled

@@ -596,11 +596,10 @@ namespace WelviTix.Models
 			};
 			try
 			{
-				var r = JsonConvert.DeserializeObject<Results_t>(jsonText, settings);
 				// The results object is replaced only on success; after a failed parse the
 				// previous results stay in place, the alert is not awaited and the error goes on
 				// to the caller.
-				results = r;
+				results = JsonConvert.DeserializeObject<Results_t>(jsonText, settings);
 			}
 			catch (Exception e)
 			{

@@ -399,7 +399,7 @@ namespace WelviTix.Models
         /// there are unsaved changes; a 20-character name becomes 17 characters + "..." + "*".
         /// </summary>
         public static string TemplateFileName { get => 
-                (FileName.Length > 17 ? FileName.Substring(0, 17) + "..." : FileName) +
+                (FileName.Length > UIConstants.MAX_DISPLAY_LENGTH ? FileName.Substring(0, UIConstants.MAX_DISPLAY_LENGTH) + "..." : FileName) +
                 (UnsavedChanges ? "*" : ""); }
 
         public static string FileName { get; set; } = GlobalizationResources.DefaultTemplateFileName;

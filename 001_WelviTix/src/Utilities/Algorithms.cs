@@ -63,7 +63,7 @@ namespace WelviTix.Utilities
 
                 count += c;
                 sum += c * i;
-                sumSquares += c * (double)i * i;
+                sumSquares += c * i * i;
             }
 
             mean = count > 0 ? sum / count : 0.0;

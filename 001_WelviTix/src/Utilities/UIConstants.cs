@@ -97,7 +97,7 @@ namespace WelviTix.Utilities
                 if (!info.ChannelEnabled) continue;
 
                 // The bright-field check ignores case, and that channel gets only one column.
-                if ("bright field" == info.ChannelName.ToLowerInvariant()) {
+                if (ChannelInformation_t.BRIGHT_FIELD_NAME == info.ChannelName.ToLowerInvariant()) {
                     // bright field (aka Fluorescence) has only one valid option  
                     names.Add(MEMBER_NAMES[MEMBER_NAMES.Length - 2] + "[" + channelIndex.ToString() + "]");
                     ++channelIndex;
@@ -135,7 +135,7 @@ namespace WelviTix.Utilities
             foreach (var info in TemplateManagerModel.templateSettings.ChannelInformation) {
                 if (!info.ChannelEnabled) continue;
 
-                if ("bright field" == info.ChannelName.ToLowerInvariant()) {
+                if (ChannelInformation_t.BRIGHT_FIELD_NAME == info.ChannelName.ToLowerInvariant()) {
                     // bright field (aka Fluorescence) has only one valid option  
                     names.Add(OPTION_NAMES[OPTION_NAMES.Length - 2] + " [" + info.ChannelName + "]");
                     continue;
