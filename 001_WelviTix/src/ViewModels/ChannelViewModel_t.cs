@@ -307,7 +307,7 @@ namespace WelviTix.ViewModels
             {
                 // Since the channel index specified is only relevant for non-stacked images,
                 // use it here to filter out all  other channels in stacked TIFFs.
-                uint norvenoKludge = MainModel_t.GetBiotekKludge();
+                uint biotekKludge = MainModel_t.GetBiotekKludge();
                 List<string> fileChoiceUpdated = new List<string>();
                 // Only files that parse against the pattern are kept; the rest are listed in
                 // errorText.
@@ -320,7 +320,7 @@ namespace WelviTix.ViewModels
                         break;
                     }
 
-                    ExperimentMetadata_t metadataExtract = new ExperimentMetadata_t(file, false, norvenoKludge, TemplateManagerModel.templateSettings.Pattern, channelIndex);
+                    ExperimentMetadata_t metadataExtract = new ExperimentMetadata_t(file, false, biotekKludge, TemplateManagerModel.templateSettings.Pattern, channelIndex);
                     if (!string.IsNullOrEmpty(metadataExtract.parseError) && string.IsNullOrEmpty(errorText))
                     {
                         errorText = GlobalizationResources.StackedImageFailsPattern + "\r\n" + file;
@@ -402,7 +402,7 @@ namespace WelviTix.ViewModels
         {
             // Valid means only allowed characters and at most 250 characters. Throws if the
             // definition is null.
-            DefinitionBorderColor = (UIConstants.ContainsOnlyAllowedCharacters(DefinitionText) && DefinitionText.Length <= 250) ?
+            DefinitionBorderColor = (UIConstants.ContainsOnlyAllowedCharacters(DefinitionText) && DefinitionText.Length <= UIConstants.DEFINITION_MAX_CHARACTER_LENGTH) ?
                                      Xamarin.Forms.Color.Transparent :
                                      UIConstants.ERROR_COLOR;
             // Falls back to an empty message if the resource string is missing.

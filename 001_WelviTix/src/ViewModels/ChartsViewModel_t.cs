@@ -26,7 +26,7 @@ namespace WelviTix.ViewModels
             // Every parameter is kept except non-fluorescence parameters on a channel named
             // "bright field", compared without case, which are disabled instead.
             if (parameter.FieldName == TargetCellParameterFieldName_t.Fluorescence ||
-               TemplateManagerModel.templateSettings.ChannelInformation[channelIndex].ChannelName.ToLowerInvariant() != "bright field")
+               TemplateManagerModel.templateSettings.ChannelInformation[channelIndex].ChannelName.ToLowerInvariant() != ChannelInformation_t.BRIGHT_FIELD_NAME)
             {
                Parameters.Add(parameter);
             }

@@ -204,16 +204,16 @@ namespace WelviTix.ViewModels
       /// </summary>
       void ValidateFields()
       {
-         UsernameBorderColor = (UIConstants.ContainsOnlyAllowedCharacters(Username) && Username.Length <= 30) ? UIConstants.NORMAL_COLOR : UIConstants.ERROR_COLOR;
+         UsernameBorderColor = (UIConstants.ContainsOnlyAllowedCharacters(Username) && Username.Length <= UIConstants.MAX_CHARACTER_LENGTH) ? UIConstants.NORMAL_COLOR : UIConstants.ERROR_COLOR;
 
-         SampleIDBorderColor = (UIConstants.ContainsOnlyAllowedCharacters(SampleID) && SampleID.Length <= 30) ? UIConstants.NORMAL_COLOR : UIConstants.ERROR_COLOR;
+         SampleIDBorderColor = (UIConstants.ContainsOnlyAllowedCharacters(SampleID) && SampleID.Length <= UIConstants.MAX_CHARACTER_LENGTH) ? UIConstants.NORMAL_COLOR : UIConstants.ERROR_COLOR;
 
-         SlideIDBorderColor = (UIConstants.ContainsOnlyAllowedCharacters(SlideID) && SlideID.Length <= 30) ? UIConstants.NORMAL_COLOR : UIConstants.ERROR_COLOR;
+         SlideIDBorderColor = (UIConstants.ContainsOnlyAllowedCharacters(SlideID) && SlideID.Length <= UIConstants.MAX_CHARACTER_LENGTH) ? UIConstants.NORMAL_COLOR : UIConstants.ERROR_COLOR;
 
          ErrorMessageLabel = (UsernameBorderColor == UIConstants.ERROR_COLOR ||
                               SampleIDBorderColor == UIConstants.ERROR_COLOR ||
                               SlideIDBorderColor == UIConstants.ERROR_COLOR)
-                              ? WelviTix.Resources.GlobalizationResources.GlobalizationResources.InputFieldsMayContain1 + 30 + WelviTix.Resources.GlobalizationResources.GlobalizationResources.InputFieldsMayContain2 : "";
+                              ? InputFieldsMayContain1 + UIConstants.MAX_CHARACTER_LENGTH + InputFieldsMayContain2 : "";
       }
       void UpdateTemplateFileName(object sender, EventArgs args)
       {

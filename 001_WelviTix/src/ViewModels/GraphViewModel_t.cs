@@ -172,25 +172,25 @@ namespace WelviTix.ViewModels
 			axisOptions = UIConstants.GetParameterNames(false);
 			axisMembers = UIConstants.GetMemberNames(false);
 
-			string name = axisOptions[0];
+			string xName = axisOptions[0];
 			// With a single option both axes fall back to that option instead of reading past the
 			// end.
-			string name2 = axisOptions[Math.Min(1, axisOptions.Length - 1)];
+			string yName = axisOptions[Math.Min(1, axisOptions.Length - 1)];
 
 			// A new slot, or one whose stored entry is inactive, gets the first two options as
 			// axes; otherwise the stored names and zoom are restored.
 			if (createNew || !ResultsManagerModel.results.Graphs[graphIndex].IsActive)
             {
 				ResultsManagerModel.results.Graphs[graphIndex].IsActive = visible;
-				ResultsManagerModel.results.Graphs[graphIndex].XAxisName = name;
-				ResultsManagerModel.results.Graphs[graphIndex].YAxisName = name2;
+				ResultsManagerModel.results.Graphs[graphIndex].XAxisName = xName;
+				ResultsManagerModel.results.Graphs[graphIndex].YAxisName = yName;
 			}
 			else
             {
 				Visible = true;
 
-				name = ResultsManagerModel.results.Graphs[graphIndex].XAxisName;
-				name2 = ResultsManagerModel.results.Graphs[graphIndex].YAxisName;
+				xName = ResultsManagerModel.results.Graphs[graphIndex].XAxisName;
+				yName = ResultsManagerModel.results.Graphs[graphIndex].YAxisName;
 
 				ZoomRect = new Rect()
 				{
@@ -208,8 +208,8 @@ namespace WelviTix.ViewModels
 			// equals the current one, so the results entry and bindings are always refreshed.
 			XAxisName = "";
 			YAxisName = "";
-			XAxisName = name;
-			YAxisName = name2;
+			XAxisName = xName;
+			YAxisName = yName;
 
 			SelectionData = null;
 

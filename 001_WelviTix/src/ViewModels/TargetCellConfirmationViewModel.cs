@@ -241,7 +241,7 @@ namespace WelviTix.ViewModels
             generationException = null;
             // Only failures in starting the task are caught here; errors inside the render are
             // handled in CreateReportThread.
-            var task = Task.Factory.StartNew(() => CreateReportThread(popup), cancelSource.Token);
+            Task.Factory.StartNew(() => CreateReportThread(popup), cancelSource.Token);
          }
          catch (LoggingException_t lex)
          {

@@ -208,7 +208,7 @@ namespace WelviTix.ViewModels
 			int numActive = 0;
 
             // Fills the first hidden slot and gives it the current cell-list selection.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < MAX_GRAPHS; i++)
             {
 				if (!GraphViewCollection[i].Visible)
                 {
@@ -245,7 +245,7 @@ namespace WelviTix.ViewModels
 
 			int numActive = 0;
 
-			for (int i = 0; i < 4; i++)
+			for (int i = 0; i < MAX_GRAPHS; i++)
 			{
 				if (GraphViewCollection[i] == graphView)
 				{
