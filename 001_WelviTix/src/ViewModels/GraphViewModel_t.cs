@@ -1,6 +1,7 @@
 using System;
 using Syncfusion.SfChart.XForms;
 using Rect = Syncfusion.SfChart.XForms.Rect;
+using WelviTix.CellIdentification;
 using WelviTix.Models;
 using WelviTix.ViewModels.Graphing;
 using WelviTix.Resources.GlobalizationResources;
@@ -420,7 +421,7 @@ namespace WelviTix.ViewModels
         {
 			double min;
 
-			if (Math.Abs(stop - start) < 0.0000001)
+			if (Math.Abs(stop - start) < Constants.MIN_VALUE)
             {
 				min = Math.Max(Math.Abs(start), 0.1);
             }

@@ -3,6 +3,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
+using WelviTix.CellIdentification;
 using WelviTix.Models;
 using System.Threading.Tasks;
 
@@ -58,7 +59,7 @@ namespace WelviTix.Controls.PopupPages
                     }
 
                     // More than 100000 cells stops the run the same way as a thread failure.
-                    if (val.cells > 100000)
+                    if (val.cells > Constants.MAX_CELLS_PRIMARY)
                     {
                         Utilities.Logger.AddError(WelviTix.Resources.GlobalizationResources.GlobalizationResources.ImagePipelineMaxCellCount, Utilities.LogCode.ErrOpenCV);
                         Application.Current.MainPage.DisplayAlert(WelviTix.Resources.GlobalizationResources.GlobalizationResources.ImagePipelineError, WelviTix.Resources.GlobalizationResources.GlobalizationResources.MaximumSupportedCellCountReached,
@@ -73,7 +74,7 @@ namespace WelviTix.Controls.PopupPages
                     // mark a separate phase and still carry a percentage.
                     CellProgressBar.Progress = Math.Abs(val.pct) / 100;
                     PercentageLabel.Text = Math.Round(Math.Abs(val.pct)).ToString() + "%";
-                    if (val.pct > 0.0000001)
+                    if (val.pct > Constants.MIN_VALUE)
                     {
                         // Elapsed time per percent times the percent left, in minutes. For
                         // example, 30 s at 25% gives 30 / 25 * 75 / 60 = 1.5, which is shown as 2.
@@ -92,12 +93,12 @@ namespace WelviTix.Controls.PopupPages
                         }
 
                         // Estimates over two hours replace the state text set just above.
-                        if (estimatedTimeLeft > 2.0 * 60.0)
+                        if (estimatedTimeLeft > Constants.MAX_TIME_PRIMARY)
                         {
                             StateLabel.Text = WelviTix.Resources.GlobalizationResources.GlobalizationResources.ExcessiveTimeRemains;
                         }
                     }
-                    else if (val.pct < -0.0000001)
+                    else if (val.pct < -Constants.MIN_VALUE)
                     {
                         StateLabel.Text = "NorveNo results comparison in progress...";
                         // Negative progress has no time estimate.
@@ -111,7 +112,7 @@ namespace WelviTix.Controls.PopupPages
                     // At exactly 100%, the total count is polled up to 5 times, one second apart
                     // without blocking the main thread, while it is still negative. After that the
                     // completed view is shown with whatever count is available.
-                    if (Math.Abs(val.pct - 100) < 0.0000001)
+                    if (Math.Abs(val.pct - 100) < Constants.MIN_VALUE)
                     {
                         int attempts = 0;
                         while (appModel.GetTotalCellObjectCount() < 0 && attempts < 5)

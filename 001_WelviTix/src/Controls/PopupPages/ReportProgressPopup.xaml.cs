@@ -1,4 +1,5 @@
 using System;
+using WelviTix.CellIdentification;
 using WelviTix.Models;
 using WelviTix.Utilities;
 using Rg.Plugins.Popup.Pages;
@@ -54,7 +55,7 @@ namespace WelviTix.Controls.PopupPages
                     StateLabel.Text = WelviTix.Resources.GlobalizationResources.GlobalizationResources.StartingReport;
                 }
                 // Compared with a tolerance rather than ==, since the percentage is a double.
-                if (Math.Abs(val.pct - 100.0) < 0.0000001)
+                if (Math.Abs(val.pct - 100.0) < Constants.MIN_VALUE)
                 {
                     InProgressContent.IsVisible = false;
                     DoneProgressContent.IsVisible = true;
