@@ -42,8 +42,7 @@ namespace WelviTix.Controls
 
         static void OnSelectedObjectChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            TitledPickerControl_t thisObj = (TitledPickerControl_t)bindable;
-            thisObj.UpdatePicker();
+            ((TitledPickerControl_t)bindable).UpdatePicker();
         }
 
         private void UpdatePicker()

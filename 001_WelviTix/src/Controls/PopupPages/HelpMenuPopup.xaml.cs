@@ -11,7 +11,7 @@ namespace WelviTix.Controls.PopupPages
     public partial class HelpMenuPopup_t : PopupPage
     {
         #region Bindable Properties
-        public static readonly BindableProperty ViewEulaCommandProperty = BindableProperty.Create(nameof(ViewEulaCommand), typeof(ICommand), typeof(HelpMenuPopup_t), null, BindingMode.OneWay, null, null, null, null, null);
+        public static readonly BindableProperty ViewEulaCommandProperty = BindableProperty.Create(nameof(ViewEulaCommand), typeof(ICommand), typeof(HelpMenuPopup_t), null, BindingMode.OneWay);
         #endregion
 
         public HelpMenuPopup_t (double posX, double posY)

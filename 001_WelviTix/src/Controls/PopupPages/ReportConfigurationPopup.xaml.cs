@@ -5,7 +5,6 @@ using System;
 using System.IO;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Thickness = Xamarin.Forms.Thickness;
 using GlobalizationResources = WelviTix.Resources.GlobalizationResources.GlobalizationResources;
 
 namespace WelviTix.Controls.PopupPages
