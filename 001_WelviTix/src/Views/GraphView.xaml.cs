@@ -36,14 +36,14 @@ namespace WelviTix.Views
         private async void GraphSettingsButtonClicked(object sender, EventArgs e)
         {
             GraphMenuPopup_t popup = new GraphMenuPopup_t(SettingsButton);
-            popup.CopyGraphCommand = new Command(new Action(async () => {
+            popup.CopyGraphCommand = new Command(async () => {
                 // Each menu action first pops the menu itself, so any popup it then pushes
                 // replaces the menu instead of stacking above it.
                 await PopupNavigation.Instance.PopAsync();
                 CopyButtonClicked(this, null);
-            }));
+            });
 
-            popup.ExpandGraphCommand = new Command(new Action(async () => {
+            popup.ExpandGraphCommand = new Command(async () => {
                 await PopupNavigation.Instance.PopAsync();
 
                 // BindingContext must be a GraphViewModel_t; any other context makes this cast
@@ -51,9 +51,9 @@ namespace WelviTix.Views
                 GraphViewModel_t viewModel = (GraphViewModel_t)this.BindingContext;
                 ExpandedGraphPopup_t expandedView = new ExpandedGraphPopup_t(viewModel, viewModel.currentZoom);
                 await PopupNavigation.Instance.PushAsync(expandedView);
-            }));
+            });
 
-            popup.EditAxesCommand = new Command(new Action(async () => {
+            popup.EditAxesCommand = new Command(async () => {
                 await PopupNavigation.Instance.PopAsync();
 
                 GraphViewModel_t viewModel = (GraphViewModel_t)this.BindingContext;
@@ -61,19 +61,19 @@ namespace WelviTix.Views
                 // ranges and reset them to the defaults.
                 GraphSettingsPopup_t graphSettings = new GraphSettingsPopup_t(this, viewModel.currentZoom, viewModel.defaultZoom);
                 await PopupNavigation.Instance.PushAsync(graphSettings);
-            }));
+            });
 
-            popup.AddGraphCommand = new Command(new Action(async () => {
+            popup.AddGraphCommand = new Command(async () => {
                 await PopupNavigation.Instance.PopAsync();
                 GraphViewModel_t viewModel = (GraphViewModel_t)this.BindingContext;
                 viewModel.AddGraph();
-            }));
+            });
 
-            popup.RemoveGraphCommand = new Command(new Action(async () => {
+            popup.RemoveGraphCommand = new Command(async () => {
                 await PopupNavigation.Instance.PopAsync();
                 GraphViewModel_t viewModel = (GraphViewModel_t)this.BindingContext;
                 viewModel.RemoveGraph();
-            }));
+            });
 
             // Any popup still open, including one left from an earlier click, is cleared first, so
             // only this menu is on the stack when it is pushed.

@@ -23,8 +23,7 @@ namespace WelviTix.Views
 
             // The main page is replaced before its binding context is set.
             Application.Current.MainPage = new MainWindowView();
-            var context = new MainWindowViewModel_t(appModel);
-            Application.Current.MainPage.BindingContext = context;
+            Application.Current.MainPage.BindingContext = new MainWindowViewModel_t(appModel);
 
             // Runs only after the new page and its binding context are in place.
             Utilities.Navigator.Renotify();

@@ -80,7 +80,7 @@ namespace WelviTix.Views
                 FontSize = 16,
                 TextColor = GetAppResource<Color>("NormalTextColor"),
                 VerticalOptions = LayoutOptions.Center,
-                Margin = new Thickness(ELLIPSE_SIZE, 0d),
+                Margin = new Thickness(10d, 0d),
                 MaxLines = 1,
                 HorizontalOptions = LayoutOptions.FillAndExpand
             };
@@ -123,7 +123,7 @@ namespace WelviTix.Views
             var reportConfigButton = new Button
             {
                 HeightRequest = 45,
-                Padding = new Thickness(ELLIPSE_SIZE),
+                Padding = new Thickness(10d),
                 WidthRequest = 45,
                 BackgroundColor = GetAppResource<Color>("GreenAccentColor"),
                 VerticalOptions = LayoutOptions.Center,
@@ -250,7 +250,7 @@ namespace WelviTix.Views
             var dataGridFrame = new Frame
             {
                 CornerRadius = 5f,
-                Padding = new Thickness(ELLIPSE_SIZE, 0d, 0d, ELLIPSE_SIZE),
+                Padding = new Thickness(10d, 0d, 0d, 10d),
                 HasShadow = false,
                 Margin = new Thickness(0d),
                 VerticalOptions = LayoutOptions.FillAndExpand,
@@ -338,7 +338,7 @@ namespace WelviTix.Views
             ThumbnailList = new Syncfusion.ListView.XForms.SfListView
             {
                 StyleId = "ThumbnailList",
-                ItemSpacing = new Thickness(5d, 0d, 5d, ELLIPSE_SIZE),
+                ItemSpacing = new Thickness(5d, 0d, 5d, 10d),
                 SelectionMode = Syncfusion.ListView.XForms.SelectionMode.Multiple,
                 ItemSize = 160,
                 BackgroundColor = Color.Transparent,
@@ -396,7 +396,7 @@ namespace WelviTix.Views
 
             var slideFrame = new Frame
             {
-                Padding = new Thickness(ELLIPSE_SIZE),
+                Padding = new Thickness(10d),
                 Margin = new Thickness(0d),
                 HasShadow = false,
                 BackgroundColor = GetAppResource<Color>("BackgroundColor1E1E1E"),
@@ -875,11 +875,6 @@ namespace WelviTix.Views
 }
 namespace WelviTix.Views
 {
-	using System.Drawing;
-	using WelviTix.Controls;
-	using Syncfusion.ListView.XForms;
-	using IServiceProvider = System.IServiceProvider;
-
 	public partial class TargetCellConfirmationView_t : ContentView
 	{
 		private DataTemplate CreateCheckBoxDataTemplate()
@@ -900,7 +895,7 @@ namespace WelviTix.Views
 				// The cast throws if the resource under this key is missing or is not a
 				// Xamarin.Forms Color.
 				checkBox.Color = (Xamarin.Forms.Color)FindStaticResource("GreenAccentColor");
-				checkBox.Margin = new Thickness(ELLIPSE_SIZE, 0d);
+				checkBox.Margin = new Thickness(10d, 0d);
 				checkBox.HorizontalOptions = LayoutOptions.Center;
 
 				layout.Children.Add(checkBox);
@@ -942,7 +937,7 @@ namespace WelviTix.Views
             StackLayout headerLayout = new StackLayout
             {
                 Spacing = 0.0,
-                Padding = new Thickness(ELLIPSE_SIZE, ELLIPSE_SIZE, ELLIPSE_SIZE, 5.0),
+                Padding = new Thickness(10.0, 10.0, 10.0, 5.0),
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Orientation = StackOrientation.Vertical,
                 VerticalOptions = LayoutOptions.Start
@@ -964,7 +959,7 @@ namespace WelviTix.Views
             Label nameLabel = new Label
             {
                 FontSize = 10.0,
-                Margin = new Thickness(ELLIPSE_SIZE, 0.0, 0.0, 0.0),
+                Margin = new Thickness(10.0, 0.0, 0.0, 0.0),
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 TextColor = (Color)FindStaticResource("NormalTextColor")
             };
@@ -988,7 +983,7 @@ namespace WelviTix.Views
                 CornerRadius = 0f,
                 Padding = new Thickness(0.0),
                 HasShadow = false,
-                Margin = new Thickness(ELLIPSE_SIZE, 5.0, ELLIPSE_SIZE, ELLIPSE_SIZE)
+                Margin = new Thickness(10.0, 5.0, 10.0, 10.0)
             };
 
             Image thumbnailImage = new Image

@@ -25,8 +25,8 @@ namespace WelviTix.Views
 			InitializeComponent();
 
 			// Unsubscribing first keeps the handler attached once, even if this line runs again.
-			TargetCellGrid.QueryColumnDragging -= new QueryColumnDraggingEventHandler(GridQueryColumnDragging);
-			TargetCellGrid.QueryColumnDragging += new QueryColumnDraggingEventHandler(GridQueryColumnDragging);
+			TargetCellGrid.QueryColumnDragging -= GridQueryColumnDragging;
+			TargetCellGrid.QueryColumnDragging += GridQueryColumnDragging;
 		}
 
 		/// <summary>
@@ -155,7 +155,7 @@ namespace WelviTix.Views
             };
             templateFileNameLabel.SetBinding(Label.TextProperty, "TemplateFileName");
 
-            Frame topLeftCornerStack = new Frame
+            Frame templateFileFrame = new Frame
             {
                 HeightRequest = 42,
                 VerticalOptions = LayoutOptions.Center,
@@ -167,9 +167,9 @@ namespace WelviTix.Views
                 IsClippedToBounds = true,
                 Content = templateFileNameLabel
             };
-            Grid.SetColumn(topLeftCornerStack, 3);
+            Grid.SetColumn(templateFileFrame, 3);
 
-            topButtonGrid.Children.Add(topLeftCornerStack);
+            topButtonGrid.Children.Add(templateFileFrame);
 
             Button BackButton = new Button
             {
@@ -525,8 +525,7 @@ namespace WelviTix.Views
     {
         private object LoadChartsViewTemplate()
         {
-            ChartsView_t _ = new ChartsView_t();
-            return _;
+            return new ChartsView_t();
         }
 
         /// <summary>
@@ -534,13 +533,13 @@ namespace WelviTix.Views
         /// </summary>
         private object LoadGraphViewTemplate()
         {
-            GraphView_t _ = new GraphView_t();
+            GraphView_t graphView = new GraphView_t();
             // The 550 by 600 size is only the starting basis; FlexLayout.Grow of 1 lets the panel
             // expand into any spare space in its row.
-            _.SetValue(VisualElement.WidthRequestProperty, 550.0);
-            _.SetValue(VisualElement.HeightRequestProperty, 600.0);
-            _.SetValue(FlexLayout.GrowProperty, 1f);
-            return _;
+            graphView.SetValue(VisualElement.WidthRequestProperty, 550.0);
+            graphView.SetValue(VisualElement.HeightRequestProperty, 600.0);
+            graphView.SetValue(FlexLayout.GrowProperty, 1f);
+            return graphView;
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace WelviTix.Views.Graphing
             // these are derived from the edges: left 2 and right 5 give width 3.
             Rectangle zoomedRectangleData = new Rectangle(zoomedRect.Left, zoomedRect.Top, zoomedRect.Right - zoomedRect.Left, zoomedRect.Bottom - zoomedRect.Top);
             GraphViewModel_t viewModel = (GraphViewModel_t)BindingContext;
-            viewModel.SelectionData = (List<object>)ScatterSeries.GetDataPoints(zoomedRectangleData);
+            viewModel.SelectionData = ScatterSeries.GetDataPoints(zoomedRectangleData);
 
             
             // This runs after SelectionData is assigned so the highlight uses the points inside
